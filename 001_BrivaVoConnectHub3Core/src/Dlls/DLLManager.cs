@@ -14,7 +14,6 @@ using System.Net;
 using System.Reflection;
 using Microsoft.Azure.Devices.Client;
 using Newtonsoft.Json.Linq;
-using BrivaVo.ConnectHub3.Core.Network.Servers.HTTPServer;
 
 namespace BrivaVo.ConnectHub3.Core.Dlls
 {
@@ -457,19 +456,19 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
 
 
         /// <summary>
-        /// Asks RDGPrinterSearch.dll to probe one address through its static
+        /// Asks EVLEBEXPrinterSearch.dll to probe one address through its static
         /// SearchPrinterInfoWithTLS. A missing library, type, member or property value, or any
         /// exception, is logged and returns {"result": false}.
         /// </summary>
-        public Task<JObject> RDGSearch(IPAddress ipAddress)
+        public Task<JObject> EVLEBEXSearch(IPAddress ipAddress)
         {
 
             try
             {
-                var targetDll = this._initializer.GetDllAssembly("RDGPrinterSearch.dll") ?? throw new NotImplementedException("target: RDGPrinterSearch.dll");
+                var targetDll = this._initializer.GetDllAssembly("EVLEBEXPrinterSearch.dll") ?? throw new NotImplementedException("target: EVLEBEXPrinterSearch.dll");
 
-                var searcherType = targetDll?.GetType("BrivaVo.RDGPrinterSearch.PrinterSearcher") ?? throw new NotImplementedException("target: PrinterSearcher");
-                var printerInfoType = targetDll?.GetType("BrivaVo.RDGPrinterSearch.PrinterInfo") ?? throw new NotImplementedException("target: PrinterInfo");
+                var searcherType = targetDll?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterSearcher") ?? throw new NotImplementedException("target: PrinterSearcher");
+                var printerInfoType = targetDll?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterInfo") ?? throw new NotImplementedException("target: PrinterInfo");
 
                 // The second slot starts as null. Reflection writes the method's out/ref value
                 // back into this array after the call, which is why the printer info is read from
@@ -557,14 +556,14 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
         /// are skipped. Any other bad entry aborts the whole search, so an empty array can mean
         /// either that no printers were found or that the search failed.
         /// </summary>
-        public async Task<JArray> RDGSearchBymDNS()
+        public async Task<JArray> EVLEBEXSearchBymDNS()
         {
             try
             {
-                var targetDll = this._initializer.GetDllAssembly("RDGPrinterSearch.dll") ?? throw new NotImplementedException("target: RDGPrinterSearch.dll");
+                var targetDll = this._initializer.GetDllAssembly("EVLEBEXPrinterSearch.dll") ?? throw new NotImplementedException("target: EVLEBEXPrinterSearch.dll");
 
-                var searcherType = targetDll?.GetType("BrivaVo.RDGPrinterSearch.PrinterSearcher") ?? throw new NotImplementedException("target: PrinterSearcher");
-                var printerInfoType = targetDll?.GetType("BrivaVo.RDGPrinterSearch.PrinterInfo") ?? throw new NotImplementedException("target: PrinterInfo");
+                var searcherType = targetDll?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterSearcher") ?? throw new NotImplementedException("target: PrinterSearcher");
+                var printerInfoType = targetDll?.GetType("BrivaVo.EVLEBEXPrinterSearch.PrinterInfo") ?? throw new NotImplementedException("target: PrinterInfo");
 
                 var result = (searcherType?.InvokeMember("SearchPrinter", BindingFlags.InvokeMethod, null!, null!, null) as Task<List<object>>) ?? throw new NotImplementedException("target: SearchPrinter");
 

@@ -22,20 +22,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using BrivaVo.Common;
-using BrivaVo.Common.DollarAccount;
 using BrivaVo.Common.Interface;
-using BrivaVo.Common.Serializable;
 using BrivaVo.Common.Utility;
-using BrivaVo.ConnectHub3.Core.API.GeoCloud;
-using BrivaVo.ConnectHub3.Core.API.IoTHub;
 using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
-using BrivaVo.ConnectHub3.Core.CommonProcess;
 using BrivaVo.ConnectHub3.Core.Commander;
-using BrivaVo.ConnectHub3.Core.DB;
-using BrivaVo.ConnectHub3.Core.Dll;
-using BrivaVo.ConnectHub3.Core.Process;
-using BrivaVo.ConnectHub3.Core.Process.DeviceMessage;
 using BrivaVo.ConnectHub3.Core.Utility;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -827,7 +818,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                 return;
             }
 
-            // リフレクションを利用してRDGPrinterSearch.dllのSearchPrinterInfoWithTLS(IPAddress ipAddress, out PrinterInfo printerInfo)メソッドを呼び出し、メソッドの戻り値を利用してMyRestrictedCertsを更新する。
+            // リフレクションを利用してEVLEBEXPrinterSearch.dllのSearchPrinterInfoWithTLS(IPAddress ipAddress, out PrinterInfo printerInfo)メソッドを呼び出し、メソッドの戻り値を利用してMyRestrictedCertsを更新する。
             MethodInfo searchPrinterInfoWithTLS;
             try
             {

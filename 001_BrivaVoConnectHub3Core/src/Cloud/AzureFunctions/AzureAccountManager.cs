@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using BrivaVo.Common.Interface;
 using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
 using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service;
-using BrivaVo.ConnectHub3.Core.Extensions;
 using BrivaVo.ConnectHub3.Core.Security;
 using BrivaVo.ConnectHub3.Core.Utility;
 using System;

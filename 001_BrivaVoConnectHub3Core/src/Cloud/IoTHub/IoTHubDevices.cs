@@ -26,7 +26,6 @@ using BrivaVo.Common;
 using BrivaVo.Common.Interface;
 using BrivaVo.Common.Utility;
 using BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions;
-using BrivaVo.ConnectHub3.Core.Logic;
 using BrivaVo.ConnectHub3.Core.Utility;
 
 namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub

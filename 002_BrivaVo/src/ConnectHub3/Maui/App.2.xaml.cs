@@ -3,16 +3,12 @@
  * when that page is the splash or main page.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using ConnectHub3.CommonModel.InternalData;
-using BrivaVo.ConnectHub3.Core.Booting;
-using BrivaVo.ConnectHub3.Core.Common;
-using BrivaVo.ConnectHub3.Core.Event;
-using BrivaVo.ConnectHub3.Core.IoTHubCommunication;
 using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Services;
 using BrivaVo.ConnectHub3.Maui.Views;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.Windows.AppNotifications;
@@ -24,8 +20,7 @@ using Windows.ApplicationModel;
 using Microsoft.Windows.Widgets;
 using Microsoft.Windows.Widgets.Providers;
 using Microsoft.UI.Xaml;
-using BrivaVo.ConnectHub3.Core.DriverInfo;
-using ConnectHub3.CommonUtility;
+#endif
 
 namespace BrivaVo.ConnectHub3.Maui;
 

@@ -6,29 +6,28 @@
  * shared BrivaVoWindow and closes any extra window soon after it appears.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using ConnectHub3.CommonModel.InternalData;
 using BrivaVo.ConnectHub3.gRPC.GrpcInvoker;
-using BrivaVo.ConnectHub3.Core.Booting;
-using BrivaVo.ConnectHub3.Core.Common;
-using BrivaVo.ConnectHub3.Core.Event;
-using BrivaVo.ConnectHub3.Core.IoTHubCommunication;
 using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Services;
 using BrivaVo.ConnectHub3.Maui.Views;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Platform;
+#if WINDOWS
 using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
+#endif
 using System;
 using System.Threading.Tasks;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Windows.Storage;
 using Windows.ApplicationModel;
 using Microsoft.Windows.AppLifecycle;
+#endif
 using System.Threading;
 
 namespace BrivaVo.ConnectHub3.Maui;
@@ -66,11 +65,13 @@ public partial class App : Microsoft.Maui.Controls.Application
         }
         else
         {
+            grpcInstance.SetOpenWindowAction(() => MainThread.BeginInvokeOnMainThread(() => ServiceProvider.GetService<ITrayService>()?.OpenWindow()));
             grpcInstance.StartServer();
         }
 
         this.InitializeComponent();
 
+#if WINDOWS
         // Disable resizing and maximizing just after the window has been created by Maui
         // and just before it's displayed to the user.
         Microsoft.Maui.Handlers.WindowHandler.Mapper.AppendToMapping("IWindow", (handler, view) =>
@@ -86,6 +87,7 @@ public partial class App : Microsoft.Maui.Controls.Application
                 p.IsMinimizable = true;
             }
         });
+#endif
     }
 
     protected override async void OnStart()

@@ -4,7 +4,9 @@
  * no handler yet.
  */
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using BrivaVo.ConnectHub3.Maui.Platforms.Windows;
+#endif
 using BrivaVo.ConnectHub3.Maui.Utility;
 
 namespace BrivaVo.ConnectHub3.Maui;
@@ -27,7 +29,9 @@ public class CursorBehavior
             // If neither context exists, the change is dropped above; setting the default Arrow
             // again does not trigger the callback, because it runs only when the value actually
             // changes.
+#if WINDOWS
             element.SetCustomCursor((CursorIcon)newvalue, mauiContext);
+#endif
         }
     }
 

@@ -9,36 +9,43 @@
  */
 using CommunityToolkit.Maui;
 using BrivaVo.ConnectHub3.Core.Utility;
-using BrivaVo.ConnectHub3.Core.Common;
 using BrivaVo.ConnectHub3.Maui.Views.Dictionary;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.LifecycleEvents;
 using Microsoft.Maui.Platform;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
+#endif
 using System.Timers;
 using Timer = System.Timers.Timer;
+#if WINDOWS
 using Microsoft.Maui.Controls.Compatibility.Platform.UWP;
 using Microsoft.Windows.Management.Deployment;
 using Windows.ApplicationModel;
 using Microsoft.UI.Windowing;
+#endif
 using BrivaVo.ConnectHub3.Maui.Services;
+#if WINDOWS
 using Windows.Win32.Foundation;
+#endif
 using System.Runtime.InteropServices;
+#if WINDOWS
 using BrivaVo.ConnectHub3.Maui.Platforms.Windows;
 using Windows.System;
+#endif
 using BrivaVo.ConnectHub3.Maui.Utility;
+#if WINDOWS
 using BrivaVo.ConnectHub3.Maui.WinUI;
 using Windows.Win32;
+#endif
 using BrivaVo.ConnectHub3.Maui.Views;
-using BrivaVo.ConnectHub3.Core.IoTHubCommunication;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 using System.Globalization;
-using BrivaVo.ConnectHub3.Core.Threading;
 using BrivaVo.ConnectHub3.Maui.Models;
-using ConnectHub3.Core.Login;
-using ConnectHub3.CommonUtility;
 
 namespace BrivaVo.ConnectHub3.Maui;
 
@@ -55,6 +62,7 @@ public static class MauiProgram
     private const string JAPANESE = "ja-JP";
     private const string ENGLISH = "en-US";
 
+#if WINDOWS
     //DLLImport: to override HandleWindowsMessage
     [DllImport("comctl32.dll")]
     public static extern bool SetWindowSubclass(
@@ -79,6 +87,7 @@ public static class MauiProgram
         public int X; // X 座標
         public int Y; // Y 座標
     }
+#endif
 
     public static MauiApp CreateMauiApp()
     {
@@ -88,6 +97,7 @@ public static class MauiProgram
         var builder = MauiApp.CreateBuilder()
             .UseMauiApp<App>()
             .UseMauiCommunityToolkit()
+#if WINDOWS
             .ConfigureMauiHandlers(handlers =>
             {
                 handlers.AddHandler<IPAddressInputForm, IPAddressInputFormHandlerWindows>();
@@ -96,6 +106,7 @@ public static class MauiProgram
             {
                 handlers.AddHandler<USBDriverPicker, USBDriverPickerHandler>();
             })
+#endif
             .ConfigureFonts(fonts =>
             {
                 fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
@@ -103,6 +114,7 @@ public static class MauiProgram
                 fonts.AddFont("segmdl2.ttf", "SegMdl2");
                 fonts.AddFont("marlett.ttf", "Marlett");
             })
+#if WINDOWS
             .ConfigureLifecycleEvents(events =>
             {
                 events.AddWindows(windowsLifecycleBuilder =>
@@ -175,6 +187,9 @@ public static class MauiProgram
                     });
                 });
             });
+#else
+            ;
+#endif
 
         // Set Language from Preferences or Systems Locale...
         var lang = Preferences.Default.Get(LanguageSettingsKey, string.Empty);
@@ -203,11 +218,14 @@ public static class MauiProgram
 
         // Registered as a singleton, so the ITrayService that App.OnStart fetches and initialises
         // is one shared instance.
+#if WINDOWS
         builder.Services.AddSingleton<ITrayService, TrayService>();
+#endif
 
         return builder.Build();
     }
 
+#if WINDOWS
     //Unset Extended mode for Task bar by mouse-hover, when mouse pointer is in the client window.
     private static IntPtr MyWindowProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
     {
@@ -256,4 +274,5 @@ public static class MauiProgram
         }
         return DefSubclassProc(hWnd, msg, wParam, lParam);
     }
+#endif
 }

@@ -20,7 +20,6 @@ using BrivaVo.ConnectHub3.Core.Dlls.Cloud;
 using BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor;
 using BrivaVo.ConnectHub3.Maui.Models.Initializer;
 using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
-using BrivaVo.ConnectHub3.Core.Defines;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Core.UserPreferences;
 using BrivaVo.ConnectHub3.WPF.Models.Initializer;
@@ -75,19 +74,19 @@ namespace BrivaVo.ConnectHub3.Maui.Models
             // Clients are created by name through IHttpClientFactory. Asking for a name not
             // registered here gives a client with no base address.
             services.AddHttpClient("D2C", httpclient => {
-                httpclient.BaseAddress = new Uri("https://device-upload.example/api/");
+                httpclient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_D2C_URL") ?? "https://device-upload.example/api/");
             });
             services.AddHttpClient("Notification", httpclient =>
             {
-                httpclient.BaseAddress = new Uri("https://alerts.example/api/");
+                httpclient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_NOTIFICATION_URL") ?? "https://alerts.example/api/");
             });
             services.AddHttpClient("CheckConnection", httpClient =>
             {
-                httpClient.BaseAddress = new Uri("https://clients3.google.com/generate_204");
+                httpClient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204");
             });
             services.AddHttpClient("D2AAD", httpclient =>
             {
-                httpclient.BaseAddress = new Uri("https://directory-auth.example/api/");
+                httpclient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_D2AAD_URL") ?? "https://directory-auth.example/api/");
             });
 
             return services.BuildServiceProvider();
@@ -156,19 +155,19 @@ namespace BrivaVo.ConnectHub3.Maui.Models
             // Only the D2C base address differs from the shared provider; the other three clients
             // match it.
             models.AddHttpClient("D2C", httpclient => {
-                httpclient.BaseAddress = new Uri("https://model-upload.example/api/");
+                httpclient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_MODEL_D2C_URL") ?? "https://model-upload.example/api/");
             });
             models.AddHttpClient("Notification", httpclient =>
             {
-                httpclient.BaseAddress = new Uri("https://alerts.example/api/");
+                httpclient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_NOTIFICATION_URL") ?? "https://alerts.example/api/");
             });
             models.AddHttpClient("CheckConnection", httpClient =>
             {
-                httpClient.BaseAddress = new Uri("https://clients3.google.com/generate_204");
+                httpClient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204");
             });
             models.AddHttpClient("D2AAD", httpclient =>
             {
-                httpclient.BaseAddress = new Uri("https://directory-auth.example/api/");
+                httpclient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_D2AAD_URL") ?? "https://directory-auth.example/api/");
             });
 
             var sp = models.BuildServiceProvider();

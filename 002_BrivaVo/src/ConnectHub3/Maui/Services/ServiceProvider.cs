@@ -1,5 +1,5 @@
 /*
- * Resolves services from the running MAUI WinUI application's dependency container; GetService
+ * Resolves services from the running MAUI application's dependency container; GetService
  * returns null when the type isn't registered.
  */
 using Microsoft.Extensions.DependencyInjection;
@@ -17,7 +17,7 @@ namespace BrivaVo.ConnectHub3.Maui.Services
         {
             get
             {
-                return MauiWinUIApplication.Current.Services;
+                return IPlatformApplication.Current!.Services;
             }
         }
     }

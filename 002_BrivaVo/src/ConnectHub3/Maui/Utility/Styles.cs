@@ -22,21 +22,37 @@ namespace BrivaVo.ConnectHub3.Maui.Utility
         }
 
         /// <summary>
-        /// This public static dictionary is shared and mutable. An indexer lookup of a state with
-        /// no entry throws KeyNotFoundException. Empty maps to an empty glyph in transparent
+        /// This public static dictionary is shared and mutable. It holds every member of the
+        /// enum, so an indexer lookup of any state finds an entry. Empty maps to an empty glyph in transparent
         /// colour, so nothing is drawn. Connecting and Connected share a colour and differ only by
         /// glyph.
         /// </summary>
         public static Dictionary<PrinterConnectStatusEnum, IconData> IconDatas = new Dictionary<PrinterConnectStatusEnum, IconData>
         {
-            { PrinterConnectStatusEnum.Detached,        new IconData("\uE7BA", Microsoft.Maui.Graphics.Colors.Orange)},
-            { PrinterConnectStatusEnum.Connecting,      new IconData("\uE930", Microsoft.Maui.Graphics.Colors.LimeGreen)},
-            { PrinterConnectStatusEnum.Unknown,         new IconData("\uE783", Microsoft.Maui.Graphics.Colors.LightGray)},
-
-            { PrinterConnectStatusEnum.Empty,           new IconData("", Microsoft.Maui.Graphics.Colors.Transparent)},
-
-            { PrinterConnectStatusEnum.Connected,       new IconData("\uF16A", Microsoft.Maui.Graphics.Colors.LimeGreen)},
-            { PrinterConnectStatusEnum.Offilne,         new IconData("\uE753", Microsoft.Maui.Graphics.Colors.Red)},
+            { PrinterConnectStatusEnum.None,                new IconData("", Microsoft.Maui.Graphics.Colors.Transparent)},
+            { PrinterConnectStatusEnum.Default,             new IconData("", Microsoft.Maui.Graphics.Colors.Transparent)},
+            { PrinterConnectStatusEnum.Unknown,             new IconData("\uE783", Microsoft.Maui.Graphics.Colors.LightGray)},
+            { PrinterConnectStatusEnum.Empty,               new IconData("", Microsoft.Maui.Graphics.Colors.Transparent)},
+            { PrinterConnectStatusEnum.Connecting,          new IconData("\uE930", Microsoft.Maui.Graphics.Colors.LimeGreen)},
+            { PrinterConnectStatusEnum.Connected,           new IconData("\uF16A", Microsoft.Maui.Graphics.Colors.LimeGreen)},
+            { PrinterConnectStatusEnum.Ready,               new IconData("\uF16A", Microsoft.Maui.Graphics.Colors.LimeGreen)},
+            { PrinterConnectStatusEnum.Restricted,          new IconData("\uE72E", Microsoft.Maui.Graphics.Colors.Orange)},
+            { PrinterConnectStatusEnum.NC,                  new IconData("\uE783", Microsoft.Maui.Graphics.Colors.LightGray)},
+            { PrinterConnectStatusEnum.Inactive,            new IconData("\uE783", Microsoft.Maui.Graphics.Colors.LightGray)},
+            { PrinterConnectStatusEnum.Detached,            new IconData("\uE7BA", Microsoft.Maui.Graphics.Colors.Orange)},
+            { PrinterConnectStatusEnum.Detected,            new IconData("\uE930", Microsoft.Maui.Graphics.Colors.LimeGreen)},
+            { PrinterConnectStatusEnum.WillDetected,        new IconData("\uE7BA", Microsoft.Maui.Graphics.Colors.Orange)},
+            { PrinterConnectStatusEnum.Undetected,          new IconData("\uE783", Microsoft.Maui.Graphics.Colors.LightGray)},
+            { PrinterConnectStatusEnum.Blocked,             new IconData("\uE733", Microsoft.Maui.Graphics.Colors.Red)},
+            { PrinterConnectStatusEnum.Blocked_View,        new IconData("\uE733", Microsoft.Maui.Graphics.Colors.Orange)},
+            { PrinterConnectStatusEnum.NoResponse,          new IconData("\uE783", Microsoft.Maui.Graphics.Colors.LightGray)},
+            { PrinterConnectStatusEnum.NotConnected,        new IconData("\uE7BA", Microsoft.Maui.Graphics.Colors.Orange)},
+            { PrinterConnectStatusEnum.Offline,             new IconData("\uE753", Microsoft.Maui.Graphics.Colors.Red)},
+            { PrinterConnectStatusEnum.Disconnectable,      new IconData("\uF16A", Microsoft.Maui.Graphics.Colors.LimeGreen)},
+            { PrinterConnectStatusEnum.Disconnect,          new IconData("\uE753", Microsoft.Maui.Graphics.Colors.Red)},
+            { PrinterConnectStatusEnum.NoPermission,        new IconData("\uE72E", Microsoft.Maui.Graphics.Colors.Red)},
+            { PrinterConnectStatusEnum.Error,               new IconData("\uE7BA", Microsoft.Maui.Graphics.Colors.Red)},
+            { PrinterConnectStatusEnum.NotConfirmed,        new IconData("\uE7BA", Microsoft.Maui.Graphics.Colors.Orange)},
         };
 
     }

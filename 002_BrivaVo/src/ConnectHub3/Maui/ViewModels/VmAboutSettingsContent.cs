@@ -83,7 +83,7 @@ public partial class VmAboutSettingsContent : ViewModel
     public async Task OpenAbout()
     {
         await Task.Delay(100);
-        if (await Network.IsConnectedNetwork(new HttpClient() { BaseAddress = new Uri("https://clients3.google.com/generate_204") }))
+        if (await Network.IsConnectedNetwork(new HttpClient() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204") }))
         {
             // Any failure to launch the browser is swallowed, so the command never throws.
             try

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Graphics;
 using BrivaVo.Common;
 using BrivaVo.Common.Interface;
-using BrivaVo.ConnectHub3.CommonModel;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Utility;
 using BrivaVo.CommonUtility;
@@ -130,7 +129,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 ResourceList setting_particular = new ResourceList();
                 setting_particular.Data.Add(resSettingBackupName);
 
-                ResourceList resListSettingBackup = await _accessor.ReadData(BACKUP_TABLE_NAME, setting_particular);
+                List<ResourceList> resListSettingBackup = await _accessor.ReadData(BACKUP_TABLE_NAME, setting_particular);
                 // A non-empty read means the row already exists, so only its Value is updated
                 // under the same name filter. Otherwise a row holding both name and value is
                 // created. For example, the first Allow creates a row with Value true, and a later
@@ -157,7 +156,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 ResourceList job_particular = new ResourceList();
                 job_particular.Data.Add(resJobBackupName);
 
-                ResourceList resListJobBackup = await _accessor.ReadData(BACKUP_TABLE_NAME, job_particular);
+                List<ResourceList> resListJobBackup = await _accessor.ReadData(BACKUP_TABLE_NAME, job_particular);
                 if (resListJobBackup.Count > 0)
                 {
                     ResourceList resListJobUpdate = new ResourceList();
@@ -180,7 +179,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 ResourceList job_image_particular = new ResourceList();
                 job_image_particular.Data.Add(resJobBackupImageName);
 
-                ResourceList resListJobImageBackup = await _accessor.ReadData(BACKUP_TABLE_NAME, job_image_particular);
+                List<ResourceList> resListJobImageBackup = await _accessor.ReadData(BACKUP_TABLE_NAME, job_image_particular);
                 if (resListJobImageBackup.Count > 0)
                 {
                     ResourceList resListJobImageUpdate = new ResourceList();

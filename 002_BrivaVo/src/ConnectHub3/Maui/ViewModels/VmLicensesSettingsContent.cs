@@ -91,7 +91,7 @@ public partial class VmLicensesSettingsContent : ViewModel
 
         // A new HttpClient with a fixed check address goes to the check. On false the command ends
         // silently.
-        if (await Network.IsConnectedNetwork(new HttpClient { BaseAddress = new Uri("https://clients3.google.com/generate_204") }))
+        if (await Network.IsConnectedNetwork(new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204") }))
         {
             // Any exception from opening the browser is swallowed, so the command still completes
             // normally.
@@ -111,7 +111,7 @@ public partial class VmLicensesSettingsContent : ViewModel
         await Task.Delay(100);
 
         // Same check and silent handling as OpenLicenses, but this opens the policy address.
-        if (await Network.IsConnectedNetwork(new HttpClient { BaseAddress = new Uri("https://clients3.google.com/generate_204") }))
+        if (await Network.IsConnectedNetwork(new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204") }))
         {
             try
             {

@@ -28,7 +28,6 @@ using Microsoft.Maui.Layouts;
 using Newtonsoft.Json.Linq;
 
 using BrivaVo.CommonUtility;
-using BrivaVo.ConnectHub3.CommonModel;
 using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Dlls;
@@ -37,9 +36,8 @@ using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Properties;
 using BrivaVo.ConnectHub3.Maui.Services;
-using BrivaVo.ConnectHub3.Maui.Styles;
 using BrivaVo.ConnectHub3.Maui.Utility;
-using BrivaVo.ConnectHub3.Maui.Utility.Styles;
+using static BrivaVo.ConnectHub3.Maui.Utility.Styles;
 using BrivaVo.ConnectHub3.Maui.ViewModels.MainPage;
 using BrivaVo.ConnectHub3.Maui.Views;
 using BrivaVo.Common;
@@ -763,9 +761,9 @@ public partial class VmMainPage : ViewModel
             IsVisibleUpdateNotification = true;
             isExistPushData = false;
         }
-        // Switches the printers' connection setting between the two values. SignOut makes the same
-        // call with the arguments the other way round.
-        DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.CONNECTED, PrinterConnectSettingsEnum.DISCONNECTED);
+        // Reconnects the printers SignOut disconnected: every DisConnect printer is set to Connect.
+        // SignOut makes the same call with the arguments the other way round.
+        DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.DisConnect, PrinterConnectSettingsEnum.Connect);
         // 以下の場合は、メイン画面を表示する
         // ・VersaWorksBackupの場合
         // ・autoSave設定通知ありの場合
@@ -1636,7 +1634,7 @@ public partial class VmMainPage : ViewModel
     {
         IsSilentMode = false;
         SwitchPage?.Invoke("//WelcomePage");
-        DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.DISCONNECTED, PrinterConnectSettingsEnum.CONNECTED);
+        DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.Connect, PrinterConnectSettingsEnum.DisConnect);
     }
 
     /// <summary>

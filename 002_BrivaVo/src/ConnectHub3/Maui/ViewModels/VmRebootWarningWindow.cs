@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Platform;
 using BrivaVo.ConnectHub3.Maui.Utility;
-using ViewModel = EvlebexCommon.ViewModel;
 
 namespace BrivaVo.ConnectHub3.Maui.ViewModels;
 

@@ -565,7 +565,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                         // A registered printer whose connection setting is not_connected gets its
                         // machine id prefixed to the unsupported message; any other registered
                         // printer gets the plain registered message, and no candidate is added.
-                        if (printer.ConnectionSettings == PrinterConnectSettingsEnum.not_connected)
+                        if (printer.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                         {
                             _displayAlert.Invoke(string.Empty, $"{mName}: {Properties.Resources.UnsupportedMsg}", "OK");
                         }
@@ -654,7 +654,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                         // Registered printers get the same handling as in the IP search: the
                         // unsupported message for a not_connected setting, otherwise the
                         // registered message.
-                        if (printer.ConnectionSettings == PrinterConnectSettingsEnum.not_connected)
+                        if (printer.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                         {
                             _displayAlert.Invoke(string.Empty, $"{mName}: {Properties.Resources.UnsupportedMsg}", "OK");
                         }
@@ -811,9 +811,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             if (object.Equals(printerModel_.Value.GetPort(), IPAddress) && (printerModel_.Key != checkedPrinter.Machineid))
                             {
                                 printerModel_.Value.SetPort(new IPAddress(new byte[4]));
-                                if (printerModel_.Value.ConnectionStatus != PrinterConnectStatusEnum.not_connected)
+                                if (printerModel_.Value.ConnectionStatus != PrinterConnectStatusEnum.NotConnected)
                                 {
-                                    printerModel_.Value.ConnectionStatus = PrinterConnectStatusEnum.offline;
+                                    printerModel_.Value.ConnectionStatus = PrinterConnectStatusEnum.Offline;
                                 }
                             }
                         }
@@ -832,9 +832,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             {
                                 if (update.SetPort(IPAddress))
                                 {
-                                    if (update.ConnectionStatus != PrinterConnectStatusEnum.not_connected)
+                                    if (update.ConnectionStatus != PrinterConnectStatusEnum.NotConnected)
                                     {
-                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(update, PrinterConnectSettingsEnum.Online, true, false);
+                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(update, PrinterConnectSettingsEnum.Connect, true, false);
                                     }
                                 }
                             }
@@ -851,11 +851,11 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                                 // A newly registered printer is removed from the candidate list
                                 // and read back from PrinterList. A not_connected setting adds the
                                 // unsupported note, but the online request below is still made.
-                                if (printerModel.ConnectionSettings == PrinterConnectSettingsEnum.not_connected)
+                                if (printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                                 {
                                     alertText.Add(checkedPrinter.Machineid + ": " + Properties.Resources.UnsupportedMsg);
                                 }
-                                await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Online, true, false);
+                                await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Connect, true, false);
                             }
                             else
                             {
@@ -881,9 +881,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             if (object.Equals(printerModel_.Value.GetPort(), SelectedSymbolicName) && (printerModel_.Key != checkedPrinter.Machineid))
                             {
                                 printerModel_.Value.SetPort(string.Empty);
-                                if (printerModel_.Value.ConnectionStatus != PrinterConnectStatusEnum.not_connected)
+                                if (printerModel_.Value.ConnectionStatus != PrinterConnectStatusEnum.NotConnected)
                                 {
-                                    printerModel_.Value.ConnectionStatus = PrinterConnectStatusEnum.offline;
+                                    printerModel_.Value.ConnectionStatus = PrinterConnectStatusEnum.Offline;
                                 }
                             }
                         }
@@ -898,11 +898,11 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             // USB registration passes an empty certificate hash; otherwise it
                             // mirrors the network path, including the online request even when the
                             // setting is not_connected.
-                            if (printerModel.ConnectionSettings == PrinterConnectSettingsEnum.not_connected)
+                            if (printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                             {
                                 alertText.Add(checkedPrinter.Machineid + ": " + Properties.Resources.UnsupportedMsg);
                             }
-                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Online, true, false);
+                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Connect, true, false);
                         }
                         else
                         {

@@ -18,7 +18,7 @@ using Microsoft.Maui.Graphics;
 using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub3.Maui.Models;
-using BrivaVo.ConnectHub3.Maui.Utility.Styles;
+using static BrivaVo.ConnectHub3.Maui.Utility.Styles;
 
 namespace BrivaVo.ConnectHub3.Maui.ViewModels
 {
@@ -482,7 +482,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             _setting = _printerModel.ConnectionSettings;
             switch (_setting)
             {
-                case PrinterConnectSettingsEnum.Registered:
+                case PrinterConnectSettingsEnum.Connect:
                     ConnectionSettingsLabel = BrivaVo.ConnectHub3.Maui.Properties.Resources.Registered;
                     IsShowRegisterPrinter = false;
                     break;
@@ -651,7 +651,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 if (await _displayAlertFunc(BrivaVo.ConnectHub3.Maui.Properties.Resources.Settings, String.Format(BrivaVo.ConnectHub3.Maui.Properties.Resources.ChangeStatus, _printerModel.MachineID), "OK", "Cancel"))
                 {
-                    await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(_printerModel, PrinterConnectSettingsEnum.Registered, true, true);
+                    await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(_printerModel, PrinterConnectSettingsEnum.Connect, true, true);
                 }
                 else
                 {
@@ -660,7 +660,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             }
             else
             {
-                await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(_printerModel, PrinterConnectSettingsEnum.Registered, true, true);
+                await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(_printerModel, PrinterConnectSettingsEnum.Connect, true, true);
             }
         }
 
@@ -780,7 +780,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         /// <summary>
         /// Order matters: a null model, Undetected and None win first, then an Untrusted display
         /// state, then the ViewOnly and Blocked settings. Only after these does the icon come from
-        /// the connection status, so every remaining status needs an entry in IconDatas.
+        /// the connection status: its entry in IconDatas, else the shared Styles.IconDatas entry.
         /// </summary>
         private void UpdateStatusIcon(PrinterModel? model)
         {
@@ -815,7 +815,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 ConnectStatusIcon = IconDatas[PrinterConnectStatusEnum.Blocked];
                 return;
             }
-            ConnectStatusIcon = IconDatas[model.ConnectionStatus];
+            ConnectStatusIcon = IconDatas.TryGetValue(model.ConnectionStatus, out var icon) ? icon : Utility.Styles.IconDatas[model.ConnectionStatus];
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         [ObservableProperty]
         private double _rDGCLogoHeight = 110;
         [ObservableProperty]
-        private double _evleBexLogoHeight = 25;
+        private double _eVLEBEXLogoHeight = 25;
         [ObservableProperty]
         private Thickness _margin = new(0, 0, 10, 0);
 
@@ -119,20 +119,17 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             // Stages without a case leave the current message unchanged.
             switch (DIContainer.EventSchedulerInstance().SplashStage)
             {
-                case EventScheduler.SplashProcessStage.PrinterConnectWaiting:
+                case EventScheduler.SplashProcessStage.INIT_PRINTER_COMMANDER:
                     this.Message = this.GetLocalizedString("Splash_StartingHub");
                     break;
-                case EventScheduler.SplashProcessStage.SelectLog:
-                case EventScheduler.SplashProcessStage.UploadLogster:
-                case EventScheduler.SplashProcessStage.StartMaintenancemode2:
+                case EventScheduler.SplashProcessStage.LOAD_HUB_SETTINGS:
                     this.Message = this.GetLocalizedString("Splash_StartingHub");
                     break;
-                case EventScheduler.SplashProcessStage.ConnectPrinter:
+                case EventScheduler.SplashProcessStage.PRINTER_SEARCH:
                     this.Message = this.GetLocalizedString("Splash_SearchingPrinter");
                     break;
-                case EventScheduler.SplashProcessStage.CheckNetworkWaiting:
-                case EventScheduler.SplashProcessStage.CheckNetworkSlowWarningWaiting:
-                case EventScheduler.SplashProcessStage.CheckNetworkError:
+                case EventScheduler.SplashProcessStage.FAILED_SYNC_DEFAULT_DLL:
+                case EventScheduler.SplashProcessStage.FAILED_INIT_PRINTER_COMMANDER:
                     this.Message = this.GetLocalizedString("Splash_CheckConnection");
                     break;
                 default:
@@ -172,20 +169,16 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                     this.ShowMainWindow?.Invoke();
                     break;
                 }
-                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.WelcomeWindowWaiting)
+                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.NO_SIGNIN)
                 {
                     this.ShowWelcomeWindow?.Invoke();
                 }
-                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.CheckCertificate2Waiting)
+                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.NO_CERTIFICATE)
                 {
                     this.ShowCertificateWarnigWindow?.Invoke();
                 }
-                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.CheckNetworkSlowWarningWaiting)
-                {
-                    this.ShowCheckNetworkSlowWarnigWindow?.Invoke();
-                }
-                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.CheckNetworkWaiting ||
-                         DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.CheckNetworkError)
+                else if (DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.FAILED_SYNC_DEFAULT_DLL ||
+                         DIContainer.EventSchedulerInstance().SplashStage == EventScheduler.SplashProcessStage.FAILED_INIT_PRINTER_COMMANDER)
                 {
                     this.ShowCheckNetworkWindow?.Invoke();
                 }

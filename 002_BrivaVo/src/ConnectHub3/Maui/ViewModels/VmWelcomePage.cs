@@ -134,7 +134,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 // Sign-up stays disabled while the plan loads and navigation runs.
                 SignUpEnable = false;
                 var am = DIContainer.AccountManagerInstance();
-                am.SubscriptionPlan = await API.UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
+                am.SubscriptionPlan = await UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
                 am = null;
 
                 // The "//" prefix makes this an absolute Shell route, replacing the current

@@ -192,7 +192,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             // else happens.
                             if (await Core.Utility.Network.IsConnectedNetwork(new()
                             {
-                                BaseAddress = new Uri("https://clients3.google.com/generate_204"),
+                                BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204"),
                             }))
                             {
                                 // Every exception in this block is discarded. If opening the

@@ -141,7 +141,7 @@ public partial class SplashContent
             this.Dispatcher.DispatchAsync(async () =>
             {
                 // ネットワーク未接続の警告を表示する
-                if (await this.DisplayAlert(Resources.Network, Resources.CheckNetworkMsg, "OK", Resources.DisposeApplication))
+                if (await this.DisplayAlert(Properties.Resources.Network, Properties.Resources.CheckNetworkMsg, "OK", Properties.Resources.DisposeApplication))
                 {
                     // スプラッシュコンテンツを再開
                     this.viewModel.CanProceedSplashProcess = true;
@@ -162,7 +162,7 @@ public partial class SplashContent
             this.Dispatcher.DispatchAsync(async () =>
             {
                 // ネットワーク低速の警告を表示する
-                await this.DisplayAlert(Resources.Network, Resources.CheckNetworkSlowMsg, Resources.DisposeApplication);
+                await this.DisplayAlert(Properties.Resources.Network, Properties.Resources.CheckNetworkSlowMsg, Properties.Resources.DisposeApplication);
 
                 // The alert has a single button, so however it is dismissed the app is marked to
                 // finish; the splash work is never resumed from this path.

@@ -125,8 +125,8 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
 
             switch (result)
             {
-                case SendResult.NotRestricted:
-                    // Example: a NotRestricted result for printer P sets Restricted if
+                case SendResult.NO_ERROR:
+                    // Example: a NO_ERROR result for printer P sets Restricted if
                     // MyRestrictedCerts holds a cert with P's MachineID, otherwise Ready. The
                     // check uses the model's MachineID, not the machineid argument.
                     if (DIContainer.PrinterCommanderInstance().MyRestrictedCerts.Any(cert => cert.Machineid == model.MachineID))
@@ -138,8 +138,8 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
                         model.ConnectionStatus = PrinterConnectStatusEnum.Ready;
                     }
                     break;
-                case SendResult.Failed:
-                    // A failed send leaves the status unchanged.
+                case SendResult.COMMAND_ERROR:
+                    // A failed command (COMMAND_ERROR) leaves the status unchanged.
                     break;
                 default:
                     // Every other result value marks the printer Restricted.

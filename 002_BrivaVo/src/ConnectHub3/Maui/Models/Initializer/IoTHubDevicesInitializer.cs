@@ -6,12 +6,10 @@
 using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
-using BrivaVo.ConnectHub3.Core.CloudService;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Dlls;
 using System.Collections.Specialized;
 using BrivaVo.ConnectHub3.Core.Utility;
-using BrivaVo.ConnectHub3.CommonModel;
 
 using Newtonsoft.Json.Linq;
 
@@ -30,6 +28,12 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
 			}
 
 			return printerList[machineid].Parameter;
+		}
+
+		public Func<JObject, Action<bool, JObject>, bool> GetPrinterModelRequestFunction(string machineid)
+		{
+			// The printer's own Request method; null for an unknown machine id, like the lookups here.
+			return GetPrinterModel(machineid) is PrinterModel printer ? printer.Request : null!;
 		}
 
 		public PrinterModel? GetPrinterModel(string machineid)

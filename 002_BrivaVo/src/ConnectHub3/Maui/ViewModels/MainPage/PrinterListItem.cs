@@ -26,8 +26,6 @@ using System.IO;
 using System.Linq;
 using System.Resources;
 using System.Threading.Tasks;
-using BrivaVo.ConnectHub3.Maui.ViewModels.VMUtility;
-using BrivaVo.ConnectHub3.Maui.Common;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 
@@ -428,7 +426,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
                 return;
             }
 
-            if (model.ConnectionSettings == PrinterConnectSettingsEnum.Block)
+            if (model.ConnectionSettings == PrinterConnectSettingsEnum.Blocked)
             {
                 this.ConnectStatusIcon = Styles.IconDatas[PrinterConnectStatusEnum.Error];
                 SetStatusIconVisibility(PrinterConnectStatusEnum.Error);

@@ -4,10 +4,11 @@
  * port 5080; --urls or ASPNETCORE_URLS change it) whose state lives in memory, seeded at start from
  * CloudService.seed.json (--seed another file): machines registered, revoked and their status and
  * nicknames, the hub's latest version and installer address, the subscription plan, the what's-new
- * link per language, the USB driver list, the default apps, mail-to-user names and received
- * notifications. Plug-in files are served from the --dlls folder (default "dlls" beside the
- * program): dlls/default/<container>/ and dlls/series/<container>/; a file's version is its file
- * version, or the entry for it in a versions.json of its folder. Every file under the folder is
+ * link per language, the USB driver list, the default apps, mail-to-user names, received
+ * notifications and the printer data uploaded by the IoT Hub direct methods. Plug-in files are
+ * served from the --dlls folder (default "dlls" beside the program): dlls/default/<container>/ and
+ * dlls/series/<container>/; a file's version is its file version, or the entry for it in a
+ * versions.json of its folder. Every file under the folder is
  * also downloadable as /files/<path>. Addresses in the seed that start with "/" are handed out on
  * this server. An unknown request gets 404.
  */
@@ -72,6 +73,17 @@ namespace BrivaVo.Stubs
                 {
                     if (Machine(id) is not JsonObject m || (int?)m["status"] != 0) return Results.NotFound();
                     m["status"] = 1;
+                    return Json(m.DeepClone());
+                }
+            });
+            // Uploads from the IoT Hub direct methods, kept on the machine: localdata and spotparameters
+            app.MapPut("printers/machines/{id}/{kind:regex(^(localdata|spotparameters)$)}", async (HttpRequest r, string id, string kind) =>
+            {
+                var body = await Body(r);
+                lock (gate)
+                {
+                    if (Machine(id) is not JsonObject m) return Results.NotFound();
+                    m[kind] = body["values"]?.DeepClone();
                     return Json(m.DeepClone());
                 }
             });

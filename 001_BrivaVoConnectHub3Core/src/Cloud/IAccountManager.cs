@@ -7,6 +7,7 @@
 using System;
 using System.Threading.Tasks;
 
+using Microsoft.Identity.Client.Extensibility;
 using Newtonsoft.Json.Linq;
 
 namespace BrivaVo.ConnectHub3.Core.Cloud
@@ -31,8 +32,18 @@ namespace BrivaVo.ConnectHub3.Core.Cloud
         void RemoveSignInNotification(Action notifyAction);
         Task<bool> SignIn(bool intaractive);
         Task<bool> SignUp();
+        /// <summary>
+        /// Sign-in and sign-up through the service's own pages, shown by the caller's web UI
+        /// (the WPF app's embedded browser window).
+        /// </summary>
+        Task<bool> SignIn(ICustomWebUi webUi);
+        Task<bool> SignUp(ICustomWebUi webUi);
         Task<bool> SignOut();
         Task<bool> ResetPassword();
         bool SetSigninInfo(string id, string pass, bool isEncrypted = false);
+        /// <summary>
+        /// The SendGrid API key from the setting BRIVAVO_SENDGRID_API_KEY; empty when unset.
+        /// </summary>
+        string GetSendGridAPIKey();
     }
 }

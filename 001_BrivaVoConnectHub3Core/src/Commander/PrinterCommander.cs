@@ -405,6 +405,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                     await UpdatePrinterConnectionSettings(machineid, PrinterList[machineid].ConnectionSettings);
                     return true;
                 }
+                // No model: the row goes again, so that a retry can register the machine.
+                await _accessor.DeleteData(REGISTERED_TABLE_NAME, new ResourceList { Data = { registerData.Data[0] } });
             }
 
             return false;
@@ -438,6 +440,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
             // from PrinterList and its company id revoked through the cloud invoker.
             if (await _accessor.DeleteData(REGISTERED_TABLE_NAME, data))
             {
+                // Its restriction entry goes too, before the model: the setter's diff looks it up.
+                MyRestrictedCerts = MyRestrictedCerts.Where(cert => cert.Machineid != machineid).ToList();
                 PrinterList.Remove(machineid);
                 var result = await MachineInfo.RevokeCompanyID(machineid, d2cInvoker);
                 // False here means the revoke failed after the local row and the list entry were

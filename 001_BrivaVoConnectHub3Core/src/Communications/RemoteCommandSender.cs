@@ -133,8 +133,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 ns.ReadTimeout = 1000;
                 ns.WriteTimeout = 1000;
 
+                // Failed until the printer accepts the command: every path that gets its answer sets true.
                 RemoteCommandResponse response = new()
                 {
+                    Result = false,
                     Cmd = request.Cmd,
                     Type = request.Type,
                 };

@@ -109,7 +109,8 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 /* クライアントとして認証 */
                 ss.AuthenticateAsClient(sslOptions);
 
-                RemoteCommandResponse response = new RemoteCommandResponse();
+                // Failed until the printer accepts the command: every path that gets its answer sets true.
+                RemoteCommandResponse response = new RemoteCommandResponse() { Result = false };
                 response.Cmd = request.Cmd;
                 response.Type = request.Type;
                 switch (request.Type)

@@ -139,7 +139,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             lenMesLenEx += lenLenLen;
 
             int offset = (22 + lenMesLenEx);
-            int dataLen = recvByteNum - (offset - 2);
+            int dataLen = recvByteNum - offset;
 
             mibBytes = recvBytes[new Range(offset, offset + dataLen)];
         }

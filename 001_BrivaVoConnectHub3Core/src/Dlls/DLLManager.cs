@@ -417,7 +417,7 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
                     throw new ArgumentException();
                 }
 
-                var argument = request["argument"]?.ToObject<JObject>();
+                var argument = request["argument"];
                 if( argument == null)
                 {
                     argument = new JObject();
@@ -425,9 +425,10 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
 
                 var result = new JObject();
                 result[ "result"] = true;
-                // The module receives the request's argument token as it is. A return value that
-                // is not a JToken becomes a null body, while result still stays true.
-                result[ "body"] = moduleFunction.Invoke( module, new object[] { request["argument"]}) as JToken;
+                // The module receives the request's argument token, an empty object when there is
+                // none. A return value that is not a JToken becomes a null body, while result still
+                // stays true.
+                result[ "body"] = moduleFunction.Invoke( module, new object[] { argument}) as JToken;
 
                 return result;
             }

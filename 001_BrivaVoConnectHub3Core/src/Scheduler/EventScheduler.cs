@@ -125,6 +125,11 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         private const string TYPE_PINNED_PRINTERS = "PinnedPrinters";
 
         /// <summary>
+        /// 自動登録設定のType (WPF app: register found printers automatically)
+        /// </summary>
+        private const string TYPE_AUTO_REGISTER = "AutoRegisterEnable";
+
+        /// <summary>
         /// VWバックアップ設定テーブル名
         /// </summary>
         private const string BACKUP_TABLE_NAME = "VWBackupSettingTable";
@@ -1258,7 +1263,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
             // 設定値をテーブルから取得して変数に格納
             var result = await _accessor.ReadData(TABLE_HUB_SETTING, resources);
             // Types still in this list after the read have no row yet.
-            var typeList = new List<string>() { TYPE_AUTO_FOUND_DEVICE_LIST, TYPE_PINNED_PRINTERS };
+            var typeList = new List<string>() { TYPE_AUTO_FOUND_DEVICE_LIST, TYPE_PINNED_PRINTERS, TYPE_AUTO_REGISTER };
             foreach (var item in result)
             {
                 // Missing columns or null values read as empty strings, so a row with an unknown
@@ -1280,6 +1285,11 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                         _pinnedPrinters = value;
                         typeList.Remove(TYPE_PINNED_PRINTERS);
                         break;
+                    // 自動登録設定
+                    case TYPE_AUTO_REGISTER:
+                        _isAutoRegisterEnable = value == bool.TrueString;
+                        typeList.Remove(TYPE_AUTO_REGISTER);
+                        break;
                 }
             }
 
@@ -1297,6 +1307,10 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                     // ピン留めプリンタ情報
                     case TYPE_PINNED_PRINTERS:
                         await CreateHubSettings(TYPE_PINNED_PRINTERS, this._pinnedPrinters);
+                        break;
+                    // 自動登録設定
+                    case TYPE_AUTO_REGISTER:
+                        await CreateHubSettings(TYPE_AUTO_REGISTER, this._isAutoRegisterEnable.ToString());
                         break;
                 }
             }
@@ -1790,6 +1804,25 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                 if (value == _pinnedPrinters) return;
                 _pinnedPrinters = value;
                 UpdateHubSettings(TYPE_PINNED_PRINTERS, value.ToString());
+            }
+        }
+
+        /// <summary>
+        /// 自動登録設定 (stored as "True"/"False" in the AutoRegisterEnable row)
+        /// </summary>
+        private bool _isAutoRegisterEnable = false;
+        /// <summary>
+        /// A changed value is written to the AutoRegisterEnable row and then announced.
+        /// </summary>
+        public bool IsAutoRegisterEnable
+        {
+            get => _isAutoRegisterEnable;
+            set
+            {
+                if (value == _isAutoRegisterEnable) return;
+                _isAutoRegisterEnable = value;
+                UpdateHubSettings(TYPE_AUTO_REGISTER, value.ToString());
+                RaisePropertyChanged();
             }
         }
 

@@ -6,6 +6,7 @@
  * copies the service's result into IsSignIn, whose setter fires listeners only when the value
  * changes. Saving replaces all stored rows with one newly encrypted record.
  */
+using Microsoft.Identity.Client.Extensibility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrivaVo.Common.Interface;
@@ -419,6 +420,34 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
             {
 				return false;
             }
+		}
+
+		/// <summary>
+		/// サインイン/サインアップを行う (pages shown by the caller's web UI)
+		/// </summary>
+		public Task<bool> SignIn(ICustomWebUi webUi) => SignInWithWebUi(() => service.SignInInteractivelyAsync(webUi));
+
+		public Task<bool> SignUp(ICustomWebUi webUi) => SignInWithWebUi(() => service.SignUpAsync(webUi));
+
+		private async Task<bool> SignInWithWebUi(Func<Task<CompanyContext?>> flow)
+		{
+			try
+			{
+				await WaitInitialize();
+				IsSignIn = (await flow()).IsSignin;
+				Log.logger.Info($"Result of signin process : {IsSignIn}");
+				return IsSignIn;
+			}
+			catch (Microsoft.Identity.Client.MsalException)
+			{
+				// Includes the user closing the browser window (authentication_canceled).
+				return false;
+			}
+		}
+
+		public string GetSendGridAPIKey()
+		{
+			return Environment.GetEnvironmentVariable("BRIVAVO_SENDGRID_API_KEY") ?? string.Empty;
 		}
 
 		/// <summary>

@@ -19,12 +19,11 @@ using System.Net.Http;
 
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
-using BrivaVo.ConnectHub.WPF.Utilities;
 using BrivaVo.ConnectHub.WPF.Views;
-using BrivaVo.ConnectHub.gRPC.GrpcInvoker;
-using BrivaVo.ConnectHub.Core.Cloud;
+using BrivaVo.ConnectHub3.gRPC.GrpcInvoker;
+using BrivaVo.ConnectHub3.Core.Cloud;
 using System.Windows.Controls;
-using BrivaVo.ConnectHub.Core.Utility;
+using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub.WPF.ViewModels;
 
 namespace BrivaVo.ConnectHub.WPF
@@ -76,7 +75,7 @@ namespace BrivaVo.ConnectHub.WPF
 
             using (var client = new HttpClient())
             {
-                client.BaseAddress = new Uri("https://clients3.google.com/generate_204");
+                client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204");
 
                 if (await Network.IsConnectedNetwork(client))
                 {

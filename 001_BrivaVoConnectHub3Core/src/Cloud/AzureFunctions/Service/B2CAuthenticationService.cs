@@ -4,8 +4,9 @@
  * succeeds, saves that login through the manager. Silent sign-in takes the token cache first and
  * then the login the manager holds (the saved one at start). Sign-up and password reset run the
  * service's own pages for their policies: through MSAL's browser flow on Windows, and elsewhere by
- * opening the page in the default browser. Sign-out removes the cached accounts and clears the
- * saved login. The company context is read from the id_token's claims:
+ * opening the page in the default browser. With a caller's web UI (MSAL ICustomWebUi, the WPF app's
+ * embedded browser) the sign-in and sign-up policies' pages are shown in it. Sign-out removes the
+ * cached accounts and clears the saved login. The company context is read from the id_token's claims:
  *   extension_CompanyId -> CompanyIdentifier, extension_CompanyName -> CompanyName,
  *   emails (first) or email -> EmailAddress.
  * The authority (with the sign-in policy) is a literal default that the environment variable
@@ -17,6 +18,7 @@ using System.Diagnostics;
 using System.Net.Security;
 using System.Security.Claims;
 using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Extensibility;
 using BrivaVo.ConnectHub3.Core.Utility;
 
 namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
@@ -26,6 +28,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 		private const string DefaultAuthority = "https://signin.brivavo.example/tfp/brivavo.example/B2C_1_ropc";
 		private const string ClientId = "brivavo-connecthub3";
 		private const string RedirectUri = "http://localhost";
+		private const string SignInPolicy = "B2C_1_signin";
 		private const string SignUpPolicy = "B2C_1_signup";
 		private const string ResetPasswordPolicy = "B2C_1_reset";
 		private static readonly string[] Scopes = { "https://brivavo.example/api/connecthub.access" };
@@ -72,6 +75,19 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 			}
 			await _manager.SetSigninInfo(info);
 			return ToContext(result);
+		}
+
+		/// <summary>
+		/// Signs in on the sign-in policy's page, shown by the caller's web UI.
+		/// </summary>
+		public async Task<CompanyContext?> SignInInteractivelyAsync(ICustomWebUi webUi)
+		{
+			return ToContext(await _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(SignInPolicy)).WithCustomWebUi(webUi).ExecuteAsync());
+		}
+
+		public async Task<CompanyContext?> SignUpAsync(ICustomWebUi webUi)
+		{
+			return ToContext(await _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(SignUpPolicy)).WithCustomWebUi(webUi).ExecuteAsync());
 		}
 
 		public async Task<CompanyContext?> SignInSilentlyAsync()

@@ -1,7 +1,8 @@
 /*
  * Restarts the application. It writes a batch file to the temp folder that waits five seconds,
  * changes to the application folder and runs CyvaTor.exe. It then starts that file through cmd
- * with no window and shuts the current instance down.
+ * with no window and shuts the current instance down. KillgRPCProcess ends the search helper
+ * process.
  */
 using System;
 using System.Diagnostics;
@@ -54,6 +55,23 @@ namespace BrivaVo.ConnectHub.WPF.Utility
             }
             catch
             {
+            }
+        }
+
+        /// <summary>
+        /// Ends the printer-search helper process before the shared DLLManagerInitializer replaces
+        /// its files; false only when ending it fails.
+        /// </summary>
+        public static bool KillgRPCProcess()
+        {
+            try
+            {
+                ProcessManager.KillProcess("EVLEBEX.gRPC");
+                return true;
+            }
+            catch
+            {
+                return false;
             }
         }
     }

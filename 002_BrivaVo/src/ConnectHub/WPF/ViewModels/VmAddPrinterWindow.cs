@@ -10,8 +10,7 @@
  */
 using BrivaVo.Common.Utility;
 using BrivaVo.Common;
-using BrivaVo.ConnectHub.Core.Dlls;
-using BrivaVo.ConnectHub.Core.Managers;
+using BrivaVo.ConnectHub3.Core.Dlls;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using System;
@@ -36,7 +35,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// Unregistered state; after a successful registration it is removed from the printer list,
         /// and Remove simply returns false when the row is not present.
         /// </summary>
-        private readonly AddPrinterItem addMessagePrinterItem = new AddPrinterItem(Resources.AddPrinterMsg, new IPAddress(new byte[4]), PrinterConnectSettingsEnum.Unregistered);
+        private readonly AddPrinterItem addMessagePrinterItem = new AddPrinterItem(Resources.AddPrinterMsg, new IPAddress(new byte[4]), PrinterConnectSettingsEnum.DisConnect);
 
         #region コンストラクタ
 
@@ -92,7 +91,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             /// Starts with the image that None maps to; both constructors replace it once
             /// Connection is known.
             /// </summary>
-            private BitmapFrame _connectionSettingImage = GetConnectionSettingImage(PrinterConnectSettingsEnum.None);
+            private BitmapFrame _connectionSettingImage = GetConnectionSettingImage(PrinterConnectSettingsEnum.Loading);
 
             /// <summary>
             /// MachineID and Name both take the same string; for the message row, that means the
@@ -149,21 +148,21 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
             /// <summary>
             /// Writes the resource bitmap for the setting into a memory stream as PNG and decodes
-            /// it as a WPF BitmapFrame. Register, ViewOnly and None each have their own image;
-            /// every other value, such as Unregistered or Undefined, gets the unknown image.
+            /// it as a WPF BitmapFrame. Connect, ViewOnly and Loading each have their own image;
+            /// every other value, such as DisConnect or Unsupported, gets the unknown image.
             /// </summary>
             private static BitmapFrame GetConnectionSettingImage(PrinterConnectSettingsEnum connectionSetting)
             {
                 MemoryStream ms = new();
                 switch ( connectionSetting )
                 {
-                    case PrinterConnectSettingsEnum.Register:
+                    case PrinterConnectSettingsEnum.Connect:
                         Resources.registered_image.Save(ms, ImageFormat.Png);
                         break;
                     case PrinterConnectSettingsEnum.ViewOnly:
                         Resources.viewonly_image.Save(ms, ImageFormat.Png);
                         break;
-                    case PrinterConnectSettingsEnum.None:
+                    case PrinterConnectSettingsEnum.Loading:
                         Resources.loading_image.Save(ms, ImageFormat.Png);
                         break;
                     default:
@@ -683,7 +682,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// to the confirm phase only when that machine ID is not yet registered; a known ID gets a
         /// warning and stays in the register phase.
         /// </summary>
-        private void CheckEthernetPrinterAsync()
+        private async void CheckEthernetPrinterAsync()
         {
             // Stored before parsing, so SelectedPrinterAddress holds the joined text even when it
             // turns out to be invalid.
@@ -699,9 +698,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 return;
             }
 
-            // EVLEBEXSearch signals success through its return value and fills the out values;
+            // EVLEBEXSearch signals success through "result" and carries the found values;
             // any null among them becomes an empty string below.
-            if ( DIContainer.DLLManagerInstance().EVLEBEXSearch(searchAddr, out string? machineid, out string? version, out string? dllname) == false )
+            var found = await DIContainer.DLLManagerInstance().EVLEBEXSearch(searchAddr);
+            string? machineid = (string?)found["machineid"], version = (string?)found["version"], dllname = (string?)found["dllname"];
+            if ( (bool?)found["result"] != true )
             {
                 ShowMessageBox?.Invoke(Resources.PrinterNotFoundCheckConnection, Resources.PrinterRegistration, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -718,7 +719,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // already-registered message with the ID on a new line.
             if ( DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(this.SelectedPrinterName) )
             {
-                if ( DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName].ConnectionSettings == PrinterConnectSettingsEnum.Undefined )
+                if ( DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName].ConnectionSettings == PrinterConnectSettingsEnum.Unsupported )
                 {
                     ShowMessageBox?.Invoke(Resources.UnsupportedMessage,
                         Resources.PrinterRegistration,
@@ -1013,7 +1014,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             // オフラインステータス以外だったら、立ち上げに行く
                             if ( printer.ConnectionStatus != PrinterConnectStatusEnum.Offline )
                             {
-                                await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer, PrinterConnectSettingsEnum.Register, true, false);
+                                await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer, PrinterConnectSettingsEnum.Connect, true, false);
                             }
 
                             return;
@@ -1030,14 +1031,14 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName];
                             // The unsupported warning does not stop the flow; an Undefined printer
                             // still gets the Register request below.
-                            if ( printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Undefined )
+                            if ( printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported )
                             {
                                 ShowMessageBox?.Invoke(Resources.UnsupportedMessage,
                                     Resources.PrinterRegistration,
                                     MessageBoxButton.OK, MessageBoxImage.Warning);
                             }
                             // 起動
-                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Register, true, false);
+                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Connect, true, false);
                             // The list is rebuilt only after the connect request has been awaited,
                             // so the rows show the settings as they stand after start-up.
                             this.UpdatePrinterModel();
@@ -1087,14 +1088,14 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     // Register, then rebuild the list.
                     _ = this._printerList.Remove(this.addMessagePrinterItem);
                     PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName];
-                    if ( printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Undefined )
+                    if ( printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported )
                     {
                         ShowMessageBox?.Invoke(Resources.UnsupportedMessage,
                             Resources.PrinterRegistration,
                             MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                     // 起動
-                    await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Register, true, false);
+                    await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printerModel, PrinterConnectSettingsEnum.Connect, true, false);
                     this.UpdatePrinterModel();
                 }
                 else

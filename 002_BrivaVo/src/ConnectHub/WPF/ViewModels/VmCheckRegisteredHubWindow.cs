@@ -4,7 +4,6 @@
  * delegate.
  */
 using BrivaVo.Common;
-using BrivaVo.Common.Notification;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using System;

@@ -6,7 +6,6 @@
  * own escaped URL and hands it to the shared link action when clicked.
  */
 using Newtonsoft.Json.Linq;
-using BrivaVo.ConnectHub.WPF.Config;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.Common.Utility;
 using System.Collections.ObjectModel;

@@ -9,7 +9,7 @@
  */
 using BrivaVo.Common;
 using BrivaVo.Common.Utility;
-using BrivaVo.ConnectHub.Core;
+using BrivaVo.ConnectHub3.Core;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using BrivaVo.ConnectHub.WPF.Utility;
@@ -97,7 +97,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private readonly PrinterItem addMessagePrinterItem = new PrinterItem(Resources.AddPrinterMsg,
                                                                                 new IPAddress(new byte[4]),
-                                                                                PrinterConnectSettingsEnum.Unregistered);
+                                                                                PrinterConnectSettingsEnum.DisConnect);
 
         /// <summary>
         /// 프린터 편집화면 ViewModel 생성자
@@ -172,10 +172,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // after an apply.
             switch (setting)
             {
-                case PrinterConnectSettingsEnum.Registered:
+                case PrinterConnectSettingsEnum.Connect:
                     SettingList = new ObservableCollection<StatusItem>()
                     {
-                        new StatusItem(PrinterConnectSettingsEnum.Registered, Resources.Registered, new SolidColorBrush(Colors.LimeGreen))
+                        new StatusItem(PrinterConnectSettingsEnum.Connect, Resources.Registered, new SolidColorBrush(Colors.LimeGreen))
                     };
                     break;
                 case PrinterConnectSettingsEnum.ViewOnly:
@@ -184,7 +184,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     SettingList = new ObservableCollection<StatusItem>()
                     {
                         new StatusItem(PrinterConnectSettingsEnum.ViewOnly, Resources.ViewOnly, new SolidColorBrush(Colors.OrangeRed)),
-                        new StatusItem(PrinterConnectSettingsEnum.Registered, Resources.Registered, new SolidColorBrush(Colors.LimeGreen))
+                        new StatusItem(PrinterConnectSettingsEnum.Connect, Resources.Registered, new SolidColorBrush(Colors.LimeGreen))
                     };
                     break;
                 default:
@@ -494,12 +494,12 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             case PrinterConnectSettingsEnum.Loading:
                                 await DIContainer.PrinterCommanderInstance()
                                     .RequestChangePrinterConnectSetting(pair.Value,
-                                                                        PrinterConnectSettingsEnum.Registered);
+                                                                        PrinterConnectSettingsEnum.Connect);
                                 break;
                             case PrinterConnectSettingsEnum.ViewOnly:
                                 // Taking over a ViewOnly printer needs a Yes in the warning box.
                                 // The request is then sent with forced set.
-                                if (_settingList[SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Registered)
+                                if (_settingList[SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect)
                                 {
                                     if (ShowMessageBox?.Invoke(string.Format(Resources.ChangeStatus, SelectedPrinterName),
                                                                Resources.ChangeStatusWarningDialog,
@@ -508,8 +508,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                                     {
                                         await DIContainer.PrinterCommanderInstance()
                                             .RequestChangePrinterConnectSetting(pair.Value,
-                                                                                PrinterConnectSettingsEnum.Registered,
-                                                                                forced: true);
+                                                                                PrinterConnectSettingsEnum.Connect,
+                                                                                force: true);
                                     }
                                     else
                                     {
@@ -525,11 +525,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             case PrinterConnectSettingsEnum.Detached:
                                 // A Detached printer is moved to Registered without asking for
                                 // confirmation.
-                                if (_settingList[SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Registered)
+                                if (_settingList[SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect)
                                 {
                                     await DIContainer.PrinterCommanderInstance()
                                         .RequestChangePrinterConnectSetting(pair.Value,
-                                                                            PrinterConnectSettingsEnum.Registered);
+                                                                            PrinterConnectSettingsEnum.Connect);
                                 }
                                 break;
                             default:
@@ -604,7 +604,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 if (_checkEtherConnectCommand == null)
                 {
-                    // CheckPrinterAsync returns void and runs the whole search before this command
+                    // CheckPrinterAsync is async void: the search finishes after this command
                     // returns.
                     _checkEtherConnectCommand = new DelegateCommand(() =>
                     {
@@ -634,7 +634,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             }
         }
 
-        public void CheckPrinterAsync()
+        public async void CheckPrinterAsync()
         {
             // Overwrites the shown address with the text of the four boxes before checking it, so
             // the shown address changes even when the check fails.
@@ -660,7 +660,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
             // Asks the DLL manager to find a device at the address. False means nothing answered;
             // OK is turned off, and the combo box keeps its current state.
-            if (!DIContainer.DLLManagerInstance().EVLEBEXSearch(address, out var machineid, out var modelName, out var macAddress))
+            var found = await DIContainer.DLLManagerInstance().EVLEBEXSearch(address);
+            var machineid = (string?)found["machineid"];
+            if ((bool?)found["result"] != true)
             {
                 ShowMessageBox?.Invoke(Resources.PrinterNotFoundCheckConnection,
                                        Resources.EditPrinter,
@@ -713,10 +715,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private static readonly Dictionary<PrinterConnectSettingsEnum, StatusItem> SettingDatas = new Dictionary<PrinterConnectSettingsEnum, StatusItem>()
         {
-            { PrinterConnectSettingsEnum.Registered, new StatusItem(PrinterConnectSettingsEnum.Registered, Resources.Registered, new SolidColorBrush(Colors.LimeGreen)) },
+            { PrinterConnectSettingsEnum.Connect, new StatusItem(PrinterConnectSettingsEnum.Connect, Resources.Registered, new SolidColorBrush(Colors.LimeGreen)) },
             { PrinterConnectSettingsEnum.ViewOnly, new StatusItem(PrinterConnectSettingsEnum.ViewOnly, Resources.ViewOnly, new SolidColorBrush(Colors.OrangeRed)) },
             { PrinterConnectSettingsEnum.Detached, new StatusItem(PrinterConnectSettingsEnum.Detached, Resources.Detached, new SolidColorBrush(Colors.Gray)) },
-            { PrinterConnectSettingsEnum.Unregistered, new StatusItem(PrinterConnectSettingsEnum.Unregistered, Resources.Unregistered, new SolidColorBrush(Colors.Gray)) },
+            { PrinterConnectSettingsEnum.DisConnect, new StatusItem(PrinterConnectSettingsEnum.DisConnect, Resources.Unregistered, new SolidColorBrush(Colors.Gray)) },
             { PrinterConnectSettingsEnum.Unsupported, new StatusItem(PrinterConnectSettingsEnum.Unsupported, Resources.Unsupported, new SolidColorBrush(Colors.Gray)) },
             { PrinterConnectSettingsEnum.Unknown, new StatusItem(PrinterConnectSettingsEnum.Unknown, Resources.Unknown,  new SolidColorBrush(Colors.Gray)) },
             { PrinterConnectSettingsEnum.Loading, new StatusItem(PrinterConnectSettingsEnum.Loading, Resources.Loading,  new SolidColorBrush(Colors.Gray)) }
@@ -729,10 +731,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private static readonly Dictionary<PrinterConnectSettingsEnum, List<PrinterConnectSettingsEnum>> SettableConnectionSettings = new Dictionary<PrinterConnectSettingsEnum, List<PrinterConnectSettingsEnum>>()
         {
-            { PrinterConnectSettingsEnum.Registered, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Registered } },
-            { PrinterConnectSettingsEnum.ViewOnly, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.ViewOnly, PrinterConnectSettingsEnum.Registered } },
-            { PrinterConnectSettingsEnum.Detached, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Detached, PrinterConnectSettingsEnum.Registered } },
-            { PrinterConnectSettingsEnum.Unregistered, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Unregistered } },
+            { PrinterConnectSettingsEnum.Connect, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Connect } },
+            { PrinterConnectSettingsEnum.ViewOnly, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.ViewOnly, PrinterConnectSettingsEnum.Connect } },
+            { PrinterConnectSettingsEnum.Detached, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Detached, PrinterConnectSettingsEnum.Connect } },
+            { PrinterConnectSettingsEnum.DisConnect, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.DisConnect } },
             { PrinterConnectSettingsEnum.Unsupported, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Unsupported } },
             { PrinterConnectSettingsEnum.Unknown, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Unknown } },
             { PrinterConnectSettingsEnum.Loading, new List<PrinterConnectSettingsEnum>(){ PrinterConnectSettingsEnum.Loading} }
@@ -1050,7 +1052,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 MemoryStream memoryStream = new MemoryStream();
                 switch (connectionSetting)
                 {
-                    case PrinterConnectSettingsEnum.Registered:
+                    case PrinterConnectSettingsEnum.Connect:
                         Resources.registered_image.Save(memoryStream, ImageFormat.Png);
                         break;
                     case PrinterConnectSettingsEnum.ViewOnly:

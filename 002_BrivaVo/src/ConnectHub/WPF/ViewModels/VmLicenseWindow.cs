@@ -5,7 +5,7 @@
  * awaits the injected sign-up window. After it returns, an internet check decides between loading
  * the company's subscription plan and showing the network-check window.
  */
-using BrivaVo.ConnectHub.Core.Utility;
+using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using BrivaVo.ConnectHub.WPF.Service;
@@ -95,7 +95,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 // The client only lives for this check. It is disposed when the using block ends,
                 // after the result has been awaited.
-                client.BaseAddress = new Uri("https://clients3.google.com/generate_204");
+                client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL") ?? "https://clients3.google.com/generate_204");
 
                 if (await Network.IsConnectedNetwork(client))
                 {
@@ -116,7 +116,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             if (companyContext.IsSignin)
             {
                 var acc = DIContainer.AccountManagerInstance();
-                var plan = await Core.Cloud.API.UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
+                var plan = await ConnectHub3.Core.Cloud.API.UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
                 // The plan is stored on the same account manager that supplied the company
                 // context.
                 acc.SubscriptionPlan = plan;

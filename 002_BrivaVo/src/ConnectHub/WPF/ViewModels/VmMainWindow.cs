@@ -31,10 +31,12 @@ using Newtonsoft.Json.Linq;
 using BrivaVo.Common;
 using BrivaVo.Common.Utility;
 using BrivaVo.CommonUtility;
-using BrivaVo.ConnectHub.Core.Utility;
+using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using BrivaVo.ConnectHub.WPF.Utility;
+// The core has a HashGenerator of the same output too; this app uses its own.
+using HashGenerator = BrivaVo.ConnectHub.WPF.Utility.HashGenerator;
 using BrivaVo.ConnectHub.WPF.Views;
 using SendGrid;
 using SendGrid.Helpers.Mail;
@@ -344,7 +346,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // comparison with true fails and the banner is collapsed.
             if (e.PropertyName == "IsExistsLatestCunnectHubVersion")
             {
-                if ((sender as BrivaVo.ConnectHub.Core.Scheduler.EventScheduler)?.IsExistsLatestCunnectHubVersion == true)
+                if ((sender as BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler)?.IsExistsLatestCunnectHubVersion == true)
                 {
                     this.WarningHeaderVisibility = Visibility.Visible;
                 }
@@ -358,7 +360,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // collapses it, even if the other is still true.
             if (e.PropertyName == "IsExistsLatestDllVersion")
             {
-                if ((sender as BrivaVo.ConnectHub.Core.Scheduler.EventScheduler)?.IsExistsLatestDllVersion == true)
+                if ((sender as BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler)?.IsExistsLatestDllVersion == true)
                 {
                     this.WarningHeaderVisibility = Visibility.Visible;
                     // Opens the modal reboot countdown. This blocks the thread that raised the
@@ -494,7 +496,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 this.SignOut?.Invoke();
 
                 // change PrinterConnectSetting to Unregistered
-                DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.Registered, PrinterConnectSettingsEnum.Unregistered);
+                DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.Connect, PrinterConnectSettingsEnum.DisConnect);
             }
         }
 
@@ -502,7 +504,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// Pushes the new plan JSON to every loaded module that is a CommonUtilityControl; other
         /// module types are skipped by the pattern match.
         /// </summary>
-        private void SubscriptionPlanChangedHandler(JObject subsc)
+        private Task SubscriptionPlanChangedHandler(JObject subsc)
         {
             foreach (var module in DIContainer.DLLManagerInstance().moduleList)
             {
@@ -511,6 +513,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     control.NotifySubscription(subsc);
                 }
             }
+            return Task.CompletedTask;
         }
 
         /// <summary>
@@ -541,7 +544,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         {
             // Reverses the change made on sign-out. Rows then pick up the new setting through
             // their ConnectionSettings property-change handler.
-            DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.Unregistered, PrinterConnectSettingsEnum.Registered);
+            DIContainer.PrinterCommanderInstance().ChangeAllPrinterConnectSetting(PrinterConnectSettingsEnum.DisConnect, PrinterConnectSettingsEnum.Connect);
         }
 
         /// <summary>
@@ -894,7 +897,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 foreach (var submodule in model.SubmoduleList)
                 {
-                    var ctrl = await DIContainer.DLLManagerInstance().CreateSubModuleControl(submodule, model, DIContainer.CloudUploaderInstance(model.MachineID).D2CInvoke, DIContainer.SQLiteAccessorInstance()) as CommonUtilityControl;
+                    var ctrl = await DIContainer.DLLManagerInstance().CreateSubModuleControl(submodule, new object[] { model, new Func<JObject, Task<JObject>>(DIContainer.CloudUploaderInstance(model.MachineID).D2CInvoke), DIContainer.SQLiteAccessorInstance() }) as CommonUtilityControl;
                     if (ctrl != null)
                     {
                         this.AppList.Add(ctrl);
@@ -915,7 +918,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 foreach (var defaultModule in model.DefaultModuleList)
                 {
-                    var ctrl = await DIContainer.DLLManagerInstance().CreateDefaultModuleControl(defaultModule, DIContainer.CloudUploaderInstance(model.MachineID).D2CInvoke, DIContainer.SQLiteAccessorInstance()) as CommonUtilityControl;
+                    var ctrl = await DIContainer.DLLManagerInstance().CreateDefaultModuleControl(defaultModule, new object[] { new Func<JObject, Task<JObject>>(DIContainer.CloudUploaderInstance(model.MachineID).D2CInvoke), DIContainer.SQLiteAccessorInstance() }) as CommonUtilityControl;
                     if (ctrl != null)
                     {
                         this.AppList.Add(ctrl);
@@ -989,10 +992,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
                 switch (connectionSetting)
                 {
-                    case PrinterConnectSettingsEnum.Registered:
+                    case PrinterConnectSettingsEnum.Connect:
                         Properties.Resources.registered_image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                         break;
-                    case PrinterConnectSettingsEnum.Unregistered:
+                    case PrinterConnectSettingsEnum.DisConnect:
                         Properties.Resources.viewonly_image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                         break;
                     case PrinterConnectSettingsEnum.Loading:
@@ -1013,9 +1016,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 switch (connectionSetting)
                 {
-                    case PrinterConnectSettingsEnum.Registered:
+                    case PrinterConnectSettingsEnum.Connect:
                         return  Properties.Resources.ToolTipRegistered;
-                    case PrinterConnectSettingsEnum.Unregistered:
+                    case PrinterConnectSettingsEnum.DisConnect:
                         return  Properties.Resources.ToolTipViewOnly;
                     case PrinterConnectSettingsEnum.Loading:
                         return  Properties.Resources.ToolTipLoading;

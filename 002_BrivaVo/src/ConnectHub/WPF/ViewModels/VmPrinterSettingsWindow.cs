@@ -15,8 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 using BrivaVo.Common;
 using BrivaVo.Common.Utility;
-using BrivaVo.ConnectHub.Core.Utility;
-using BrivaVo.ConnectHub.Core.ViewModel;
+using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using System;
@@ -48,7 +47,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// <summary>
         /// プリンタ追加ボタン押下時、プリンタ追加用ダミープリンタを表示するためのPrinterItemオブジェクトです。
         /// </summary>
-        private readonly PrinterItem addMessagePrinterItem = new(machineid: Resources.AddPrinterMsg, address: new IPAddress(new byte[] { 0, 0, 0, 0 }), PrinterConnectSettingsEnum.Unregistered);
+        private readonly PrinterItem addMessagePrinterItem = new(machineid: Resources.AddPrinterMsg, address: new IPAddress(new byte[] { 0, 0, 0, 0 }), PrinterConnectSettingsEnum.DisConnect);
 
         /// <summary>
         /// OKボタンの押下時にウィンドウを閉じるかどうかのフラグです。
@@ -405,8 +404,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 if (_checkPrinter == null)
                 {
-                    // CheckPrinterAsync returns void and its search call uses out parameters, so
-                    // the whole probe finishes inside this command invocation.
+                    // CheckPrinterAsync is async void, so the probe finishes after this command
+                    // invocation returns.
                     _checkPrinter = new(() =>
                     {
                         CheckPrinterAsync();
@@ -418,7 +417,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// <summary>
         /// 指定したプリンタのデータを取得します。
         /// </summary>
-        private void CheckPrinterAsync()
+        private async void CheckPrinterAsync()
         {
             // OK and Apply are disabled before any check. Every failure return below leaves them
             // disabled, and only the success paths turn them back on.
@@ -444,7 +443,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
             // On success the call returns the device name, version and DLL name, which are used
             // below. A null output is stored as an empty string.
-            if (DIContainer.DLLManagerInstance().EVLEBEXSearch(ipAddress, out var name, out var version, out var dllName) == false)
+            var found = await DIContainer.DLLManagerInstance().EVLEBEXSearch(ipAddress);
+            string? name = (string?)found["machineid"], version = (string?)found["version"], dllName = (string?)found["dllname"];
+            if ((bool?)found["result"] != true)
             {
                 this.SelectedPrinterName = Resources.PrinterNotFound;
                 this.UpdateSelectItem(PrinterConnectSettingsEnum.Unknown);
@@ -470,7 +471,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     // The combo is filled directly here, not through ClearSettingAction and
                     // AddSettingAction as UpdateSelectItem does.
                     this._settingList.Clear();
-                    this._settingList.Add(SettingDatas[PrinterConnectSettingsEnum.Registered]);
+                    this._settingList.Add(SettingDatas[PrinterConnectSettingsEnum.Connect]);
                     this.RaisePropertyChanged("SettingList");
                     this.SelectedSettingIndex = 0;
                     this.IsEnableOKButton = true;
@@ -682,19 +683,19 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             switch (printer.Value.ConnectionSettings)
                             {
                                 case PrinterConnectSettingsEnum.Loading:
-                                    await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Registered, true, false);
+                                    await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Connect, true, false);
                                     break;
                                 case PrinterConnectSettingsEnum.ViewOnly:
                                     // SelectedSettingIndex must lie inside the combo list.
                                     // UpdateSelectItem resets it to 0 after each refill.
-                                    if (this._settingList[this.SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Registered)
+                                    if (this._settingList[this.SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect)
                                     {
                                         // Only the ViewOnly path passes true as the last argument
                                         // of the change request. The other requests in this class
                                         // pass false.
                                         if (this.ShowMessageBox?.Invoke(string.Format(Resources.ChangeStatus, this.SelectedPrinterName), Resources.ChangeStatusWarningDialog, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                                         {
-                                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Registered, true, true);
+                                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Connect, true, true);
                                         }
                                         else
                                         {
@@ -709,9 +710,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                                     }
                                     break;
                                 case PrinterConnectSettingsEnum.Detached:
-                                    if (this._settingList[this.SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Registered)
+                                    if (this._settingList[this.SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect)
                                     {
-                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Registered, true, false);
+                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Connect, true, false);
                                     }
                                     break;
                                 default:
@@ -854,7 +855,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         // connected.
                         if (info.ConnectionStatus != PrinterConnectStatusEnum.Connected)
                         {
-                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(info, PrinterConnectSettingsEnum.Registered, true, false);
+                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(info, PrinterConnectSettingsEnum.Connect, true, false);
                         }
                     }
                     else
@@ -875,14 +876,14 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         this._printerList.Remove(this.addMessagePrinterItem);
 
                         var printer = DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName];
-                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer, PrinterConnectSettingsEnum.Registered, true, false);
+                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer, PrinterConnectSettingsEnum.Connect, true, false);
                         this.UpdatePrinterModel();
                     }
                     else
                     {
                         // If registration fails, the combo shows Unregistered, a warning is shown
                         // and the Add button stays disabled, so add mode continues.
-                        this.UpdateSelectItem(PrinterConnectSettingsEnum.Unregistered);
+                        this.UpdateSelectItem(PrinterConnectSettingsEnum.DisConnect);
                         _ = this.ShowMessageBox?.Invoke(Resources.FailedPrinterRegistrationMsg, Resources.PrinterRegistration, MessageBoxButton.OK, MessageBoxImage.Warning);
                         this.IsEnableAddPrinterButton = false;
                         return;
@@ -1606,10 +1607,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private static readonly Dictionary<PrinterConnectSettingsEnum, StatusItem> SettingDatas = new()
         {
-            { PrinterConnectSettingsEnum.Registered, new StatusItem(PrinterConnectSettingsEnum.Registered, Resources.Registered, new SolidColorBrush(Colors.LimeGreen)) },
+            { PrinterConnectSettingsEnum.Connect, new StatusItem(PrinterConnectSettingsEnum.Connect, Resources.Registered, new SolidColorBrush(Colors.LimeGreen)) },
             { PrinterConnectSettingsEnum.ViewOnly, new StatusItem(PrinterConnectSettingsEnum.ViewOnly, Resources.ViewOnly, new SolidColorBrush(Colors.OrangeRed)) },
             { PrinterConnectSettingsEnum.Detached, new StatusItem(PrinterConnectSettingsEnum.Detached, Resources.Detached, new SolidColorBrush(Colors.Gray)) },
-            { PrinterConnectSettingsEnum.Unregistered, new StatusItem(PrinterConnectSettingsEnum.Unregistered, Resources.Unregistered, new SolidColorBrush(Colors.Gray)) },
+            { PrinterConnectSettingsEnum.DisConnect, new StatusItem(PrinterConnectSettingsEnum.DisConnect, Resources.Unregistered, new SolidColorBrush(Colors.Gray)) },
             { PrinterConnectSettingsEnum.Unsupported, new StatusItem(PrinterConnectSettingsEnum.Unsupported, Resources.Unsupported, new SolidColorBrush(Colors.Gray)) },
             { PrinterConnectSettingsEnum.Unknown, new StatusItem(PrinterConnectSettingsEnum.Unknown, Resources.Unknown, new SolidColorBrush(Colors.Gray)) },
             { PrinterConnectSettingsEnum.Loading, new StatusItem(PrinterConnectSettingsEnum.Loading, Resources.Loading, new SolidColorBrush(Colors.Gray)) }
@@ -1620,10 +1621,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private static readonly Dictionary<PrinterConnectSettingsEnum, List<PrinterConnectSettingsEnum>> SettableConnectionSettings = new()
         {
-            { PrinterConnectSettingsEnum.Registered, new() { PrinterConnectSettingsEnum.Registered } },
-            { PrinterConnectSettingsEnum.ViewOnly, new() { PrinterConnectSettingsEnum.ViewOnly, PrinterConnectSettingsEnum.Registered } },
-            { PrinterConnectSettingsEnum.Detached, new() { PrinterConnectSettingsEnum.Detached, PrinterConnectSettingsEnum.Registered } },
-            { PrinterConnectSettingsEnum.Unregistered, new() { PrinterConnectSettingsEnum.Unregistered } },
+            { PrinterConnectSettingsEnum.Connect, new() { PrinterConnectSettingsEnum.Connect } },
+            { PrinterConnectSettingsEnum.ViewOnly, new() { PrinterConnectSettingsEnum.ViewOnly, PrinterConnectSettingsEnum.Connect } },
+            { PrinterConnectSettingsEnum.Detached, new() { PrinterConnectSettingsEnum.Detached, PrinterConnectSettingsEnum.Connect } },
+            { PrinterConnectSettingsEnum.DisConnect, new() { PrinterConnectSettingsEnum.DisConnect } },
             { PrinterConnectSettingsEnum.Unsupported, new() { PrinterConnectSettingsEnum.Unsupported } },
             { PrinterConnectSettingsEnum.Unknown, new() { PrinterConnectSettingsEnum.Unknown } },
             { PrinterConnectSettingsEnum.Loading, new() { PrinterConnectSettingsEnum.Loading } }
@@ -1826,7 +1827,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 // Unregistered, Unsupported and Unknown all use unknown_image.
                 switch (connectionSetting)
                 {
-                    case PrinterConnectSettingsEnum.Registered:
+                    case PrinterConnectSettingsEnum.Connect:
                         Resources.registered_image.Save(ms, ImageFormat.Png);
                         break;
                     case PrinterConnectSettingsEnum.ViewOnly:

@@ -1,12 +1,10 @@
-using CommonUtility;
-using BrivaVo.ConnectHub.Core;
-using BrivaVo.ConnectHub.WPF.Behaviors;
+using BrivaVo.ConnectHub3.Core;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Utility;
 using BrivaVo.ConnectHub.WPF.Views;
 using System;
 using System.Threading.Tasks;
-using static BrivaVo.ConnectHub.Core.Scheduler.EventScheduler;
+using static BrivaVo.ConnectHub3.Core.Scheduler.EventScheduler;
 
 namespace BrivaVo.ConnectHub.WPF.ViewModels
 {
@@ -62,28 +60,25 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 		{
 			switch (DIContainer.EventSchedulerInstance().SplashStage)
 			{
-				// Utitity Log Setting
-				case SplashProcessStage.UtiltiyLogSettingCompleted:
-				// PrinterSettings
-				case SplashProcessStage.PrinterSettingsCompleted:
-				// Azure IoTHubManager
-				case SplashProcessStage.AzureIoTHubManagerCompleted:
-				// Check and Create Folder
-				case SplashProcessStage.CheckAndCreateFolderCompleted:
+				// Local start-up: the stage named is the one now running
+				case SplashProcessStage.INITIALIZE:
+				case SplashProcessStage.LOAD_HUB_SETTINGS:
 					//// 「Connect Hub」を起動中です
 					this.Message = Properties.Resources.StartConnectHub;
 					break;
 
-				// Main Window is finished
-				case SplashProcessStage.DataManageMentCompleted:
+				// Printer commander and printer search
+				case SplashProcessStage.INIT_PRINTER_COMMANDER:
+				case SplashProcessStage.PRINTER_SEARCH:
 					//// 「プリンターを検索中…」
 					this.Message = Properties.Resources.SearchPrinterMsg;
 					break;
 
-				// Check Cloud's device is registered current hardware in Local
-				case SplashProcessStage.CloudSettingsCompleted:
-				// Get POP credentials from Connect HUB
-				case SplashProcessStage.GetPOPCredentialsCompleted:
+				// Cloud steps: sign-in, certificate, module sync, subscription
+				case SplashProcessStage.ACCOUNT_CHECK:
+				case SplashProcessStage.CHECK_CERTIFICATE:
+				case SplashProcessStage.SYNC_DEFAULT_DLL:
+				case SplashProcessStage.CHECK_SUBSCRIPTION:
 					//// 「接続確認中……」
 					this.Message = Properties.Resources.ConnectionCheckMsg;
 					break;
@@ -121,22 +116,22 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
 					switch (DIContainer.EventSchedulerInstance().SplashStage)
 					{
-						case SplashProcessStage.ConnectHubVersionCheckCompleted:
+						case SplashProcessStage.NO_SIGNIN:
 							if (this.ShowWelcomeWindow is not null)
 							{
 								this.ShowWelcomeWindow?.Invoke();
 								continue;
 							}
 							break;
-						case SplashProcessStage.ConnectOnCloudCompleted:
+						case SplashProcessStage.NO_CERTIFICATE:
 							if (this.ShowCertificateWarnigWindow is not null)
 							{
 								this.ShowCertificateWarnigWindow?.Invoke();
 								continue;
 							}
 							break;
-						case SplashProcessStage.GetPOPCredentialsCompleted:
-						case SplashProcessStage.CloudSettingsCompleted:
+						case SplashProcessStage.FAILED_SYNC_DEFAULT_DLL:
+						case SplashProcessStage.FAILED_INIT_PRINTER_COMMANDER:
 							this.ShowCheckNetworkWindow?.Invoke();
 							break;
 						default:

@@ -1,6 +1,4 @@
-using CommonUtility;
-using BrivaVo.ConnectHub.Core.Cloud.API;
-using BrivaVo.ConnectHub.WPF.Behaviors;
+using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Properties;
 using BrivaVo.ConnectHub.WPF.Utility;
@@ -14,7 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using static BrivaVo.ConnectHub.Core.Cloud.API.ConnectHubVersionChecker;
+using static BrivaVo.ConnectHub3.Core.Cloud.API.ConnectHubVersionChecker;
 
 namespace BrivaVo.ConnectHub.WPF.ViewModels
 {
@@ -142,7 +140,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 						ProcessManager.ExcuteProcess(this._installerName, "RunAs");
 
 					this.NeedHubFinish = true;
-					Core.Utility.Log.logger.Info("Update Hub version and Reboot application.");
+					ConnectHub3.Core.Utility.Log.logger.Info("Update Hub version and Reboot application.");
 					this.SystemCommandExecute("close");
 				}
 

@@ -1,5 +1,3 @@
-using CommonUtility;
-using BrivaVo.ConnectHub.WPF.Behaviors;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows.Media;

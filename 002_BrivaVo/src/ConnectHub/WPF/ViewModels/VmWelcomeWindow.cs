@@ -7,8 +7,8 @@
  */
 using System;
 using System.Threading.Tasks;
-using BrivaVo.ConnectHub.Core.Cloud;
-using BrivaVo.ConnectHub.Core.Cloud.API;
+using BrivaVo.ConnectHub3.Core.Cloud;
+using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.ConnectHub.WPF.Service;
 

@@ -100,6 +100,27 @@ namespace BrivaVo.ConnectHub.WPF.Views
         [System.Runtime.InteropServices.DllImport("Shell32.dll")]
         private static extern IntPtr SHGetStockIconInfo(StockIconId siid, StockIconFlags uFlags, ref StockIconInfo psii);
 
+        /// <summary>
+        /// The shell's stock icon as an image; null when the shell has none. The icon handle is
+        /// destroyed once the image has been copied from it.
+        /// </summary>
+        private static ImageSource? GetStockIconById(StockIconId id, StockIconFlags flags)
+        {
+            var info = new StockIconInfo { cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf<StockIconInfo>() };
+            if (SHGetStockIconInfo(id, flags | StockIconFlags.Handle, ref info) != IntPtr.Zero || info.hIcon == IntPtr.Zero)
+            {
+                return null;
+            }
+            try
+            {
+                return Imaging.CreateBitmapSourceFromHIcon(info.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DestroyIcon(info.hIcon);
+            }
+        }
+
 
         // ウィンドウ制御
         [System.Runtime.InteropServices.DllImport("user32.dll")]

@@ -1,8 +1,9 @@
 /*
  * Code-behind of the main page: binds it to VmMainPage and gives the view model the view's side of
  * its delegates (popups, the overview pane, pinning, carousel moves, page switches, browser and
- * theme) before Initialize, which AppShell calls after each navigation here, builds the printer
- * list. List items get their context menu when bound; the search box filters the list.
+ * theme, the register-printer and app settings views, the update and reboot popups) before
+ * Initialize, which AppShell calls after each navigation here, builds the printer list. List
+ * items get their context menu when bound; the search box filters the list.
  */
 using CommunityToolkit.Maui.Views;
 using BrivaVo.ConnectHub3.Maui.Services;
@@ -56,6 +57,26 @@ public partial class MainPage : ContentPage
         _viewModel.ReloadCarouselView = machineid => _viewModel.ReloadCarousel(machineid);
         _viewModel.SwitchPage = route => Dispatcher.Dispatch(async () => await Shell.Current.GoToAsync(route));
         _viewModel.ShowCertConfirmWindow = certInfo => Dispatcher.Dispatch(() => this.ShowPopup(new ConfirmCertificatePopup(certInfo)));
+        _viewModel.CreateRegisterPrinterWindow = close =>
+        {
+            _viewModel.MainPageOverviewContentView = new RegisterPrinterView(close);
+            return true;
+        };
+        _viewModel.CreateSettingsWindow = close =>
+        {
+            _viewModel.MainPageOverviewContentView = new AppSettingsView(close, _viewModel.ChangedUserAppTheme);
+            return true;
+        };
+        _viewModel.ShowUpdateWindow = onClosed => Dispatcher.Dispatch(() => this.ShowPopup(new CheckUpdateWindow(onClosed)));
+        _viewModel.ShowRebootWarningWindow = onCanceled => Dispatcher.Dispatch(() => this.ShowPopup(new RebootWarningWindow(onCanceled)));
+        // The app settings save when the overview pane closes (its own OK or the pane's close button).
+        _viewModel.PropertyChanged += async (sender, e) =>
+        {
+            if (e.PropertyName == nameof(VmMainPage.OverviewFocused) && !_viewModel.OverviewFocused && OverviewContent.Content is AppSettingsView settings)
+            {
+                await settings.SaveSettings();
+            }
+        };
         BindingContext = _viewModel;
         DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
     }

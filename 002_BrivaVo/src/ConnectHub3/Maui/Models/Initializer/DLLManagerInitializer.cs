@@ -12,7 +12,12 @@ using BrivaVo.ConnectHub3.Core.Cloud.IoTHub;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Dlls;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
+// The WPF app compiles this file too (CONNECTHUB_WPF) and has its own RebootApp.
+#if CONNECTHUB_WPF
+using BrivaVo.ConnectHub.WPF.Utility;
+#else
 using BrivaVo.ConnectHub3.Maui.Utility;
+#endif
 using BrivaVo.CommonUtility;
 using System.Diagnostics;
 using System.Reflection;
@@ -220,7 +225,7 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
 					var vi = FileVersionInfo.GetVersionInfo(dllPath);
 					versions.Add(
 						n, 
-						Version.Parse(vi.FileVersion ?? "0.0.0.0")
+						Version.Parse(string.IsNullOrEmpty(vi.FileVersion) ? "0.0.0.0" : vi.FileVersion)
 					);
 				}
 			}

@@ -1,0 +1,59 @@
+/*
+ * Stands in for a vendor module plug-in (NotificationUtility.dll): a default module (built with the
+ * cloud D2C call and the local accessor) that shows the company's cloud notifications. Initialize
+ * reads them (D2C Get "notifications"); the notification flag is up while there are any. Its icon
+ * is a placeholder PNG. Notifications(argument) is callable through DLLManager.SubModuleInvoke:
+ * {"machineid": id} keeps only that printer's notifications, {} gives them all.
+ */
+using BrivaVo.Common.Interface;
+using BrivaVo.CommonUtility;
+using Microsoft.Maui.Controls;
+using Newtonsoft.Json.Linq;
+
+namespace BrivaVo.NotificationUtility
+{
+    public sealed class NotificationUtilityControl : CommonUtilityControl
+    {
+        private static readonly byte[] Icon = ReadIcon();
+        private readonly Label _label = new Label();
+        private JArray _notifications = new JArray();
+
+        public NotificationUtilityControl(Func<JObject, Task<JObject>> d2cInvoke, ILocalResourceAccessor accessor)
+            : base(d2cInvoke, accessor)
+        {
+            Content = _label;
+            Show();
+        }
+
+        public override byte[] GetIconImage() => Icon;
+
+        public override string GetMenuString() => "Notifications";
+
+        public override bool IsExistNotification() => _notifications.Count > 0;
+
+        public override async Task Initialize()
+        {
+            var reply = await D2CInvoke(new JObject { ["endpoint"] = "notifications", ["method"] = "Get", ["param"] = new JObject() });
+            if (reply["result"]?.Value<bool>() == true && JToken.Parse(reply["content"]?.ToString() ?? "[]") is JArray list)
+                _notifications = list;
+            Show();
+        }
+
+        /// <summary>The notifications kept, those of argument's "machineid" when it names one.</summary>
+        public JToken Notifications(JToken argument)
+        {
+            var machineid = (string?)argument["machineid"];
+            return new JArray(_notifications.Where(n => machineid is null || (string?)n["machineid"] == machineid));
+        }
+
+        private void Show() => _label.Text = $"{_notifications.Count} notification(s)";
+
+        private static byte[] ReadIcon()
+        {
+            using var stream = typeof(NotificationUtilityControl).Assembly.GetManifestResourceStream("icon.png")!;
+            using var memory = new MemoryStream();
+            stream.CopyTo(memory);
+            return memory.ToArray();
+        }
+    }
+}

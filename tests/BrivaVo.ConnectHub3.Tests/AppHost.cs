@@ -3,15 +3,14 @@
  * has no platform, so an in-memory Preferences store, a dispatcher and a main thread are handed to
  * MAUI here, and the stand-ins of stubs/ are started on 127.0.0.1 with the settings pointing the
  * app at them. Local data goes to a fresh folder (XDG_DATA_HOME). Everything starts once per run.
+ * The example (examples/BrivaVo.ConnectHub3.Example) compiles this file too; Stop is its end.
  */
 using System.Collections.Concurrent;
 using System.Reflection;
+using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
-using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BrivaVo.ConnectHub3.Tests
 {
@@ -21,6 +20,7 @@ namespace BrivaVo.ConnectHub3.Tests
         public static string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "brivavo-" + Path.GetRandomFileName());
         public static string DllFolder => Path.Combine(DataFolder, "cloud-dlls");
         public static string CloudUrl { get; private set; } = "";
+        private static readonly List<IAsyncDisposable> services = new();
 
         public static Task Start() => started.Value;
 
@@ -44,6 +44,7 @@ namespace BrivaVo.ConnectHub3.Tests
 
             var cloud = BrivaVo.Stubs.CloudService.Create(["--urls", "http://127.0.0.1:0", "--dlls", DllFolder]);
             await cloud.StartAsync();
+            services.Add(cloud);
             CloudUrl = cloud.Urls.First() + "/";
             foreach (var name in new[] { "BRIVAVO_D2C_URL", "BRIVAVO_MODEL_D2C_URL", "BRIVAVO_NOTIFICATION_URL", "BRIVAVO_D2AAD_URL" })
                 Environment.SetEnvironmentVariable(name, CloudUrl);
@@ -51,12 +52,29 @@ namespace BrivaVo.ConnectHub3.Tests
 
             var signin = BrivaVo.Stubs.SigninService.Create(["--urls", "https://127.0.0.1:0"]);
             await signin.StartAsync();
+            services.Add(signin);
             Environment.SetEnvironmentVariable("BRIVAVO_B2C_AUTHORITY", signin.Urls.First() + "/tfp/brivavo.example/B2C_1_ropc");
 
             typeof(Preferences).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new MemoryPreferences()]);
             DispatcherProvider.SetCurrent(new InlineDispatcher());
+            IPlatformApplication.Current = new PlatformApplication();
             typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
                 .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
+        }
+
+        /// <summary>Stops the stand-ins started here.</summary>
+        public static async Task Stop()
+        {
+            if (printer.IsValueCreated) services.Add(printer.Value);
+            foreach (var service in services) await service.DisposeAsync();
+        }
+
+        /// <summary>The app's service container, where the main page looks up its tray service: nothing registered.</summary>
+        private class PlatformApplication : IPlatformApplication, IServiceProvider
+        {
+            public IServiceProvider Services => this;
+            public IApplication Application => null!;
+            public object? GetService(Type serviceType) => null;
         }
 
         private class MemoryPreferences : IPreferences

@@ -140,7 +140,7 @@ namespace BrivaVo.ConnectHub.WPF
                             // The batch waits 5 seconds so this process can shut down first, then
                             // changes to the executable's folder and launches CyvaTor.exe again.
                             File.WriteAllText(batchName, @"timeout 5 /NOBREAK > NUL" + Environment.NewLine);
-                            File.AppendAllText(batchName, @"cd " + baseDirectory + Environment.NewLine);
+                            File.AppendAllText(batchName, @"cd /d """ + baseDirectory + @"""" + Environment.NewLine);
                             File.AppendAllText(batchName, "CyvaTor.exe" + Environment.NewLine);
                             File.AppendAllText(batchName, "exit" + Environment.NewLine);
 

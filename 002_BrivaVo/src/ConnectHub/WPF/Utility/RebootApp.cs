@@ -35,12 +35,12 @@ namespace BrivaVo.ConnectHub.WPF.Utility
                 //再起動用バッチファイルを生成する
                 var tmp = Path.Combine(Path.GetTempPath(), "CyvaTorReboot.bat");
                 File.WriteAllText(tmp, $"timeout 5 /NOBREAK > NUL" + Environment.NewLine);
-                File.AppendAllText(tmp, $"cd {exeDir}" + Environment.NewLine);
+                File.AppendAllText(tmp, $"cd /d \"{exeDir}\"" + Environment.NewLine);
                 File.AppendAllText(tmp, $"CyvaTor.exe" + Environment.NewLine);
                 File.AppendAllText(tmp, $"exit" + Environment.NewLine);
 
-                //再起動用バッチファイルを実行する
-                ProcessStartInfo info = new ProcessStartInfo("cmd", @"/c call " + tmp)
+                //再起動用バッチファイルを実行する (quoted: the temp path may hold spaces)
+                ProcessStartInfo info = new ProcessStartInfo("cmd", @"/c call """ + tmp + @"""")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false

@@ -4,9 +4,9 @@
  * moves from the register phase to the confirm phase. OK then registers the printer through the
  * shared printer commander. Before that, it strips the port from any other printer already using
  * the same address or symbolic name and marks it Error unless it is Offline. It then requests the
- * Register connection setting and rebuilds the printer list. The window supplies closing, message
- * boxes and list editing through the delegate properties, and each step is skipped when its
- * delegate is left null.
+ * Connect (registered) setting, the value the other dialogs use, and rebuilds the printer list.
+ * The window supplies closing, message boxes and list editing through the delegate properties,
+ * and each step is skipped when its delegate is left null.
  */
 using BrivaVo.Common.Utility;
 using BrivaVo.Common;
@@ -88,7 +88,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             private Brush _connectionSettingColor = new SolidColorBrush(Colors.Gray);
             private string _connectionSettingName = string.Empty;
             /// <summary>
-            /// Starts with the image that None maps to; both constructors replace it once
+            /// Starts with the Loading image; both constructors replace it once
             /// Connection is known.
             /// </summary>
             private BitmapFrame _connectionSettingImage = GetConnectionSettingImage(PrinterConnectSettingsEnum.Loading);
@@ -714,7 +714,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // FirmwareVersion mirrors the found version for display in the confirm phase.
             this.FirmwareVersion = this.SelectedPrinterVersion;
 
-            // A machine ID already in the list is not re-registered from here: an Undefined
+            // A machine ID already in the list is not re-registered from here: an Unsupported
             // connection setting gets the unsupported message, and any other setting gets the
             // already-registered message with the ID on a new line.
             if ( DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(this.SelectedPrinterName) )
@@ -1029,8 +1029,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         {
                             _ = this._printerList.Remove(this.addMessagePrinterItem);
                             PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName];
-                            // The unsupported warning does not stop the flow; an Undefined printer
-                            // still gets the Register request below.
+                            // The unsupported warning does not stop the flow; an Unsupported printer
+                            // still gets the Connect request below.
                             if ( printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported )
                             {
                                 ShowMessageBox?.Invoke(Resources.UnsupportedMessage,
@@ -1084,8 +1084,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 // is called with the symbolic name as port whether or not the machine ID exists.
                 if ( await DIContainer.PrinterCommanderInstance().RegisterPrinter(this.SelectedPrinterName, this.SelectedPrinterVersion, this.SelectedSymbolicName, this.SelectedDllName) == true )
                 {
-                    // Same follow-up as Ethernet: drop the message row, warn on Undefined, request
-                    // Register, then rebuild the list.
+                    // Same follow-up as Ethernet: drop the message row, warn on Unsupported, request
+                    // Connect, then rebuild the list.
                     _ = this._printerList.Remove(this.addMessagePrinterItem);
                     PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName];
                     if ( printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported )

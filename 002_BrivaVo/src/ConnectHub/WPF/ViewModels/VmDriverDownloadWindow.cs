@@ -3,14 +3,14 @@
  * in an observable list, and closes the window on OK or on a "close" system command. The view must
  * set CloseWindow and OpenDownloadLink. Initialize then calls the cloud uploader, parses its reply
  * and fills DriverList, raising a change notice so the view redraws. Each DownloadItem keeps its
- * own escaped URL and hands it to the shared link action when clicked.
+ * own URL as given (the view opens it through the shell, not cmd, so nothing is escaped) and
+ * hands it to the shared link action when clicked.
  */
 using Newtonsoft.Json.Linq;
 using BrivaVo.ConnectHub.WPF.Models;
 using BrivaVo.Common.Utility;
 using System.Collections.ObjectModel;
 using System.Net;
-using System.Text.RegularExpressions;
 
 namespace BrivaVo.ConnectHub.WPF.ViewModels
 {
@@ -144,7 +144,6 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 				_url             = url;
 				DriverName       = drivername;
 				OpenDownloadLink = invoker;
-				EscapeURL();
 			}
 
 			public string DriverName
@@ -168,19 +167,6 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 			private void LinkClicked()
 			{
 				OpenDownloadLink.Invoke(_url);
-			}
-
-			/// <summary>
-			/// Prefixes &amp;, &lt;, &gt; and | with a caret, the Windows command shell escape
-			/// character, so "a?x=1&amp;y=2" becomes "a?x=1^&amp;y=2" before it reaches the link
-			/// action.
-			/// </summary>
-			private void EscapeURL()
-			{
-				_url = Regex.Replace(_url, "&", "^&");
-				_url = Regex.Replace(_url, "<", "^<");
-				_url = Regex.Replace(_url, ">", "^>");
-				_url = Regex.Replace(_url, @"\|", "^|");
 			}
 		}
 	}

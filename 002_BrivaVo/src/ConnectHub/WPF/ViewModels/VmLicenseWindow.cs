@@ -3,7 +3,8 @@
  * and closes when the view sends the "close" system command. The view supplies the window actions,
  * and each is invoked only when set. Pressing agree hides the window, clears the checkbox and
  * awaits the injected sign-up window. After it returns, an internet check decides between loading
- * the company's subscription plan and showing the network-check window.
+ * the company's subscription plan and showing the network-check window; a sign-up that ends
+ * without a sign-in shows the window again.
  */
 using BrivaVo.ConnectHub3.Core.Utility;
 using BrivaVo.ConnectHub.WPF.Models;
@@ -112,7 +113,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         {
             var companyContext = await DIContainer.AccountManagerInstance().CompanyContext();
 
-            // When not signed in, no plan is loaded and CompletedSignup is not raised.
+            // When not signed in, no plan is loaded, CompletedSignup is not raised and the window
+            // hidden for the sign-up is shown again.
             if (companyContext.IsSignin)
             {
                 var acc = DIContainer.AccountManagerInstance();
@@ -122,6 +124,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 acc.SubscriptionPlan = plan;
 
                 CompletedSignup?.Invoke();
+            }
+            else
+            {
+                ShowWindow?.Invoke();
             }
         }
     }

@@ -415,8 +415,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             this._isUpdating = true;
 
             // The add pass only ever adds. A machine already present keeps its existing row and
-            // its module controls.
-            foreach (var printer in DIContainer.PrinterCommanderInstance().PrinterList)
+            // its module controls. It walks a snapshot, since the commander's list may change
+            // during the awaits.
+            foreach (var printer in DIContainer.PrinterCommanderInstance().PrinterList.ToList())
             {
                 if (!this._printerList.ContainsKey(printer.Key))
                 {
@@ -438,8 +439,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 }
             }
 
-            // Remove pass: any row whose key the commander no longer lists is dropped.
-            foreach (var printer in this._printerList)
+            // Remove pass: any row whose key the commander no longer lists is dropped (walking a
+            // snapshot, since rows are removed on the way).
+            foreach (var printer in this._printerList.ToList())
             {
                 if (!DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(printer.Key))
                 {
@@ -752,17 +754,22 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             }
 
             /// <summary>
-            /// Maps each connection status to an icon. Unknown gets an empty glyph and a
-            /// transparent brush. Looking up a status that is not in this map throws
-            /// KeyNotFoundException.
+            /// Maps each connection status to an icon, including Error, Detached and Offline that
+            /// the add and edit dialogs set. Unknown gets an empty glyph and a transparent brush,
+            /// and so does any status not in this map (see GetIconData).
             /// </summary>
             private Dictionary<PrinterConnectStatusEnum, IconData> IconDatas = new Dictionary<PrinterConnectStatusEnum, IconData>()
             {
                 {PrinterConnectStatusEnum.NotConnected, new IconData("\xE7BA", new SolidColorBrush(Colors.Orange) )},
                 {PrinterConnectStatusEnum.Connected, new IconData("\xE930", new SolidColorBrush(Colors.LimeGreen))},
                 {PrinterConnectStatusEnum.NoResponse, new IconData("\xE783", new SolidColorBrush(Colors.LightGray))},
+                {PrinterConnectStatusEnum.Error, new IconData("\xE783", new SolidColorBrush(Colors.Red))},
+                {PrinterConnectStatusEnum.Detached, new IconData("\xE7BA", new SolidColorBrush(Colors.Gray))},
+                {PrinterConnectStatusEnum.Offline, new IconData("\xE783", new SolidColorBrush(Colors.LightGray))},
                 {PrinterConnectStatusEnum.Unknown, new IconData("", new SolidColorBrush(Colors.Transparent))},
             };
+
+            private IconData GetIconData(PrinterConnectStatusEnum status) => this.IconDatas.GetValueOrDefault(status, this.IconDatas[PrinterConnectStatusEnum.Unknown]);
 
             /// <summary>
             /// Maps each display status to a localized message. A status without an entry throws
@@ -848,14 +855,14 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
                 // Throws KeyNotFoundException if the model's display status has no entry in
                 // DisplayStatusMessages.
-                this.Message = DisplayStatusMessages[model.DisplayStatus];
+                this.Message = DisplayStatusMessages.GetValueOrDefault(model.DisplayStatus, Properties.Resources.StatusMessageUnknown);
 
                 this.ConnectSettingImage = GetConnectionSettingImage(model.ConnectionSettings);
                 this.ConnectSettingToolTip = GetConnectionSettingToolTip(model.ConnectionSettings);
 
                 // Setting CurrentIconData also sets Icon and IconColor, which are the properties
                 // the view binds to.
-                this.CurrentIconData = IconDatas[model.ConnectionStatus];
+                this.CurrentIconData = this.GetIconData(model.ConnectionStatus);
 
                 // Any failure to decode the model's image bytes, including null bytes, falls back
                 // to the bundled default machine picture.
@@ -939,10 +946,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     switch (e.PropertyName)
                     {
                         case "DisplayStatus":
-                            this.Message = this.DisplayStatusMessages[model.DisplayStatus];
+                            this.Message = this.DisplayStatusMessages.GetValueOrDefault(model.DisplayStatus, Properties.Resources.StatusMessageUnknown);
                             break;
                         case "ConnectionStatus":
-                            this.CurrentIconData = this.IconDatas[model.ConnectionStatus];
+                            this.CurrentIconData = this.GetIconData(model.ConnectionStatus);
                             // The row is hidden while the status is Unknown and shown again as
                             // soon as any other status arrives.
                             this.ItemVisibility = (model.ConnectionStatus == PrinterConnectStatusEnum.Unknown) ? Visibility.Hidden : Visibility.Visible;

@@ -442,6 +442,14 @@ namespace BrivaVo.ConnectHub.WPF.Views
         }
 
 
+        // The search box's text and focus changes run the view model's search and placeholder commands.
+        private void SerchTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => this.ViewModel.TextChangedCommand.Execute(null);
+
+        private void SerchTextBox_GotFocus(object sender, RoutedEventArgs e) => this.ViewModel.GotFocusCommand.Execute(null);
+
+        private void SerchTextBox_LostFocus(object sender, RoutedEventArgs e) => this.ViewModel.LostFocusCommand.Execute(null);
+
+
         /// <summary>
         /// Windowのクローズイベントをキャンセルして非表示にさせる
         /// </summary>

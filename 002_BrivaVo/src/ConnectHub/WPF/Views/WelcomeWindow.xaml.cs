@@ -2,8 +2,9 @@
  * Code-behind for the welcome and sign-in window, which builds its VmWelcomeWindow around a
  * SigninWindowService for this window and reacts to three view-model events. CloseWindow closes
  * the window and tells the caller's callback whether the user is still signed out.
- * ShowLicenseWindow opens a modal LicenseWindow and, if the user is signed in once it returns,
- * closes both windows and reports the same way. CloseLicenseWindow closes only the licence window.
+ * ShowLicenseWindow opens a modal LicenseWindow and, if the user is signed in once it returns and
+ * CompletedSignup has not already done so, closes both windows and reports the same way.
+ * CloseLicenseWindow closes only the licence window; closing this window closes that one too.
  * A Win32 hook catches Alt+F4, closes both windows and reports true, while CompletedSignup reports
  * false.
  */
@@ -66,8 +67,9 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 // Welcomeを閉じるとMainまで消えてしまうため、非表示にしている
                 LicenseWindow.ShowDialog();
                 // ShowDialog blocks until the licence window closes, so the sign-in state is
-                // checked only after the user leaves it.
-                if (await ViewModel.IsSignIn())
+                // checked only after the user leaves it. After a sign-up CompletedSignup has
+                // already closed this window and called back, so that is not done twice.
+                if (IsVisible && await ViewModel.IsSignIn())
                 {
                     Close();
                     LicenseWindow.Close();
@@ -92,10 +94,8 @@ namespace BrivaVo.ConnectHub.WPF.Views
         /// </summary>
         private void Window_Closing(object? sender, CancelEventArgs e)
         {
-            // MainWindowとタスクトレイは残しておいて使用感阻害を防ぐ
-            e.Cancel = true;
-            Close();
-            LicenseWindow.Close();
+            // The licence window, if it was opened, closes with this one.
+            LicenseWindow?.Close();
         }
 
         private void CompletedSignup()

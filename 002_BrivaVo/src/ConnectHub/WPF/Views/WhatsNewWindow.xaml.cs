@@ -139,11 +139,11 @@ namespace BrivaVo.ConnectHub.WPF.Views
         {
             if (!this.IsClosed)
             {
-                // The first close is cancelled so WindowClose can wait for WebView2 work.
-                // WindowClose sets IsClosed before it calls Close again, so the second pass is not
-                // cancelled.
+                // The first close is cancelled so WindowClose can wait for WebView2 work. It runs
+                // after this handler returns (Close is not allowed while closing); it sets IsClosed
+                // before it calls Close again, so the second pass is not cancelled.
                 e.Cancel = true;                    // 一旦キャンセル
-                this.WindowClose();                 // ウィンドウを閉じる
+                Dispatcher.BeginInvoke(new Action(() => this.WindowClose()));   // ウィンドウを閉じる
             }
         }
 

@@ -267,7 +267,7 @@ namespace BrivaVo.ConnectHub3.Maui.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Current Version.
+        ///   Looks up a localized string similar to Current Version: {0}.
         /// </summary>
         internal static string CheckUpdateWindow_CurrentVersion {
             get {
@@ -324,7 +324,7 @@ namespace BrivaVo.ConnectHub3.Maui.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Latest Version.
+        ///   Looks up a localized string similar to Latest Version: {0}.
         /// </summary>
         internal static string CheckUpdateWindow_LatestVersion {
             get {
@@ -753,6 +753,7 @@ namespace BrivaVo.ConnectHub3.Maui.Properties {
         ///   Looks up a localized string similar to If you update and restart the application, the following functions will not be available:
         ///[CAMM-1 Pro GX-24, CAMM-1 Pro GX-30, CAMM-1 Pro GX-540, CAMM-1 Pro GX-640, CAMM-1 Pro GX-24ST, CAMM-1 Pro GX-24ST_e, LEF2-300, EX675S, TrueVIS VG2, TrueVIS XG, TrueVIS SG2, TrueVIS VS2, TrueVIS VS3, TrueVIS VG.
         ///
+        ///EVLEBEX Connect Hub restarts automatically in {0} minutes.
         ///Are you sure you want to update?.
         /// </summary>
         internal static string RebootWarningWindow_Description {

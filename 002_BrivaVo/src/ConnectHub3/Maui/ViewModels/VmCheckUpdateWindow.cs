@@ -68,12 +68,13 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             _downloader.PropertyChanged += FileDownloader_PropertyChanged;
 
             // ダウンロードパスの取得
-            var objShell = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application"));
+            // The Shell lookup is Windows-only; elsewhere, or when it finds nothing, the profile's Downloads folder
+            var objShell = OperatingSystem.IsWindows() ? Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application")) : null;
             dynamic shellApp = objShell;
             dynamic downloadsFolder = shellApp?.Namespace("shell:Downloads");
             var pathToDownloads = downloadsFolder?.Self.Path;
             if (pathToDownloads == null)
-                _downloadPath = string.Empty;
+                _downloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             else
                 _downloadPath = pathToDownloads;
 
@@ -270,7 +271,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             if (sender is FileDownloader downloader)
             {
                 ProgressValue = (double)_downloader.Now / _downloader.Total;
-                ProgressText = string.Format(Resources.CheckUpdateWindow_DownloadProgress, $"{downloader.Progress}");
+                ProgressText = string.Format(Resources.CheckUpdateWindow_DownloadProgress, Environment.NewLine, downloader.Progress);
             }
         }
 

@@ -1286,8 +1286,8 @@ public partial class VmMainPage : ViewModel
     }
 
     /// <summary>
-    /// With nothing selected, jumps to the first printer with the second as "next", so at least two
-    /// printers must exist. Otherwise it moves SelectedIndex one step and rebuilds the selection
+    /// With nothing selected, jumps to the first printer (if any) with the second (if any) as
+    /// "next". Otherwise it moves SelectedIndex one step and rebuilds the selection
     /// and arrows. A hidden arrow's leftover highlight colour is cleared before moving.
     /// </summary>
     private void SetShowItem(bool isNext)
@@ -1296,8 +1296,8 @@ public partial class VmMainPage : ViewModel
         {
             MachineCount = $"1 / {PrinterListForCarousel.Count}";
             PrevMachineItem = null;
-            SelectedMachineItem = PrinterListForCarousel[0];
-            NextMachineItem = PrinterListForCarousel[1];
+            SelectedMachineItem = PrinterListForCarousel.ElementAtOrDefault(0);
+            NextMachineItem = PrinterListForCarousel.ElementAtOrDefault(1);
             SetMainMachineParameter(SelectedMachineItem);
             SetPrevMachineParameter(PrevMachineItem);
             SetNextMacnineParameter(NextMachineItem);

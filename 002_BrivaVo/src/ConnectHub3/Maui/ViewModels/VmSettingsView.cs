@@ -236,8 +236,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         /// <summary>
         /// Hash of the restricted certificate recorded for this machine id, taken from the
-        /// commander's MyRestrictedCerts when that collection changes; ConfirmCertificate does
-        /// nothing while it is null.
+        /// commander's MyRestrictedCerts when the view opens and when that collection changes;
+        /// ConfirmCertificate does nothing while it is null.
         /// </summary>
         private string certHash = string.Empty;
 
@@ -370,9 +370,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             this.ModelName = modelName;
             this.SerialNumber = serialNumber;
             this.FirmwareVersion = GetVersionForDisplay();
-            // Certificate confirmation is offered only for a restricted model that has a recorded
-            // certificate; see isRestrictedModel.
-            IsShowCertConnect = isRestrictedModel();
+            // The certificate fields and whether confirmation is offered (see isRestrictedModel)
+            // start from the commander's current list, which they follow from then on.
+            PrinterCommander_PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("MyRestrictedCerts"));
             UpdateStatusIcon(_printerModel);
             ConnectSettings();
             PrinterStatus = GetDisplayStatusMessages(_printerModel.DisplayStatus);
@@ -671,10 +671,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 return;
             }
-            // The printer key passed to the commander is built from the parsed model and serial
-            // joined by an underscore. A false result shows PrinterUnselectMsg with an empty
-            // title.
-            if (!await DIContainer.PrinterCommanderInstance().UpdatePrinterCertHashAsync(ModelName + "_" + SerialNumber,certHash))
+            // The printer's machine id is the key passed to the commander. A false result shows
+            // PrinterUnselectMsg with an empty title.
+            if (!await DIContainer.PrinterCommanderInstance().UpdatePrinterCertHashAsync(_printerModel.MachineID, certHash))
             {
                 _displayAlert("", BrivaVo.ConnectHub3.Maui.Properties.Resources.PrinterUnselectMsg, "OK");
             }

@@ -3,14 +3,14 @@
  * and directory APIs) and for the connectivity check. A small HTTP server on 127.0.0.1 (default
  * port 5080; --urls or ASPNETCORE_URLS change it) whose state lives in memory, seeded at start from
  * CloudService.seed.json (--seed another file): machines registered, revoked and their status and
- * nicknames, the hub's latest version and installer address, the subscription plan, the what's-new
- * link per language, the USB driver list, the default apps, mail-to-user names, received
- * notifications and the printer data uploaded by the IoT Hub direct methods. Plug-in files are
- * served from the --dlls folder (default "dlls" beside the program): dlls/default/<container>/ and
- * dlls/series/<container>/; a file's version is its file version, or the entry for it in a
- * versions.json of its folder. Every file under the folder is
- * also downloadable as /files/<path>. Addresses in the seed that start with "/" are handed out on
- * this server. An unknown request gets 404.
+ * nicknames, the hub's latest version and installer address, the subscription plan (unpaid by
+ * default: no products), the what's-new link per language, the USB driver list, the default apps,
+ * mail-to-user names, received notifications and the printer data uploaded by the IoT Hub direct
+ * methods. Plug-in files are served from the --dlls folder (default "dlls" beside the program):
+ * dlls/default/<container>/ and dlls/series/<container>/; a file's version is its file version, or
+ * the entry for it in a versions.json of its folder. Every file under the folder is also
+ * downloadable as /files/<path>. Addresses in the seed that start with "/" are handed out on this
+ * server. An unknown request gets 404.
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;

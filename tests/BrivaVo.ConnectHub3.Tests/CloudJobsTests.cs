@@ -133,7 +133,8 @@ namespace BrivaVo.ConnectHub3.Tests
             var d2c = await D2C();
 
             var plan = await UserInfo.CheckSubscription(d2c);
-            Assert.Contains("versaworks-backup", plan["products"]!.ToObject<string[]>()!);
+            // The stand-in answers an unpaid plan: a product list with nothing in it.
+            Assert.Empty(plan["products"]!);
         }
 
         [Fact]

@@ -10,16 +10,11 @@ namespace Microsoft.Azure.Devices.Client
 {
     public class MethodRequest
     {
-        public MethodRequest(string name, byte[]? data = null)
-        {
-            Name = name;
-            Data = data;
-        }
+        public MethodRequest(byte[] data) => Data = data;
 
-        public string Name { get; }
-        public byte[]? Data { get; }
-        /// <summary>The payload as UTF-8 text; null when there is none.</summary>
-        public string? DataAsJson => Data == null ? null : Encoding.UTF8.GetString(Data);
+        public byte[] Data { get; }
+        /// <summary>The payload as UTF-8 text.</summary>
+        public string DataAsJson => Encoding.UTF8.GetString(Data);
     }
 
     public class MethodResponse
@@ -53,7 +48,7 @@ namespace Microsoft.Azure.Devices.Client
         public string Key { get; }
     }
 
-    public class DeviceClient : IDisposable, IAsyncDisposable
+    public class DeviceClient : IAsyncDisposable
     {
         private readonly DeviceAuthenticationWithRegistrySymmetricKey _auth;
         private bool _disposed;
@@ -75,7 +70,7 @@ namespace Microsoft.Azure.Devices.Client
             return Task.CompletedTask;
         }
 
-        /// <summary>A null handler removes the method; setting a name again replaces its handler.</summary>
+        /// <summary>Setting a name again replaces its handler.</summary>
         public Task SetMethodHandlerAsync(string methodName, MethodCallback methodHandler, object? userContext)
         {
             Connect();
@@ -90,17 +85,13 @@ namespace Microsoft.Azure.Devices.Client
         }
 
         /// <summary>Disconnecting drops the device's method handlers from the hub.</summary>
-        public void Dispose()
-        {
-            if (_disposed)
-                return;
-            _disposed = true;
-            InMemoryHub.RemoveMethods(_auth.DeviceId);
-        }
-
         public ValueTask DisposeAsync()
         {
-            Dispose();
+            if (!_disposed)
+            {
+                _disposed = true;
+                InMemoryHub.RemoveMethods(_auth.DeviceId);
+            }
             return ValueTask.CompletedTask;
         }
     }

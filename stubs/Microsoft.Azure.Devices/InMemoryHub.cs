@@ -42,13 +42,7 @@ namespace Microsoft.Azure.Devices
                 if (!_methods.TryGetValue(deviceId, out var m) || !m.TryGetValue(methodName, out entry))
                     return new MethodResponse(Array.Empty<byte>(), 404);
             }
-            return await entry.Handler(new MethodRequest(methodName, Encoding.UTF8.GetBytes(json)), entry.Context!);
-        }
-
-        /// <summary>Forgets every device, twin and handler (between tests).</summary>
-        public static void Clear()
-        {
-            lock (_lock) { _devices.Clear(); _reported.Clear(); _methods.Clear(); }
+            return await entry.Handler(new MethodRequest(Encoding.UTF8.GetBytes(json)), entry.Context!);
         }
 
         internal static Device AddDevice(Device device)
@@ -97,16 +91,13 @@ namespace Microsoft.Azure.Devices
             }
         }
 
-        internal static void SetMethod(string deviceId, string name, MethodCallback? handler, object? context)
+        internal static void SetMethod(string deviceId, string name, MethodCallback handler, object? context)
         {
             lock (_lock)
             {
                 if (!_methods.TryGetValue(deviceId, out var m))
                     _methods[deviceId] = m = new();
-                if (handler == null)
-                    m.Remove(name);
-                else
-                    m[name] = (handler, context);
+                m[name] = (handler, context);
             }
         }
 

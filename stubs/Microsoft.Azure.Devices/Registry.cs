@@ -61,11 +61,11 @@ namespace Microsoft.Azure.Devices.Shared
 
         public dynamic this[string propertyName]
         {
-            get => _json[propertyName]!;
             set => _json[propertyName] = value == null ? JValue.CreateNull() : value as JToken ?? JToken.FromObject(value);
         }
 
-        internal JObject ToJObject() => (JObject)_json.DeepClone();
+        /// <summary>The properties themselves; the hub copies what it keeps.</summary>
+        internal JObject ToJObject() => _json;
 
         public override string ToString() => _json.ToString(Newtonsoft.Json.Formatting.None);
     }

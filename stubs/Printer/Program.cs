@@ -3,11 +3,11 @@
  * plug-in talk to. It listens on one address (default 127.0.0.1; several stand-ins can run side by
  * side on 127.0.0.x) at the code's fixed ports: TCP 9500 for the UI-command and remote-command
  * protocols, plain or TLS with a certificate self-signed at start (Tcp9500.cs), and UDP 161 for
- * SNMPv1 GET/SET (Snmp.cs). It answers from a small state of its own, seeded from
+ * SNMPv1 GET (Snmp.cs). It answers from a small state of its own, seeded from
  * Printer.seed.json (--seed another file; --address and --machineid override): named values
  * (machine id, model, firmware version "VER", settings), a display status code, the byte order of
- * its remote-command words and the SNMP OIDs that read and write values. A SET changes what a later
- * GET returns. Hubs that asked for a sync get the whole state pushed as a UDP datagram to their port
+ * its remote-command words and the SNMP OIDs that read values. A remote SET_VALUE changes what a
+ * later GET returns. Hubs that asked for a sync get the whole state pushed as a UDP datagram to their port
  * 60501, and again after every change. A test starts it in-process with Create(args) and Start();
  * `dotnet run --project stubs/Printer -- [--address 127.0.0.2] [--machineid DEMO_0002]` runs it until
  * Ctrl+C (port 161 needs root).
@@ -37,7 +37,11 @@ namespace BrivaVo.Stubs
         private readonly Dictionary<string, string> _oids;
         private readonly HashSet<IPAddress> _hubs = new();
         private readonly CancellationTokenSource _stop = new();
-        private int _status;
+        /// <summary>
+        /// Display status code: 1 standby, 2 printing, 3 cutting, 4 maintenance, 5 error, 6 sub power
+        /// off, 7 main power off.
+        /// </summary>
+        private readonly int _status;
         private TcpListener? _tcp;
         private UdpClient? _snmp;
 
@@ -104,16 +108,6 @@ namespace BrivaVo.Stubs
             }
             PushToHubs();
             return true;
-        }
-
-        /// <summary>
-        /// Display status code: 1 standby, 2 printing, 3 cutting, 4 maintenance, 5 error, 6 sub power
-        /// off, 7 main power off. A change is pushed to the hubs.
-        /// </summary>
-        public int Status
-        {
-            get { lock (_gate) return _status; }
-            set { lock (_gate) _status = value; PushToHubs(); }
         }
 
         /// <summary>

@@ -1,10 +1,9 @@
 /*
  * The printer stand-in's SNMPv1 agent on UDP 161 (any community is accepted). A GET answers each
- * OID named in the seed's "oids" with that value as an OCTET STRING; a SET stores an OCTET STRING or
- * INTEGER value under the OID's name and answers the stored value. An unknown OID, or a value the
- * printer refuses, gives error-status noSuchName (2) with its index and a NULL value; any other PDU
- * type gives genErr (5). The GetResponse echoes version, community and request id; lengths use BER
- * short or long form.
+ * OID named in the seed's "oids" with that value as an OCTET STRING. An unknown OID gives
+ * error-status noSuchName (2) with its index and a NULL value; any other PDU type (the hub sends
+ * only GET) gives genErr (5). The GetResponse echoes version, community and request id; lengths use
+ * BER short or long form.
  */
 using System.Net.Sockets;
 using System.Text;
@@ -40,17 +39,14 @@ namespace BrivaVo.Stubs
             var pdu = ReadTlv(body, community.Next);
             var requestId = ReadTlv(pdu.Body, 0);
             var bindings = ReadTlv(pdu.Body, ReadTlv(pdu.Body, ReadTlv(pdu.Body, requestId.Next).Next).Next).Body;
-            int error = pdu.Tag is 0xA0 or 0xA3 ? 0 : 5, index = 0, count = 0;
+            int error = pdu.Tag == 0xA0 ? 0 : 5, index = 0, count = 0;
             var answers = new List<byte>();
             for (int at = 0; at < bindings.Length; count++)
             {
                 var binding = ReadTlv(bindings, at);
                 at = binding.Next;
                 var oid = ReadTlv(binding.Body, 0);
-                var value = ReadTlv(binding.Body, oid.Next);
                 string? name = _oids.GetValueOrDefault(Oid(oid.Body));
-                if (pdu.Tag == 0xA3 && name != null && !Set(name, value.Tag == 0x02 ? Integer(value.Body) : Encoding.UTF8.GetString(value.Body)))
-                    name = null;
                 string? text = name is null ? null : Get(name);
                 if (text is null && error == 0)
                 {
@@ -93,13 +89,6 @@ namespace BrivaVo.Stubs
                 }
             }
             return string.Join('.', parts);
-        }
-
-        private static string Integer(byte[] body)
-        {
-            long value = body.Length > 0 ? (sbyte)body[0] : 0;
-            for (int i = 1; i < body.Length; i++) value = value << 8 | body[i];
-            return value.ToString();
         }
     }
 }

@@ -148,7 +148,7 @@ namespace BrivaVo.Stubs
                 case 1:
                     int size = pending?.Length ?? 0;
                     uint word = size > 255 ? 0x20u : (uint)size << 24;
-                    return [(byte)Status, 0, 0, 0, .. LittleEndian ? [(byte)word, 0, 0, (byte)(word >> 24)] : new[] { (byte)(word >> 24), (byte)0, (byte)0, (byte)word }];
+                    return [(byte)_status, 0, 0, 0, .. LittleEndian ? [(byte)word, 0, 0, (byte)(word >> 24)] : new[] { (byte)(word >> 24), (byte)0, (byte)0, (byte)word }];
                 case 2:
                     return [0, 0, .. LittleEndian ? [0x34, 0x12] : new byte[] { 0x12, 0x34 }];
                 case 3:

@@ -1,15 +1,12 @@
 /*
  * The cloud jobs, run through the app's own DIContainer against the cloud stand-in that AppHost
- * starts: the plug-in DLL sync (DLLManager with the app's DLLManagerInitializer), machine
- * registration, status and revocation, the hub version check, the what's-new link, the
- * subscription plan, the USB driver list of the driver-download view model, and the failure reply
- * a caller gets when no server answers.
+ * starts: the plug-in DLL sync (DLLManager with the app's DLLManagerInitializer), the hub version
+ * check, the what's-new link, the subscription plan, the USB driver list of the driver-download
+ * view model, and the failure reply a caller gets when no server answers. A machine's registration
+ * and revocation in the cloud are run by the printer registration (PrinterJobsTests).
  */
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
-using BrivaVo.Common;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub3.Core.Dlls;
 using BrivaVo.ConnectHub3.Maui.Models;
@@ -17,26 +14,12 @@ using BrivaVo.ConnectHub3.Maui.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BrivaVo.ConnectHub3.Tests.Steps;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
     public class CloudJobsTests
     {
-        private sealed class Model(string machineid) : PrinterModel(machineid, _ => false, null,
-            _ => Task.FromResult(false), _ => Task.FromResult(new JObject()), _ => Task.FromResult(new JObject()))
-        {
-            public override string PrinterType => "CLOUDTEST";
-            public override byte[] MachineImage => [];
-            public override IEnumerable<string> SubmoduleList => [];
-            public override IEnumerable<string> DefaultModuleList => [];
-            public override IEnumerable<string> DownloadDllList => [];
-            public override bool IsValidModel(string modelName, string version) => true;
-            public override bool IsCorrectMachineID() => true;
-            public override void NotifySubscription(JObject plan) { }
-            public override bool Request(JObject request, Action<bool, JObject> callback) => false;
-            public override void ProcessSocketCommand(SocketCommand command) { }
-        }
-
         /// <summary>Writes a small real assembly named after the file, with the file version given (or none).</summary>
         private static void Emit(string path, string fileVersion)
         {
@@ -95,20 +78,6 @@ namespace BrivaVo.ConnectHub3.Tests
         }
 
         [Fact]
-        public async Task A_machine_is_registered_and_revoked_and_its_status_follows()
-        {
-            var d2c = await D2C();
-            string id = "CLOUDJOBS" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
-
-            Assert.Equal(1, await MachineInfo.CheckMachineStatus(id, d2c));
-            Assert.True(await MachineInfo.UploadMachineInfo(new Model(id), d2c));
-            Assert.Equal(0, await MachineInfo.CheckMachineStatus(id, d2c));
-            Assert.True(await MachineInfo.RevokeCompanyID(id, d2c));
-            Assert.Equal(1, await MachineInfo.CheckMachineStatus(id, d2c));
-            Assert.False(await MachineInfo.RevokeCompanyID(id, d2c));
-        }
-
-        [Fact]
         public async Task The_hub_version_check_reports_a_newer_hub_and_its_installer()
         {
             var d2c = await D2C();
@@ -155,14 +124,10 @@ namespace BrivaVo.ConnectHub3.Tests
         public async Task A_server_that_is_not_running_gives_the_failure_reply()
         {
             await AppHost.Start();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             string id = "CLOUDJOBS" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
             // The named client reads the setting each time it is made: point it away only for this test.
             string saved = Environment.GetEnvironmentVariable("BRIVAVO_MODEL_D2C_URL");
-            Environment.SetEnvironmentVariable("BRIVAVO_MODEL_D2C_URL", $"http://127.0.0.1:{port}/");
+            Environment.SetEnvironmentVariable("BRIVAVO_MODEL_D2C_URL", $"http://127.0.0.1:{UnusedPort()}/");
             try
             {
                 var d2c = DIContainer.CloudUploaderInstance(id).D2CInvoke;

@@ -2,19 +2,16 @@
  * The MAUI app's start-up and main-page jobs, through its pages' view models and the app's own
  * DIContainer against the stand-ins (cloud, sign-in, the printer on 127.0.0.1 and its plug-ins):
  * the splash to the welcome page when signed out and to the main page when signed in; on the main
- * page the printer list and its search, pin and unpin, registration by address and by the
- * automatic search, a printer's settings (connection check, certificate trust, deletion), the
- * certificate confirmation popup (trust, disconnect) and sign-out. Plain net10.0 MAUI has no Shell
- * navigation: the page switches the views ask for are recorded.
+ * page the printer list and its search, pin and unpin, registration by a search at the typed
+ * address and by the automatic search, a printer's settings (connection check, certificate trust,
+ * deletion), the certificate confirmation popup (trust and read again, or disconnect until
+ * unregistered) and sign-out. Plain net10.0 MAUI has no Shell navigation: the page switches the
+ * views ask for are recorded.
  */
-using System.Globalization;
 using System.Net;
 using System.Reflection;
-using System.Resources;
 using BrivaVo.Common;
-using BrivaVo.Common.Interface;
 using BrivaVo.ConnectHub3.Core.Cloud;
-using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Scheduler;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.Utility;
@@ -25,41 +22,13 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BrivaVo.ConnectHub3.Tests.Steps;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
     public class MauiMainScreensTests
     {
-        private static PrinterCommander Commander => DIContainer.PrinterCommanderInstance();
         private static IAccountManager Account => DIContainer.AccountManagerInstance();
-
-        private static string Text(string key) =>
-            new ResourceManager("BrivaVo.ConnectHub3.Maui.Properties.Resources", typeof(VmMainPage).Assembly).GetString(key, CultureInfo.DefaultThreadCurrentUICulture) ?? "";
-
-        private static async Task Until(Func<Task<bool>> done)
-        {
-            for (int i = 0; i < 300 && !await done(); i++) await Task.Delay(100);
-            Assert.True(await done());
-        }
-
-        private static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
-
-        private static async Task<string> Cell(string table, string key, string value, string column)
-        {
-            var condition = new ResourceList();
-            condition.Data.Add(new() { Title = key, DataType = "TEXT", Data = value });
-            return (await DIContainer.SQLiteAccessorInstance().ReadData(table, condition)).SingleOrDefault()?.Data.Find(x => x.Title == column)?.Data?.ToString();
-        }
-
-        private static Task<string> StoredHash(string id) => Cell("RegisteredTable", "Machineid", id, "TLSCertHash");
-
-        private static string NewId() => "DEMO_" + Guid.NewGuid().ToString("N")[..8];
-
-        private static async Task SignIn()
-        {
-            Account.SetSigninInfo("admin@brivavo.example", "Passw0rd!");
-            Assert.True(await Account.SignIn(true));
-        }
 
         /// <summary>
         /// The start-up, run once per test process because the scheduler's splash stages run once per
@@ -94,14 +63,11 @@ namespace BrivaVo.ConnectHub3.Tests
             return routes;
         }
 
-        /// <summary>A printer registered at the printer stand-in's address as the register view does, connected.</summary>
+        /// <summary>A printer registered after the start-up (Steps.Register).</summary>
         private static async Task<PrinterModel> Register(string certHash = null)
         {
             await startUp.Value;
-            string id = NewId();
-            Assert.True(await Commander.RegisterPrinter(id, AppHost.Printer.Get("VER"), IPAddress.Loopback, "DEMO.dll", certHash ?? AppHost.Printer.Certificate.GetCertHashString()));
-            await Commander.RequestChangePrinterConnectSetting(Commander.PrinterList[id], PrinterConnectSettingsEnum.Connect, true);
-            return Commander.PrinterList[id];
+            return await Steps.Register(certHash: certHash);
         }
 
         /// <summary>
@@ -248,13 +214,14 @@ namespace BrivaVo.ConnectHub3.Tests
                 register.IPAddress = IPAddress.Loopback;
                 await register.SearchPrinterByIPCommand.ExecuteAsync(null);
                 var candidate = Assert.Single(register.CandidatePrinterList);
-                Assert.Equal((id, "DEMO.dll"), (candidate.Machineid, candidate.Dllname));
+                Assert.Equal((id, "1.20.3", "DEMO.dll", true, AppHost.Printer.Certificate.GetCertHashString()),
+                    (candidate.Machineid, candidate.Version, candidate.Dllname, candidate.IsTLS, candidate.CertHash));
                 candidate.IsCheck = true;
                 await register.RegisterPrinterCommand.ExecuteAsync(null);
 
                 Assert.False(main.Vm.OverviewFocused);
                 Assert.Equal(PrinterConnectSettingsEnum.Connect, Commander.PrinterList[id].ConnectionSettings);
-                Assert.Equal("127.0.0.1", await Cell("RegisteredTable", "Machineid", id, "IPAddress"));
+                Assert.Equal("127.0.0.1", await Stored(id, "IPAddress"));
                 // The main page shows the new printer.
                 Assert.Equal(id, main.Vm.SelectedMachineItem?.Machineid);
             }
@@ -284,7 +251,7 @@ namespace BrivaVo.ConnectHub3.Tests
 
                 Assert.Null(popup.Parent);
                 Assert.Equal(PrinterConnectSettingsEnum.Connect, Commander.PrinterList[id].ConnectionSettings);
-                Assert.Equal(AppHost.Printer.Certificate.GetCertHashString(), await StoredHash(id));
+                Assert.Equal(AppHost.Printer.Certificate.GetCertHashString(), await Stored(id, "TLSCertHash"));
                 // Found printers are remembered, so a later search does not offer them again.
                 await Until(async () => (await Cell("HubSettingsTable", "Type", "AutoFoundDeviceList", "Value")).Split(',').Contains(id));
             }
@@ -322,7 +289,7 @@ namespace BrivaVo.ConnectHub3.Tests
                 await settings.DeletePrinterCommand.ExecuteAsync(null);
                 Assert.True(closed);
                 await Until(() => !Commander.PrinterList.ContainsKey(id));
-                Assert.Null(await StoredHash(id));
+                Assert.Null(await Stored(id, "TLSCertHash"));
             }
             finally
             {
@@ -349,7 +316,7 @@ namespace BrivaVo.ConnectHub3.Tests
             try
             {
                 await using var main = await Main.Open();
-                await Until(() => model.DisplayStatus == PrinterDisplayStatusEnum.Standby && model.Parameter.GetParameter("VER")?.ToString() == "1.20.3");
+                await Until(() => model.DisplayStatus == PrinterDisplayStatusEnum.Standby && Value(model, "VER") == "1.20.3");
                 ListChangedCertificate(id);
                 var popup = main.Popups.OfType<ConfirmCertificatePopup>().First(p => p.Machineid == id);
                 var confirm = (VmConfirmCertificatePopup)popup.BindingContext;
@@ -358,15 +325,19 @@ namespace BrivaVo.ConnectHub3.Tests
                 await (trust ? confirm.OKButtonCommand : confirm.CancelButtonCommand).ExecuteAsync(null);
 
                 Assert.Null(popup.Parent);
-                Assert.Equal(trust ? hash : "00", await StoredHash(id));
+                Assert.Equal(trust ? hash : "00", await Stored(id, "TLSCertHash"));
                 if (trust)
                 {
                     Assert.DoesNotContain(Commander.MyRestrictedCerts, c => c.Machineid == id);
+                    await Until(() => model.DisplayStatus == PrinterDisplayStatusEnum.Standby); // read again
                 }
                 else
                 {
                     Assert.False(Assert.Single(Commander.MyRestrictedCerts, c => c.Machineid == id).NeedToCheck);
                     Assert.Equal(PrinterDisplayStatusEnum.Untrusted, model.DisplayStatus);
+                    // Unregistering drops it from the list.
+                    await Commander.UnRegisterPrinter(id);
+                    Assert.DoesNotContain(Commander.MyRestrictedCerts, c => c.Machineid == id);
                 }
             }
             finally
@@ -383,7 +354,7 @@ namespace BrivaVo.ConnectHub3.Tests
             var alerts = new List<string>();
             try
             {
-                await Until(() => model.Parameter.GetParameter("SECURITY")?.ToString() == "1.00");
+                await Until(() => Value(model, "SECURITY") == "1.00");
                 ListChangedCertificate(id);
                 // Opened after the change was listed, as when the periodic check ran before the main page.
                 var settings = new VmSettingsView(model, () => { }, (_, message, _) => alerts.Add(message), (_, _, _, _) => Task.FromResult(true));
@@ -392,7 +363,7 @@ namespace BrivaVo.ConnectHub3.Tests
                 await settings.ConfirmCertificateCommand.ExecuteAsync(null);
 
                 Assert.Empty(alerts);
-                Assert.Equal(hash, await StoredHash(id));
+                Assert.Equal(hash, await Stored(id, "TLSCertHash"));
                 Assert.DoesNotContain(Commander.MyRestrictedCerts, c => c.Machineid == id);
             }
             finally

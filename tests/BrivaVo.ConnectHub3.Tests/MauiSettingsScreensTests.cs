@@ -6,11 +6,7 @@
  * connectivity check, then the link handed to the browser, which the test plays), and the
  * VersaWorks backup choice (the three rows in the local table, modules initialized again).
  */
-using System.Globalization;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using System.Resources;
 using System.Reflection;
 using System.Security.Cryptography;
 using BrivaVo.Common.Interface;
@@ -21,27 +17,17 @@ using BrivaVo.ConnectHub3.Maui.Utility;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using BrivaVo.ConnectHub3.Maui.Views;
 using CommunityToolkit.Maui.Views;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BrivaVo.ConnectHub3.Tests.Steps;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
     public class MauiSettingsScreensTests
     {
-        private static string Text(string key) =>
-            new ResourceManager("BrivaVo.ConnectHub3.Maui.Properties.Resources", typeof(VmMainPage).Assembly).GetString(key, CultureInfo.CurrentUICulture) ?? "";
-
-        private static async Task Until(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
-            Assert.True(done());
-        }
-
         /// <summary>Plays the system browser: records the addresses the app opens.</summary>
         private sealed class RecordingBrowser : IBrowser
         {
@@ -55,13 +41,6 @@ namespace BrivaVo.ConnectHub3.Tests
             var browser = new RecordingBrowser();
             typeof(Microsoft.Maui.ApplicationModel.Browser).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [browser]);
             return browser;
-        }
-
-        /// <summary>Plays the MAUI host's service container, where the main page looks up its tray service.</summary>
-        private sealed class PlatformApp : IPlatformApplication
-        {
-            public IServiceProvider Services { get; } = new ServiceCollection().BuildServiceProvider();
-            public IApplication Application => null!;
         }
 
         /// <summary>A loaded module that counts how often it is initialized.</summary>
@@ -127,7 +106,6 @@ namespace BrivaVo.ConnectHub3.Tests
         public async Task A_newer_dll_makes_the_main_page_show_the_restart_warning_with_its_countdown()
         {
             await AppHost.Start();
-            IPlatformApplication.Current ??= new PlatformApp();
             Action cancel = null;
             var main = new VmMainPage { ShowRebootWarningWindow = onCanceled => cancel = onCanceled };
             await main.Initialize();
@@ -184,12 +162,8 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.Equal([Text("LicenseUrl"), Text("PolicyUrl"), Text("HelpUrl")], browser.Opened.Select(u => u.TrimEnd('/')));
 
             // The check's address answers nothing: no link is opened.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             string saved = Environment.GetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL");
-            Environment.SetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL", $"http://127.0.0.1:{port}/generate_204");
+            Environment.SetEnvironmentVariable("BRIVAVO_CHECKCONNECTION_URL", $"http://127.0.0.1:{UnusedPort()}/generate_204");
             try
             {
                 await about.OpenAboutCommand.ExecuteAsync(null);

@@ -1,15 +1,15 @@
 /*
  * The printer jobs, run through the app's own DIContainer against the printer stand-in on
- * 127.0.0.1 and the plug-in stand-ins the cloud stand-in serves: search by address, registration
- * (model built from the downloaded plug-in, row stored, connect setting checked with the cloud)
- * with status and readings arriving through the senders, unregistration, the write-back of
- * nickname and address, the certificate restriction list, each sender, the UDP receiver, the IoT
- * Hub direct methods and a module call through DLLManager.SubModuleInvoke.
+ * 127.0.0.1 and the plug-in stand-ins the cloud stand-in serves: registration (model built from
+ * the downloaded plug-in, row stored, connect setting checked with the cloud) with status and
+ * readings arriving through the senders, unregistration, the write-back of nickname and address,
+ * each sender, the UDP receiver, the IoT Hub device (this PC registered and reported, its direct
+ * methods, removed at the end) and a module call through DLLManager.SubModuleInvoke. The search by
+ * address and the certificate list are run from the MAUI views (MauiMainScreensTests).
  */
 using System.Net;
 using System.Text;
 using BrivaVo.Common;
-using BrivaVo.Common.Interface;
 using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Communications;
@@ -18,64 +18,12 @@ using Microsoft.Azure.Devices;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BrivaVo.ConnectHub3.Tests.Steps;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
     public class PrinterJobsTests
     {
-        private static PrinterCommander Commander => DIContainer.PrinterCommanderInstance();
-        private static ILocalResourceAccessor Table => DIContainer.Services.GetRequiredService<ILocalResourceAccessor>();
-
-        /// <summary>
-        /// Registers a printer at the address as the register view does (the stand-in's version and
-        /// plug-in). Each test uses a machine id of its own: an unregistered model goes on polling
-        /// for a while under its id.
-        /// </summary>
-        private static async Task<PrinterModel> Register(string address = "127.0.0.1", string certHash = null)
-        {
-            await AppHost.Start();
-            await Commander.Initialize();
-            string id = "DEMO_" + Guid.NewGuid().ToString("N")[..8];
-            Assert.True(await Commander.RegisterPrinter(id, AppHost.Printer.Get("VER"), IPAddress.Parse(address), "DEMO.dll",
-                certHash ?? AppHost.Printer.Certificate.GetCertHashString()));
-            await Commander.RequestChangePrinterConnectSetting(Commander.PrinterList[id], PrinterConnectSettingsEnum.Connect, true);
-            return Commander.PrinterList[id];
-        }
-
-        private static async Task<string> Cell(string id, string column)
-        {
-            var condition = new ResourceList();
-            condition.Data.Add(new() { Title = "Machineid", DataType = "TEXT", Data = id });
-            return (await Table.ReadData("RegisteredTable", condition)).SingleOrDefault()?.Data.Find(x => x.Title == column)?.Data?.ToString();
-        }
-
-        private static async Task Until(Func<Task<bool>> done)
-        {
-            for (int i = 0; i < 300 && !await done(); i++) await Task.Delay(100);
-            Assert.True(await done());
-        }
-
-        private static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
-
-        private static string Value(PrinterModel model, string name) => model.Parameter.GetParameter(name)?.ToString();
-
-        [Fact]
-        public async Task A_search_by_address_tells_the_printers_id_version_plug_in_and_certificate()
-        {
-            await AppHost.Start();
-            var printer = AppHost.Printer;
-            var dllManager = DIContainer.DLLManagerInstance();
-            Assert.True(await dllManager.SyncDefaultDlls());
-
-            var found = await dllManager.EVLEBEXSearch(IPAddress.Loopback);
-            Assert.True((bool)found["result"]);
-            Assert.Equal(printer.Get("machineid"), (string)found["machineid"]);
-            Assert.Equal("1.20.3", (string)found["version"]);
-            Assert.Equal("DEMO.dll", (string)found["dllname"]);
-            Assert.True((bool)found["istls"]);
-            Assert.Equal(printer.Certificate.GetCertHashString(), (string)found["certhash"]);
-        }
-
         [Fact]
         public async Task A_registered_printer_is_built_from_its_plug_in_stored_connected_and_read_until_unregistered()
         {
@@ -86,11 +34,11 @@ namespace BrivaVo.ConnectHub3.Tests
             {
                 string dlls = DIContainer.Services.GetRequiredService<IPrinterCommanderInitializer>().DllFolderPath();
                 Assert.Equal(Path.Combine(dlls, "DEMO.dll"), model.GetType().Assembly.Location);
-                Assert.Equal("127.0.0.1", await Cell(id, "IPAddress"));
-                Assert.Equal(AppHost.Printer.Certificate.GetCertHashString(), await Cell(id, "TLSCertHash"));
+                Assert.Equal("127.0.0.1", await Stored(id, "IPAddress"));
+                Assert.Equal(AppHost.Printer.Certificate.GetCertHashString(), await Stored(id, "TLSCertHash"));
                 Assert.Equal(PrinterConnectSettingsEnum.Connect, model.ConnectionSettings);
                 Assert.Equal(0, await MachineInfo.CheckMachineStatus(id, d2c));
-                await Until(async () => await Cell(id, "ConnectionSetting") == "1");
+                await Until(async () => await Stored(id, "ConnectionSetting") == "1");
 
                 // Byte order (TLS), display status and values (remote GET over TLS), host name (SNMP).
                 await Until(() => model.DisplayStatus == PrinterDisplayStatusEnum.Standby && Value(model, "VER") == "1.20.3"
@@ -101,7 +49,7 @@ namespace BrivaVo.ConnectHub3.Tests
                 await Commander.UnRegisterPrinter(id);
             }
             Assert.False(Commander.PrinterList.ContainsKey(id));
-            Assert.Null(await Cell(id, "Machineid"));
+            Assert.Null(await Stored(id, "Machineid"));
             Assert.Equal(1, await MachineInfo.CheckMachineStatus(id, d2c));
         }
 
@@ -112,9 +60,9 @@ namespace BrivaVo.ConnectHub3.Tests
             try
             {
                 model.Nickname = "Front desk";
-                await Until(async () => await Cell(model.MachineID, "Nickname") == "Front desk");
+                await Until(async () => await Stored(model.MachineID, "Nickname") == "Front desk");
                 Assert.True(model.SetPort(IPAddress.Parse("127.0.0.2")));
-                await Until(async () => await Cell(model.MachineID, "IPAddress") == "127.0.0.2");
+                await Until(async () => await Stored(model.MachineID, "IPAddress") == "127.0.0.2");
             }
             finally
             {
@@ -127,49 +75,18 @@ namespace BrivaVo.ConnectHub3.Tests
         {
             await AppHost.Start();
             await Commander.Initialize();
-            string id = "DEMO_" + Guid.NewGuid().ToString("N")[..8];
+            string id = NewId();
             try
             {
                 // The DEMO plug-in serves versions 1 and later; there is no ALL.dll to fall back on.
                 Assert.False(await Commander.RegisterPrinter(id, "0.9", IPAddress.Loopback, "DEMO.dll"));
-                Assert.Null(await Cell(id, "Machineid"));
+                Assert.Null(await Stored(id, "Machineid"));
                 Assert.True(await Commander.RegisterPrinter(id, "1.20.3", IPAddress.Loopback, "DEMO.dll"));
             }
             finally
             {
                 await Commander.UnRegisterPrinter(id);
             }
-        }
-
-        [Fact]
-        public async Task An_untrusted_certificate_restricts_the_printer_until_trusted_and_unregistering_drops_it_from_the_list()
-        {
-            // Stored with an older certificate, as when the printer's certificate has changed.
-            var model = await Register(certHash: "00");
-            string id = model.MachineID, hash = AppHost.Printer.Certificate.GetCertHashString();
-            var untrusted = new PrinterCommander.MachineCertInfo { Machineid = id, CertHash = hash, Issuer = AppHost.Printer.Certificate.Issuer, Subject = AppHost.Printer.Certificate.Subject };
-            try
-            {
-                await Until(() => model.DisplayStatus == PrinterDisplayStatusEnum.Standby);
-                // The TLS check lists it; the user declines to trust it.
-                Commander.MyRestrictedCerts = [.. Commander.MyRestrictedCerts, untrusted];
-                Commander.RestrictCommunication(id);
-                Assert.False(Assert.Single(Commander.MyRestrictedCerts, c => c.Machineid == id).NeedToCheck);
-                Assert.Equal(PrinterDisplayStatusEnum.Untrusted, model.DisplayStatus);
-
-                // Trusted: the new hash is stored and the printer is read again.
-                Assert.True(await Commander.UpdatePrinterCertHashAsync(id, hash));
-                Assert.Equal(hash, await Cell(id, "TLSCertHash"));
-                Assert.DoesNotContain(Commander.MyRestrictedCerts, c => c.Machineid == id);
-                await Until(() => model.DisplayStatus == PrinterDisplayStatusEnum.Standby);
-
-                Commander.MyRestrictedCerts = [.. Commander.MyRestrictedCerts, untrusted];
-            }
-            finally
-            {
-                await Commander.UnRegisterPrinter(id);
-            }
-            Assert.DoesNotContain(Commander.MyRestrictedCerts, c => c.Machineid == id);
         }
 
         [Fact]
@@ -239,7 +156,7 @@ namespace BrivaVo.ConnectHub3.Tests
         }
 
         [Fact]
-        public async Task The_direct_methods_answer_for_a_registered_printer()
+        public async Task The_PC_is_registered_in_the_hub_its_direct_methods_answer_for_a_registered_printer_and_it_is_removed()
         {
             var model = await Register();
             string id = model.MachineID, pc = null;
@@ -266,6 +183,8 @@ namespace BrivaVo.ConnectHub3.Tests
                             && (int)JObject.Parse(json)["result"] == 0) pc = device;
                     return pc != null;
                 });
+                Assert.Equal(Environment.MachineName, (string)InMemoryHub.ReportedProperties(pc)["pcname"]);
+                Assert.Equal(-2, (int)(await Call("GetStatuses", new JObject { ["machineid"] = "NONE_1" }))["result"]);
 
                 var settings = await Call("GetSettings", new JObject { ["setting"] = "VER,SECURITY" });
                 Assert.Equal(0, (int)settings["result"]);
@@ -300,6 +219,7 @@ namespace BrivaVo.ConnectHub3.Tests
                 printer.Set("SVMODE_PROTECT", protect);
                 await Commander.UnRegisterPrinter(id);
             }
+            Assert.False(InMemoryHub.Devices.ContainsKey(pc));
         }
 
         [Fact]

@@ -6,11 +6,8 @@
  * company context and access token come from the signed-in token; sign-out clears the saved login.
  * Every test ends signed out.
  */
-using System.Globalization;
-using System.Resources;
 using System.Text;
 using BrivaVo.Common.Interface;
-using BrivaVo.ConnectHub3.Core.Cloud;
 using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
 using BrivaVo.ConnectHub3.Core.Security;
 using BrivaVo.ConnectHub3.Maui.Models;
@@ -21,6 +18,7 @@ using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BrivaVo.ConnectHub3.Tests.Steps;
 
 namespace BrivaVo.ConnectHub3.Tests
 {
@@ -30,15 +28,6 @@ namespace BrivaVo.ConnectHub3.Tests
         private static readonly List<bool> signOuts = new();
 
         private static void OnSignOut(bool signedIn) => signOuts.Add(signedIn);
-
-        private static string Text(string key) =>
-            new ResourceManager("BrivaVo.ConnectHub3.Maui.Properties.Resources", typeof(VmSigninFlowPopup).Assembly).GetString(key, CultureInfo.DefaultThreadCurrentUICulture) ?? "";
-
-        private static async Task Until(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++) await Task.Delay(100);
-            Assert.True(done());
-        }
 
         private static async Task<List<ResourceList>> SavedLogins() =>
             await DIContainer.SQLiteAccessorInstance().ReadData("SigninInfo", new ResourceList());
@@ -66,15 +55,6 @@ namespace BrivaVo.ConnectHub3.Tests
                 await Vm.NextButtonCommand.ExecuteAsync(null);
                 await Until(() => Vm.PrevButtonEnable || Closed.IsCompleted);
             }
-        }
-
-        private static async Task<IAccountManager> SignedIn()
-        {
-            await AppHost.Start();
-            var manager = DIContainer.AccountManagerInstance();
-            manager.SetSigninInfo(UserName, Password);
-            Assert.True(await manager.SignIn(true));
-            return manager;
         }
 
         [Fact]
@@ -156,7 +136,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task A_new_start_signs_in_silently_from_the_saved_login()
         {
-            var manager = await SignedIn();
+            var manager = await SignIn();
             var restarted = new AzureAccountManager(new AccountManagerInitializer());
             try
             {
@@ -173,7 +153,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task After_sign_in_the_company_context_and_access_token_come_from_the_token()
         {
-            var manager = await SignedIn();
+            var manager = await SignIn();
             try
             {
                 var context = (await manager.CompanyContext())!;
@@ -194,7 +174,7 @@ namespace BrivaVo.ConnectHub3.Tests
         [Fact]
         public async Task Sign_out_notifies_and_clears_the_saved_login()
         {
-            var manager = await SignedIn();
+            var manager = await SignIn();
             manager.AddSignOutNotification(OnSignOut);
             signOuts.Clear();
 

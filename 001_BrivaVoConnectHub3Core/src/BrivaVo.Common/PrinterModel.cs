@@ -3,9 +3,9 @@
  * built by PrinterCommander through the protected six-argument constructor). The base keeps the
  * state the hub and the apps share - machine id, nickname, address, connection setting, live
  * status, display status and parameters - and raises PropertyChanged under the property's name
- * when one changes (PrinterCommander persists ConnectionSettings, Port and Nickname). It also
- * hands the subclass the tools it was built with: the send queue, the local store and the cloud
- * invokers. What depends on the printer family - its type, image, modules, DLLs, how it checks a
+ * when one changes (PrinterCommander persists ConnectionSettings, Port and Nickname). Of the
+ * tools the model is built with it keeps the send queue; the subclass's own constructor gets the
+ * others. What depends on the printer family - its type, image, modules, DLLs, how it checks a
  * model/id, answers requests and reads replies - is abstract.
  */
 using System.Net;
@@ -30,23 +30,11 @@ namespace BrivaVo.Common
         {
             MachineID = machineid;
             Enqueue = enqueue;
-            Accessor = accessor;
-            NotificationInvoker = modelNotificationInvoker;
-            D2CInvoker = modelD2CInvoker;
-            SubModuleInvoker = subModuleInvoker;
         }
 
         #region Tools for the subclass
         /// <summary>Queues a command to this printer; false when it was not accepted.</summary>
         protected Func<SocketCommand, bool> Enqueue { get; }
-        /// <summary>Local table store.</summary>
-        protected ILocalResourceAccessor Accessor { get; }
-        /// <summary>Sends a notification about this printer to the cloud.</summary>
-        protected Func<JObject, Task<bool>> NotificationInvoker { get; }
-        /// <summary>Calls a cloud endpoint on behalf of this printer.</summary>
-        protected Func<JObject, Task<JObject>> D2CInvoker { get; }
-        /// <summary>Calls into the loaded sub-modules.</summary>
-        protected Func<JObject, Task<JObject>> SubModuleInvoker { get; }
 
         /// <summary>Stores a parameter value; raises Parameter.PropertyChanged(name) when it changed.</summary>
         protected void SetParameter(string name, object? value) => Parameter.SetParameter(name, value);

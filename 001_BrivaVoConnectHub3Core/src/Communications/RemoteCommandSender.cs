@@ -37,7 +37,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             public ushort Cmd { get; set; }
 
             [JsonProperty("result")]
-            public bool Result { get; set; } = true;
+            public bool Result { get; set; } = false;
 
             [JsonProperty("type")]
             public string Type { get; set; } = string.Empty;
@@ -133,10 +133,8 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 ns.ReadTimeout = 1000;
                 ns.WriteTimeout = 1000;
 
-                // Failed until the printer accepts the command: every path that gets its answer sets true.
                 RemoteCommandResponse response = new()
                 {
-                    Result = false,
                     Cmd = request.Cmd,
                     Type = request.Type,
                 };

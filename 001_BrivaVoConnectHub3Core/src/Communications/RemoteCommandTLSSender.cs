@@ -109,8 +109,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 /* クライアントとして認証 */
                 ss.AuthenticateAsClient(sslOptions);
 
-                // Failed until the printer accepts the command: every path that gets its answer sets true.
-                RemoteCommandResponse response = new RemoteCommandResponse() { Result = false };
+                RemoteCommandResponse response = new RemoteCommandResponse();
                 response.Cmd = request.Cmd;
                 response.Type = request.Type;
                 switch (request.Type)
@@ -581,7 +580,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             [JsonProperty("cmd")]
             public ushort Cmd { get; set; }
             [JsonProperty("result")]
-            public bool Result { get; set; } = true;
+            public bool Result { get; set; } = false;
             [JsonProperty("type")]
             public string Type { get; set; } = string.Empty;
             [JsonProperty("argument")]

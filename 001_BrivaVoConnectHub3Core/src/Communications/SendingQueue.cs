@@ -1,7 +1,7 @@
 /*
  * One send queue per machine. The enqueue function a printer model gets accepts a command only
- * when some sender supports it; the machine's worker then sends its commands one at a time, in
- * order, through the first sender that supports each, and reports every SendResult. A sender that
+ * when some sender supports it and queues it with the first such sender; the machine's worker
+ * then sends its commands one at a time, in order, and reports every SendResult. A sender that
  * throws counts as COMMAND_ERROR.
  */
 using BrivaVo.Common;
@@ -14,7 +14,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
     {
         private readonly IReadOnlyList<ISender> _senders;
         private readonly Action<string, SendResult> _setSendResult;
-        private readonly Dictionary<string, Channel<SocketCommand>> _queues = new();
+        private readonly Dictionary<string, Channel<(ISender, SocketCommand)>> _queues = new();
 
         public SendingQueue(IReadOnlyList<ISender> senders, Action<string, SendResult> setSendResult)
         {
@@ -24,29 +24,29 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
         public Func<SocketCommand, bool> GetEnqueueFunction(string machineid)
         {
-            Channel<SocketCommand>? queue;
+            Channel<(ISender, SocketCommand)>? queue;
             lock (_queues)
             {
                 if (!_queues.TryGetValue(machineid, out queue))
                 {
-                    queue = Channel.CreateUnbounded<SocketCommand>(new UnboundedChannelOptions { SingleReader = true });
+                    queue = Channel.CreateUnbounded<(ISender, SocketCommand)>(new UnboundedChannelOptions { SingleReader = true });
                     _queues[machineid] = queue;
                     var reader = queue.Reader;
                     Task.Run(() => Work(machineid, reader));
                 }
             }
             var writer = queue.Writer;
-            return command => command != null && _senders.Any(s => s.IsSupported(machineid, command)) && writer.TryWrite(command);
+            return command => command != null && _senders.FirstOrDefault(s => s.IsSupported(machineid, command)) is ISender sender && writer.TryWrite((sender, command));
         }
 
-        private async Task Work(string machineid, ChannelReader<SocketCommand> reader)
+        private async Task Work(string machineid, ChannelReader<(ISender, SocketCommand)> reader)
         {
-            await foreach (var command in reader.ReadAllAsync())
+            await foreach (var (sender, command) in reader.ReadAllAsync())
             {
                 SendResult result;
                 try
                 {
-                    result = await _senders.First(s => s.IsSupported(machineid, command)).Send(machineid, command);
+                    result = await sender.Send(machineid, command);
                 }
                 catch (Exception e)
                 {

@@ -1014,13 +1014,13 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         private async Task<JObject> GetSubscriptionByD2C()
         {
             // The response holds the plan as a JSON string under content, which is parsed a second
-            // time into a JObject. A missing response, a missing key or a null parse all give an
-            // empty JObject, never null.
+            // time into a JObject. A missing response, a missing key or content that is not a JSON
+            // object all give an empty JObject, never null.
             var result = await ConnectHubInfo.GetSubscription(_eventSchedulerInitializer.GetD2CInvokeFunction());
             if (result != null && result.ContainsKey("content"))
             {
                 var subscPlan = JsonParser.ToObject<string>(result["content"]) ?? String.Empty;
-                return JsonConvert.DeserializeObject<JObject>(subscPlan) ?? new();
+                return JsonParser.DeserializeObject<JObject>(subscPlan) ?? new();
             }
             else
             {
@@ -1230,8 +1230,8 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         /// </summary>
         private async Task LoadHubSettings()
         {
-            // Makes sure HubSettingsTable exists, reads every row into the two cached settings,
-            // and creates a row for either setting type that has none.
+            // Makes sure HubSettingsTable exists, reads every row into the cached settings,
+            // and creates a row for each setting type that has none.
             var createResources = new ResourceList();
             var setResources = new ResourceList();
             var resources = new ResourceList();

@@ -62,9 +62,8 @@ namespace CommunityToolkit.Maui.Views
             pending?.TrySetResult(result);
         }
 
-        public Task CloseAsync(object? result = null, CancellationToken token = default)
+        public Task CloseAsync(object? result = null)
         {
-            token.ThrowIfCancellationRequested();
             Close(result);
             return Task.CompletedTask;
         }

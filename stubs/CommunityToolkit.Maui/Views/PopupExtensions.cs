@@ -11,9 +11,9 @@ namespace CommunityToolkit.Maui.Views
             _ = popup.Show(page);
         }
 
-        public static Task<object?> ShowPopupAsync<TPopup>(this Page page, TPopup popup, CancellationToken token = default) where TPopup : Popup
+        public static Task<object?> ShowPopupAsync<TPopup>(this Page page, TPopup popup) where TPopup : Popup
         {
-            return popup.Show(page).WaitAsync(token);
+            return popup.Show(page);
         }
     }
 }

@@ -2,8 +2,8 @@
  * Stands in for a vendor module plug-in (NotificationUtility.dll): a default module (built with the
  * cloud D2C call and the local accessor) that shows the company's cloud notifications. Initialize
  * reads them (D2C Get "notifications"); the notification flag is up while there are any. Its icon
- * is a placeholder PNG. Notifications(argument) is callable through DLLManager.SubModuleInvoke:
- * {"machineid": id} keeps only that printer's notifications, {} gives them all.
+ * is a placeholder PNG. Notifications(argument) is callable through DLLManager.SubModuleInvoke and
+ * gives them all.
  */
 using BrivaVo.Common.Interface;
 using BrivaVo.CommonUtility;
@@ -39,12 +39,8 @@ namespace BrivaVo.NotificationUtility
             Show();
         }
 
-        /// <summary>The notifications kept, those of argument's "machineid" when it names one.</summary>
-        public JToken Notifications(JToken argument)
-        {
-            var machineid = (string?)argument["machineid"];
-            return new JArray(_notifications.Where(n => machineid is null || (string?)n["machineid"] == machineid));
-        }
+        /// <summary>A copy of the notifications kept; DLLManager hands module functions one argument.</summary>
+        public JToken Notifications(JToken argument) => _notifications.DeepClone();
 
         private void Show() => _label.Text = $"{_notifications.Count} notification(s)";
 

@@ -12,8 +12,6 @@ namespace BrivaVo.Common.Interface
         Task<List<ResourceList>> ReadData(string title, ResourceList particular);
         Task<bool> CreateData(string title, ResourceList resourceLists);
         Task<bool> UpdateData(string title, ResourceList particular, ResourceList resourceLists);
-        /// <summary>Sets single keys inside JSON columns of the matching rows.</summary>
-        Task<bool> UpdateData(string title, ResourceList particular, JsonResourceList resourceLists);
         Task<bool> DeleteData(string title, ResourceList particular);
         /// <summary>The table's column titles.</summary>
         Task<ResourceList> GetResourceTitle(string title);

@@ -38,13 +38,12 @@ namespace BrivaVo.ConnectHub3.Core.Dlls.Cloud
         public Task<JObject> D2CInvoke(JObject request) => Invoke("D2C", request);
 
         /// <summary>
-        /// Posts the notification to "notifications" of the "Notification" client (a request that
-        /// names its own endpoint is sent as it is). True when the server accepted it.
+        /// Posts the notification to "notifications" of the "Notification" client. True when the
+        /// server accepted it.
         /// </summary>
         public async Task<bool> NotificationInvoke(JObject notification)
         {
-            var request = notification.ContainsKey("endpoint") ? notification
-                : new JObject { ["endpoint"] = "notifications", ["method"] = "Post", ["param"] = notification };
+            var request = new JObject { ["endpoint"] = "notifications", ["method"] = "Post", ["param"] = notification };
             return (await Invoke("Notification", request))["result"]?.Value<bool>() == true;
         }
 

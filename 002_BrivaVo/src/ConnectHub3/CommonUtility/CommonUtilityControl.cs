@@ -4,7 +4,8 @@
  * caller's arguments). A default module gets the cloud D2C call and the local resource accessor; a
  * sub module gets its printer as well. The app shows GetIconImage/GetMenuString as the module's icon,
  * puts the control itself in its overview pane when HasWindow is true, polls IsExistNotification,
- * hands over the pane's close action and forwards subscription plan changes and sign-ins.
+ * hands over the pane's close action, forwards subscription plan changes and calls Initialize
+ * when settings the module reads have changed.
  */
 using BrivaVo.Common;
 using BrivaVo.Common.Interface;
@@ -98,7 +99,7 @@ namespace BrivaVo.CommonUtility
         }
 
         /// <summary>
-        /// Called again after each sign-in and after settings the module reads have changed.
+        /// Called after settings the module reads have changed (the VersaWorks backup popup).
         /// </summary>
         public virtual Task Initialize()
         {

@@ -80,15 +80,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 		/// <summary>
 		/// Signs in on the sign-in policy's page, shown by the caller's web UI.
 		/// </summary>
-		public async Task<CompanyContext?> SignInInteractivelyAsync(ICustomWebUi webUi)
-		{
-			return ToContext(await _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(SignInPolicy)).WithCustomWebUi(webUi).ExecuteAsync());
-		}
+		public Task<CompanyContext?> SignInInteractivelyAsync(ICustomWebUi webUi) => PolicyFlowAsync(SignInPolicy, webUi);
 
-		public async Task<CompanyContext?> SignUpAsync(ICustomWebUi webUi)
-		{
-			return ToContext(await _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(SignUpPolicy)).WithCustomWebUi(webUi).ExecuteAsync());
-		}
+		public Task<CompanyContext?> SignUpAsync(ICustomWebUi webUi) => PolicyFlowAsync(SignUpPolicy, webUi);
 
 		public async Task<CompanyContext?> SignInSilentlyAsync()
 		{
@@ -101,15 +95,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 			return ToContext(result);
 		}
 
-		public async Task<CompanyContext?> SignUpAsync()
-		{
-			return ToContext(await _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(SignUpPolicy)).ExecuteAsync());
-		}
+		public Task<CompanyContext?> SignUpAsync() => PolicyFlowAsync(SignUpPolicy);
 
-		public async Task<CompanyContext?> ResetPasswordAsync()
-		{
-			return ToContext(await _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(ResetPasswordPolicy)).ExecuteAsync());
-		}
+		public Task<CompanyContext?> ResetPasswordAsync() => PolicyFlowAsync(ResetPasswordPolicy);
 
 		public bool SignUpForMac()
 		{
@@ -173,6 +161,15 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 				Log.logger.Error($"Failed to open the {policy} page : {e.Message}");
 			}
 			return _manager.IsSignIn;
+		}
+
+		/// <summary>
+		/// Runs the policy's pages through MSAL's browser flow, or in the caller's web UI when given.
+		/// </summary>
+		private async Task<CompanyContext?> PolicyFlowAsync(string policy, ICustomWebUi? webUi = null)
+		{
+			var flow = _app.AcquireTokenInteractive(Scopes).WithB2CAuthority(PolicyAuthority(policy));
+			return ToContext(await (webUi == null ? flow : flow.WithCustomWebUi(webUi)).ExecuteAsync());
 		}
 
 		private string PolicyAuthority(string policy)

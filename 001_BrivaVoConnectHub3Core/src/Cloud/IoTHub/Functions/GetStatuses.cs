@@ -29,8 +29,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
             if (null == printer)
                 return Task.FromResult(Reply(FUNCTION_RESULT.NO_PRINTER));
 
-            PrinterParameter? param = _initializer.GetPrinterParameter(printer.MachineID);
-            JObject values = null == param ? new JObject() : ReadParameters(param, JsonParser.ToObject<string>(request?["parameter"]));
+            JObject values = ReadParameters(printer.Parameter, JsonParser.ToObject<string>(request?["parameter"]));
 
             return Task.FromResult(Reply(FUNCTION_RESULT.SUCCEED,
                 ("connectionstatus", printer.ConnectionStatus.ToString()),

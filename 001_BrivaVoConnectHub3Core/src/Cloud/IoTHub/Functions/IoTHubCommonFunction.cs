@@ -21,14 +21,13 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
     public abstract class IoTHubCommonFunction
     {
         /// <summary>
-        /// The "result" codes of the handlers built on Reply. -3 to 0 mean the same as in
+        /// The "result" codes of the handlers built on Reply. -2 to 0 mean the same as in
         /// GetSettings (NOT_SUPPORT_SETTING there is FAILED here).
         /// </summary>
         public enum FUNCTION_RESULT
         {
             TOO_LARGE = -5,
             TIMEOUT = -4,
-            UNKNOWN = -3,
             NO_PRINTER = -2,
             FAILED = -1,
             SUCCEED = 0
@@ -38,7 +37,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         /// How long a forwarded request waits for the model's callback. The hub gives up on a
         /// direct method after 30 seconds by default, so the reply is sent before that.
         /// </summary>
-        public static TimeSpan RequestTimeout { get; set; } = TimeSpan.FromSeconds(25);
+        private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(25);
 
         // NOTE: 128KBを超えると送信できないため、120000バイトまでに収める
         private const int LimitBytes = 120000;
@@ -76,8 +75,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         /// </summary>
         protected static JObject? ReadRequest(MethodRequest methodRequest)
         {
-            string? json = methodRequest.DataAsJson;
-            return string.IsNullOrEmpty(json) ? null : JsonParser.FromObject<JObject>(json);
+            return JsonParser.FromObject<JObject>(methodRequest.DataAsJson);
         }
 
         protected static string? ReadMachineId(JObject? request)
@@ -160,11 +158,10 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         {
             JObject? request = ReadRequest(methodRequest);
             PrinterModel? printer = ReadPrinter(request);
-            PrinterParameter? param = null == printer ? null : _initializer.GetPrinterParameter(printer.MachineID);
-            if (null == printer || null == param)
+            if (null == printer)
                 return Reply(FUNCTION_RESULT.NO_PRINTER);
 
-            JObject values = ReadParameters(param, JsonParser.ToObject<string>(request?["parameter"]));
+            JObject values = ReadParameters(printer.Parameter, JsonParser.ToObject<string>(request?["parameter"]));
             if (!values.HasValues)
                 return Reply(FUNCTION_RESULT.FAILED);
 
@@ -183,11 +180,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         {
             try
             {
-                var d2cInvoke = _initializer.GetD2CInvokeFunction();
-                if (null == d2cInvoke)
-                    return false;
-
-                JObject response = await d2cInvoke(new JObject { { "endpoint", endpoint }, { "method", "Put" }, { "param", param } });
+                JObject response = await _initializer.GetD2CInvokeFunction()(new JObject { { "endpoint", endpoint }, { "method", "Put" }, { "param", param } });
                 return true == JsonParser.ToObject<bool?>(response?["result"]);
             }
             catch (Exception ex)

@@ -455,8 +455,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         {
             get
             {
-                // Created on first read and then reused; the method it wraps runs synchronously
-                // despite its name.
+                // Created on first read and then reused; the method it wraps is async void, so the
+                // search finishes after the command returns.
                 this._checkEtherConnectCommand ??= new DelegateCommand(CheckEthernetPrinterAsync);
                 return this._checkEtherConnectCommand;
             }

@@ -772,8 +772,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             private IconData GetIconData(PrinterConnectStatusEnum status) => this.IconDatas.GetValueOrDefault(status, this.IconDatas[PrinterConnectStatusEnum.Unknown]);
 
             /// <summary>
-            /// Maps each display status to a localized message. A status without an entry throws
-            /// KeyNotFoundException in the constructor and in Model_PropertyChanged.
+            /// Maps each display status to a localized message. A status without an entry gets the
+            /// Unknown message in the constructor and in Model_PropertyChanged.
             /// </summary>
             private Dictionary<PrinterDisplayStatusEnum, string> DisplayStatusMessages = new Dictionary<PrinterDisplayStatusEnum, string>()
             {
@@ -853,8 +853,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     this.PrinterFontSize = 16;
                 }
 
-                // Throws KeyNotFoundException if the model's display status has no entry in
-                // DisplayStatusMessages.
+                // A display status with no entry in DisplayStatusMessages gets the Unknown
+                // message.
                 this.Message = DisplayStatusMessages.GetValueOrDefault(model.DisplayStatus, Properties.Resources.StatusMessageUnknown);
 
                 this.ConnectSettingImage = GetConnectionSettingImage(model.ConnectionSettings);

@@ -562,7 +562,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             _displayAlert.Invoke(string.Empty, Properties.Resources.RegisteredPrinterMsg, "OK");
                             return;
                         }
-                        // A registered printer whose connection setting is not_connected gets its
+                        // A registered printer whose connection setting is Unsupported gets its
                         // machine id prefixed to the unsupported message; any other registered
                         // printer gets the plain registered message, and no candidate is added.
                         if (printer.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
@@ -652,7 +652,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             return;
                         }
                         // Registered printers get the same handling as in the IP search: the
-                        // unsupported message for a not_connected setting, otherwise the
+                        // unsupported message for an Unsupported setting, otherwise the
                         // registered message.
                         if (printer.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                         {
@@ -806,7 +806,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                         {
                             // Any other registered printer already using the target address has
                             // its port cleared and is marked offline unless its status is
-                            // not_connected. This keeps each address on one registered printer,
+                            // NotConnected. This keeps each address on one registered printer,
                             // and the printer being handled is never touched by this loop.
                             if (object.Equals(printerModel_.Value.GetPort(), IPAddress) && (printerModel_.Key != checkedPrinter.Machineid))
                             {
@@ -823,7 +823,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                         {
                             // An already registered machine id is not registered again; only a
                             // changed address is written. The online request is made only when
-                            // SetPort succeeds and the status is not not_connected, and the
+                            // SetPort succeeds and the status is not NotConnected, and the
                             // printer stays in the candidate list.
                             PrinterModel update = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
 
@@ -849,7 +849,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                                 //オンラインにしておく
                                 PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
                                 // A newly registered printer is removed from the candidate list
-                                // and read back from PrinterList. A not_connected setting adds the
+                                // and read back from PrinterList. An Unsupported setting adds the
                                 // unsupported note, but the online request below is still made.
                                 if (printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                                 {
@@ -897,7 +897,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
                             // USB registration passes an empty certificate hash; otherwise it
                             // mirrors the network path, including the online request even when the
-                            // setting is not_connected.
+                            // setting is Unsupported.
                             if (printerModel.ConnectionSettings == PrinterConnectSettingsEnum.Unsupported)
                             {
                                 alertText.Add(checkedPrinter.Machineid + ": " + Properties.Resources.UnsupportedMsg);

@@ -1,9 +1,8 @@
 /*
  * About part of the app settings: binds it to VmAboutSettingsContent (version, copyright, help
- * link), tints the help link while the pointer is over it (as the What's new link does) and
+ * link), tints the help link while the pointer is over it (with the What's new link's colour) and
  * rescales contents when the display density changes.
  */
-using BrivaVo.ConnectHub3.Maui.Utility;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 
 namespace BrivaVo.ConnectHub3.Maui.Views;
@@ -22,10 +21,7 @@ public partial class AboutSettingsContent : ContentView
 
     private void OnHelpLinkPointerEntered(object? sender, PointerEventArgs e)
     {
-        var theme = Application.Current?.UserAppTheme is AppTheme.Light or AppTheme.Dark
-            ? Application.Current.UserAppTheme
-            : Application.Current?.RequestedTheme;
-        _context.HelpLinkBackGroundColor = theme == AppTheme.Light ? Theme.LightContentBackgroundColor : Theme.DarkContentBackgroundColor;
+        _context.HelpLinkBackGroundColor = WhatsNewSettingsContent.GetControlColor();
     }
 
     private void OnHelpLinkPointerExited(object? sender, PointerEventArgs e)

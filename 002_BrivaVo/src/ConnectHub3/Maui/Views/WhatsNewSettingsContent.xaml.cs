@@ -31,7 +31,7 @@ public partial class WhatsNewSettingsContent : ContentView
 	/// decides. Anything other than Light, including having no current Application, gives the dark
 	/// colour.
 	/// </summary>
-	private static object GetControlColor()
+	internal static object GetControlColor()
 	{
 		if (Application.Current?.UserAppTheme == AppTheme.Light)
 		{

@@ -70,9 +70,8 @@ namespace BrivaVo.ConnectHub3.gRPC.GrpcInvoker
 
             public override Task<OpenWindowReply> Open(OpenWindowRequest request, ServerCallContext context)
             {
-                var action = owner.openWindowAction;
-                action?.Invoke();
-                return Task.FromResult(new OpenWindowReply { Handled = action != null });
+                owner.openWindowAction?.Invoke();
+                return Task.FromResult(new OpenWindowReply());
             }
         }
     }

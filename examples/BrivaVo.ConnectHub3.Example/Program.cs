@@ -1,81 +1,70 @@
 /*
- * The program's start on this machine, for README: plays only the MAUI host and starts the stand-ins
- * (AppHost, shared with the tests), then takes the app's own DIContainer through what App.OnStart and
- * the splash page start: the silent sign-in from a saved login, the sign-in popup when there is none,
- * the IoT Hub device and SplashProcess until the main page would open. Then it searches the printer
- * stand-in by its IP address and registers it through the register view's view model, prints the
- * printer list, and stops as the app's window does (FinalizeIoTHub).
+ * The program's start on this machine, for README: plays only the Windows host (AppHost, shared with
+ * the tests: stand-ins, Preferences, dispatcher, browser, the Shell's page making), then starts the
+ * MAUI app as the host does (MauiProgram.CreateMauiApp, the App it registers, its window, Created)
+ * and from there acts as a user: presses sign-in on the welcome page and fills in the popup, lets
+ * the app's own navigation run the splash to the main page, opens the add-device view, searches the
+ * printer stand-in by its IP address, ticks and registers it, and prints the main page's printer list.
+ * The pages the app's navigation reaches and the address its browser opens are printed as they come.
  */
-using System.Net;
-using BrivaVo.Common;
+using BrivaVo.ConnectHub3.Maui;
 using BrivaVo.ConnectHub3.Maui.Models;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using BrivaVo.ConnectHub3.Maui.Views;
+using BrivaVo.ConnectHub3.Maui.Views.Dictionary;
 using BrivaVo.ConnectHub3.Tests;
-using CommunityToolkit.Maui.Views;
-using Microsoft.Azure.Devices;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using System.Resources;
 
 Environment.SetEnvironmentVariable("Logging__LogLevel__Default", "Warning"); // the stand-ins' request log
 await AppHost.Start();
 Console.WriteLine($"Stand-ins: cloud {AppHost.CloudUrl}, sign-in service, printer {AppHost.Printer.Get("machineid")} at {AppHost.Printer.Address}");
 try
 {
-    // App.OnStart: a silent sign-in from the saved login; without one the welcome page's sign-in popup.
-    var account = DIContainer.AccountManagerInstance();
-    if (await account.SignIn(false))
-        Console.WriteLine("Signed in silently from the saved login");
-    else
+    // The host starts the app: its builder, the App it registers, the App's window and its Created (App.OnStart).
+    var app = MauiProgram.CreateMauiApp().Services.GetRequiredService<IApplication>();
+    var window = (Window)app.CreateWindow(null);
+    var shell = (Shell)window.Page!;
+    AppHost.ShowPages(shell);
+    shell.Navigated += (_, _) => Console.WriteLine("Page: " + shell.CurrentPage?.GetType().Name);
+    ((IWindow)window).Created();
+    await Until(() => shell.CurrentPage is not null);
+    Console.WriteLine("Start page: " + shell.CurrentPage.GetType().Name);
+
+    // The welcome page: the sign-in button, and in its popup the mail address, then the password.
+    if (shell.CurrentPage is WelcomePage welcome)
     {
-        Console.WriteLine("No saved login: sign-in popup");
-        var popup = new SigninFlowPopup();
-        var signin = (VmSigninFlowPopup)popup.BindingContext;
-        var closed = new ContentPage().ShowPopupAsync(popup);
-        await Until(() => signin.NextButtonVisible);
+        await Press(welcome, Text("SignIn"));
+        var popup = await Find(() => welcome.GetVisualTreeDescendants().OfType<SigninFlowPopup>().FirstOrDefault());
         popup.FindByName<Entry>("MailAddressEntry").Text = "admin@company.example";
-        await signin.NextButtonCommand.ExecuteAsync(null);
-        await Until(() => signin.PrevButtonEnable);
+        await Press(popup, Text("SigninFlow_Next"));
         popup.FindByName<Entry>("PasswordEntry").Text = "Passw0rd!";
-        await signin.NextButtonCommand.ExecuteAsync(null);
-        if (await closed.WaitAsync(TimeSpan.FromSeconds(20)) is not true) throw new Exception("Sign-in failed: " + signin.MessageText);
+        await Press(popup, Text("SigninFlow_Complete"));
     }
-    var company = (await account.CompanyContext())!;
-    Console.WriteLine($"Signed in: {company.EmailAddress} ({company.CompanyName})");
 
-    // The splash page: its view model starts the IoT Hub device and runs SplashProcess until the main page opens.
-    var scheduler = DIContainer.EventSchedulerInstance();
-    scheduler.PropertyChanged += (_, e) => { if (e.PropertyName == "SplashStage") Console.WriteLine("  splash stage " + scheduler.SplashStage); };
-    var splash = new VmSplashContent();
-    var mainPage = new TaskCompletionSource();
-    void Stopped(string page) { splash.FinishApplication = true; mainPage.TrySetException(new Exception($"Splash stopped at {scheduler.SplashStage}: {page}")); }
-    splash.ShowMainWindow = () => mainPage.TrySetResult();
-    splash.ShowWelcomeWindow = () => Stopped("welcome page");
-    splash.ShowCheckNetworkWindow = () => Stopped("network alert");
-    splash.ShowCheckNetworkSlowWarnigWindow = () => Stopped("slow network alert");
-    splash.ShowCertificateWarnigWindow = () => Stopped("certificate warning");
-    splash.Initialize();
-    await mainPage.Task.WaitAsync(TimeSpan.FromSeconds(20));
-    Console.WriteLine("Main page would open");
-    await Until(() => InMemoryHub.Devices.Count > 0);
-    Console.WriteLine("IoT Hub device: " + InMemoryHub.Devices.Keys.First());
+    // The app's navigation runs the splash page to the main page.
+    var main = await Find(() => shell.CurrentPage as MainPage, seconds: 60);
+    var list = (VmMainPage)main.BindingContext;
 
-    // The register view: search by IP address, tick the found printer, register it.
-    var register = new VmRegisterPrinterView(() => { }, (_, message, _) => Console.WriteLine("  alert: " + message));
-    register.NetworkRadioBtn = true;
-    register.IPAddress = AppHost.Printer.Address;
-    await register.SearchPrinterByIPCommand.ExecuteAsync(null);
-    foreach (var found in register.CandidatePrinterList)
-    {
-        Console.WriteLine($"Found {found.Machineid} (version {found.Version}, plug-in {found.Dllname}, TLS {found.IsTLS}) at {found.IPaddress}");
-        found.IsCheck = true;
-    }
-    await register.RegisterPrinterCommand.ExecuteAsync(null);
+    // The main page's add-device button, then in its view: by IP address, the address, search, tick, register.
+    await Press(main, Text("RegisterDevice"));
+    var register = await Find(() => main.GetVisualTreeDescendants().OfType<RegisterPrinterView>().FirstOrDefault());
+    register.GetVisualTreeDescendants().OfType<RadioButton>().Single(b => Equals(b.Content, Text("RegisterPrinterView_RegisterByIPAddress"))).IsChecked = true;
+    register.GetVisualTreeDescendants().OfType<IPAddressInputForm>().Single().IPAddress = AppHost.Printer.Address;
+    await Press(register, Text("Confirm"));
+    var found = await Find(() => register.GetVisualTreeDescendants().OfType<CheckBox>().FirstOrDefault(b => b.IsEnabled));
+    found.IsChecked = true;
+    await Press(register, Text("Register"));
 
-    var printers = DIContainer.PrinterCommanderInstance().PrinterList;
-    await Until(() => printers.Count > 0 && printers.Values.All(p => p.ConnectionStatus == PrinterConnectStatusEnum.Ready));
-    Console.WriteLine("Printers:");
-    foreach (var printer in printers.Values)
-        Console.WriteLine($"  {printer.MachineID} at {printer.GetPort()}: connect setting {printer.ConnectionSettings}, status {printer.ConnectionStatus}, display {printer.DisplayStatus}");
+    // The main page's list view: pinned printers, then the others.
+    var printers = () => list.PrinterListForShowingPinned.Concat(list.PrinterListForShowing).ToList();
+    await Until(() => printers().Count > 0 && printers().All(p => p.PrinterStatus == Text("StatusMessageStandby")), seconds: 60);
+    Console.WriteLine("Main page's printers:");
+    foreach (var printer in printers())
+        Console.WriteLine($"  {printer.DisplayName}: {printer.PrinterStatus}, {printer.IpAddress}");
+    // Closing the window: the host's Destroying (MauiProgram's Windows lifecycle) finalizes the IoT Hub device.
     await DIContainer.IoTHubDevicesInstance().FinalizeIoTHub();
 }
 finally
@@ -84,8 +73,22 @@ finally
     Console.WriteLine("Stand-ins stopped; the app's data and log are in " + AppHost.DataFolder);
 }
 
-static async Task Until(Func<bool> done)
+// A user's click on the button with that text, once it is shown and enabled.
+static async Task Press(Element view, string text) =>
+    ((IButtonController)await Find(() => view.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsEnabled && b.IsVisible))).SendClicked();
+
+// The app's text for the key, in the language the app chose.
+static string Text(string key) =>
+    new ResourceManager("BrivaVo.ConnectHub3.Maui.Properties.Resources", typeof(MauiProgram).Assembly).GetString(key)!;
+
+static async Task<T> Find<T>(Func<T> find, int seconds = 20) where T : class
 {
-    for (int i = 0; i < 200 && !done(); i++) await Task.Delay(100);
+    await Until(() => find() is not null, seconds);
+    return find();
+}
+
+static async Task Until(Func<bool> done, int seconds = 20)
+{
+    for (int i = 0; i < seconds * 10 && !done(); i++) await Task.Delay(100);
     if (!done()) throw new TimeoutException();
 }

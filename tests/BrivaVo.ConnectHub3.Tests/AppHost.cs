@@ -3,12 +3,17 @@
  * has no platform, so an in-memory Preferences store, a dispatcher and a main thread are handed to
  * MAUI here, and the stand-ins of stubs/ are started on 127.0.0.1 with the settings pointing the
  * app at them. Local data goes to a fresh folder (XDG_DATA_HOME). Everything starts once per run.
+ * The rest of the host's part: a named culture where the machine has none (Windows always gives
+ * one), a browser and launcher that print the address they are given, and the platform renderer's
+ * making of the page of a Shell's selected ShellContent (ShowPages).
  * The example (examples/BrivaVo.ConnectHub3.Example) compiles this file too; Stop is its end.
  */
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Reflection;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
 
@@ -55,7 +60,10 @@ namespace BrivaVo.ConnectHub3.Tests
             services.Add(signin);
             Environment.SetEnvironmentVariable("BRIVAVO_B2C_AUTHORITY", signin.Urls.First() + "/tfp/brivavo.example/B2C_1_ropc");
 
+            if (CultureInfo.CurrentCulture.Name.Length == 0) CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
             typeof(Preferences).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new MemoryPreferences()]);
+            typeof(Browser).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new PrintingBrowser()]);
+            typeof(Launcher).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new PrintingBrowser()]);
             DispatcherProvider.SetCurrent(new InlineDispatcher());
             IPlatformApplication.Current = new PlatformApplication();
             typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
@@ -67,6 +75,33 @@ namespace BrivaVo.ConnectHub3.Tests
         {
             if (printer.IsValueCreated) services.Add(printer.Value);
             foreach (var service in services) await service.DisposeAsync();
+        }
+
+        /// <summary>
+        /// The platform renderer's part for a Shell: makes the page of the selected ShellContent (kept
+        /// in its ContentCache, which Shell.CurrentPage reads) now and whenever CurrentItem changes.
+        /// </summary>
+        public static void ShowPages(Shell shell)
+        {
+            var cache = typeof(ShellContent).GetProperty("ContentCache", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            void Show()
+            {
+                if (shell.CurrentItem?.CurrentItem?.CurrentItem is ShellContent content && cache.GetValue(content) is null)
+                    cache.SetValue(content, content.ContentTemplate.CreateContent());
+            }
+            shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Shell.CurrentItem)) Show(); };
+            Show();
+        }
+
+        /// <summary>The OS browser and launcher: print the address they are given.</summary>
+        private class PrintingBrowser : IBrowser, ILauncher
+        {
+            public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => Print(uri);
+            public Task<bool> OpenAsync(Uri uri) => Print(uri);
+            public Task<bool> OpenAsync(OpenFileRequest request) => Print(new Uri(request.File.FullPath));
+            public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+            public Task<bool> TryOpenAsync(Uri uri) => Print(uri);
+            private static Task<bool> Print(Uri uri) { Console.WriteLine("Browser opens " + uri); return Task.FromResult(true); }
         }
 
         /// <summary>The app's service container, where the main page looks up its tray service: nothing registered.</summary>

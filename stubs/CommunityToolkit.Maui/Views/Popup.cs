@@ -1,7 +1,7 @@
 /*
  * Stands in for CommunityToolkit.Maui: the popup element. Its Content is a logical child, so the
  * content inherits the popup's BindingContext. Plain net10.0 MAUI draws nothing, so showing a
- * popup means attaching it to its page (Parent) until Close/CloseAsync detaches it and completes
+ * popup means attaching it to its page as a logical child until Close/CloseAsync detaches it and completes
  * the pending ShowPopupAsync task with the given result.
  */
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Views")]
@@ -50,7 +50,7 @@ namespace CommunityToolkit.Maui.Views
                 throw new InvalidOperationException("The popup is already shown.");
             }
             result = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Parent = page;
+            page.AddLogicalChild(this);
             return result.Task;
         }
 
@@ -58,7 +58,7 @@ namespace CommunityToolkit.Maui.Views
         {
             var pending = this.result;
             this.result = null;
-            Parent = null;
+            (Parent as Element)?.RemoveLogicalChild(this);
             pending?.TrySetResult(result);
         }
 

@@ -3,7 +3,8 @@
  * DIContainer against the stand-ins (cloud, sign-in, the printer on 127.0.0.1 and its plug-ins):
  * the splash to the welcome page when signed out and to the main page when signed in; on the main
  * page the printer list and its search, pin and unpin, registration by a search at the typed
- * address and by the automatic search, a printer's settings (connection check, certificate trust,
+ * address and by the automatic search, the scheduler's search registering what it finds while
+ * automatic registration is on, a printer's settings (connection check, certificate trust,
  * deletion), the certificate confirmation popup (trust and read again, or disconnect until
  * unregistered) and sign-out. Plain net10.0 MAUI has no Shell navigation: the page switches the
  * views ask for are recorded.
@@ -257,6 +258,35 @@ namespace BrivaVo.ConnectHub3.Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("BRIVAVO_PRINTER_ADDRESSES", null);
+                AppHost.Printer.Set("machineid", standIn);
+                await Commander.UnRegisterPrinter(id);
+            }
+        }
+
+        [Fact]
+        public async Task The_schedulers_search_registers_and_connects_a_found_printer_only_while_automatic_registration_is_on()
+        {
+            await startUp.Value;
+            var scheduler = DIContainer.EventSchedulerInstance();
+            // One pass of the scheduler's minute loop (PeriodicPrinterCheck), as the start-up left it.
+            var search = () => (Task)typeof(EventScheduler).GetMethod("ExecutemDNSCheck", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scheduler, null)!;
+            string id = NewId(), standIn = AppHost.Printer.Get("machineid");
+            AppHost.Printer.Set("machineid", id);
+            Environment.SetEnvironmentVariable("BRIVAVO_PRINTER_ADDRESSES", "127.0.0.1");
+            try
+            {
+                await search();
+                Assert.False(Commander.PrinterList.ContainsKey(id));
+
+                scheduler.IsAutoRegisterEnable = true;
+                await search();
+                Assert.Equal(PrinterConnectSettingsEnum.Connect, Commander.PrinterList[id].ConnectionSettings);
+                Assert.Equal(AppHost.Printer.Certificate.GetCertHashString(), await Stored(id, "TLSCertHash"));
+            }
+            finally
+            {
+                scheduler.IsAutoRegisterEnable = false;
                 Environment.SetEnvironmentVariable("BRIVAVO_PRINTER_ADDRESSES", null);
                 AppHost.Printer.Set("machineid", standIn);
                 await Commander.UnRegisterPrinter(id);

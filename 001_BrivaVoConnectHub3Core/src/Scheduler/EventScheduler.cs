@@ -732,7 +732,8 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         }
 
         /// <summary>
-        /// Matches the printers found on the network against the registered ones by address. It
+        /// Matches the printers found on the network against the registered ones by address, and
+        /// registers and connects the unregistered ones while IsAutoRegisterEnable is on. It
         /// does nothing until PRINTER_SEARCH has resolved both reflection types.
         /// </summary>
         private async Task ExecutemDNSCheck()
@@ -774,8 +775,8 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
 
                         // The reconcile below runs when the machine ID is not registered yet, or
                         // when SetPort on the registered printer returns true. Because the check
-                        // short-circuits, SetPort is never called for unregistered machines, and
-                        // those machines are not added here; only conflicting entries are changed.
+                        // short-circuits, SetPort is never called for unregistered machines; those
+                        // are added here only while IsAutoRegisterEnable is on.
                         var ipAddress = printerInfoType.InvokeMember("Address", BindingFlags.GetProperty,
                                                              null, printerInfo, null) as IPAddress ?? throw new NotImplementedException();
                         if (!(printerInfoType.InvokeMember(DLLNAME_COLUMN, BindingFlags.GetProperty, null, printerInfo, null) is string))
@@ -786,6 +787,18 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                         // 未登録の机、またはポート更新要求が通った時
                         if (!commander.PrinterList.TryGetValue(machineid, out var printer) || printer.SetPort(ipAddress))
                         {
+                            // 自動登録が有効な時は未登録の机を見つけた内容(証明書ハッシュ含む)で登録して接続する
+                            if (printer == null && IsAutoRegisterEnable)
+                            {
+                                var version = (string)printerInfoType.InvokeMember(VERSION_COLUMN, BindingFlags.GetProperty, null, printerInfo, null)!;
+                                var dllName = (string)printerInfoType.InvokeMember(DLLNAME_COLUMN, BindingFlags.GetProperty, null, printerInfo, null)!;
+                                var certHash = printerInfoType.InvokeMember("CertHash", BindingFlags.GetProperty, null, printerInfo, null) as string ?? string.Empty;
+                                if (await commander.RegisterPrinter(machineid, version, ipAddress, dllName, certHash))
+                                {
+                                    await commander.RequestChangePrinterConnectSetting(commander.PrinterList[machineid], PrinterConnectSettingsEnum.Connect, true);
+                                }
+                            }
+
                             // 机IDが登録済みの机と異なる且つ同一IPの机が他に登録されていたらIPを偽装として無効にする
                             foreach (var devPrinter in commander.PrinterList)   // 　プリンタリストの検査
                             {

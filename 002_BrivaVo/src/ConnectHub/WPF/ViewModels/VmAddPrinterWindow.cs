@@ -702,6 +702,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // any null among them becomes an empty string below.
             var found = await DIContainer.DLLManagerInstance().EVLEBEXSearch(searchAddr);
             string? machineid = (string?)found["machineid"], version = (string?)found["version"], dllname = (string?)found["dllname"];
+            // The certificate hash the search read, stored at registration for the TLS check.
+            this._selectedCertHash = (string?)found["certhash"] ?? string.Empty;
             if ( (bool?)found["result"] != true )
             {
                 ShowMessageBox?.Invoke(Resources.PrinterNotFoundCheckConnection, Resources.PrinterRegistration, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -811,6 +813,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 RaisePropertyChanged(nameof(this.SelectedPrinterVersion));
             }
         }
+
+        private string _selectedCertHash = string.Empty;
 
         private string _selectedDllName = string.Empty;
         public string SelectedDllName
@@ -1025,7 +1029,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     {
                         // New machine ID: the commander registers it with the IP address as its
                         // port, and on success the model is read back by that machine ID key.
-                        if ( await DIContainer.PrinterCommanderInstance().RegisterPrinter(this.SelectedPrinterName, this.SelectedPrinterVersion, address, this.SelectedDllName) == true )
+                        if ( await DIContainer.PrinterCommanderInstance().RegisterPrinter(this.SelectedPrinterName, this.SelectedPrinterVersion, address, this.SelectedDllName, this._selectedCertHash) == true )
                         {
                             _ = this._printerList.Remove(this.addMessagePrinterItem);
                             PrinterModel printerModel = DIContainer.PrinterCommanderInstance().PrinterList[this.SelectedPrinterName];

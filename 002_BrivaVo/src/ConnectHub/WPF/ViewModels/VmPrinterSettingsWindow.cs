@@ -98,6 +98,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         private string _selectedDllName = string.Empty;
 
         /// <summary>
+        /// 検索で読んだ選択中のプリンタの証明書ハッシュです。
+        /// </summary>
+        private string _selectedCertHash = string.Empty;
+
+        /// <summary>
         /// プリンタ接続設定のオブジェクトコレクションです。
         /// </summary>
         private ObservableCollection<StatusItem> _settingList = new();
@@ -445,6 +450,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // below. A null output is stored as an empty string.
             var found = await DIContainer.DLLManagerInstance().EVLEBEXSearch(ipAddress);
             string? name = (string?)found["machineid"], version = (string?)found["version"], dllName = (string?)found["dllname"];
+            // The certificate hash the search read, stored at registration for the TLS check.
+            this._selectedCertHash = (string?)found["certhash"] ?? string.Empty;
             if ((bool?)found["result"] != true)
             {
                 this.SelectedPrinterName = Resources.PrinterNotFound;
@@ -871,7 +878,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     // On success, the placeholder row is removed from the list directly rather
                     // than through RemoveAction. The new model is then fetched by name, set to
                     // Registered, and the list is rebuilt.
-                    if (await DIContainer.PrinterCommanderInstance().RegisterPrinter(this.SelectedPrinterName, this.SelectedPrinterVersion, ipAddress, this.SelectedDllName))
+                    if (await DIContainer.PrinterCommanderInstance().RegisterPrinter(this.SelectedPrinterName, this.SelectedPrinterVersion, ipAddress, this.SelectedDllName, this._selectedCertHash))
                     {
                         this._printerList.Remove(this.addMessagePrinterItem);
 

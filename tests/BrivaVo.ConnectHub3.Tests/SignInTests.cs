@@ -3,10 +3,13 @@
  * stand-in, driven through the MAUI sign-in popup where the user goes through it: a right password
  * signs in and saves the login encrypted, a wrong one or a mail address the popup refuses leaves the
  * user signed out with the popup's message; a new start signs in silently from the saved login; the
- * company context and access token come from the signed-in token; sign-out clears the saved login.
+ * company context and access token come from the signed-in token; sign-out clears the saved login;
+ * sign-up on the service's own page (the WPF app's embedded browser, played here) signs in as the new
+ * user, and a mail address already known is refused there.
  * Every test ends signed out.
  */
 using System.Text;
+using System.Text.RegularExpressions;
 using BrivaVo.Common.Interface;
 using BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions;
 using BrivaVo.ConnectHub3.Core.Security;
@@ -15,6 +18,8 @@ using BrivaVo.ConnectHub3.Maui.Models.Initializer;
 using BrivaVo.ConnectHub3.Maui.ViewModels;
 using BrivaVo.ConnectHub3.Maui.Views;
 using CommunityToolkit.Maui.Views;
+using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Extensibility;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -54,6 +59,52 @@ namespace BrivaVo.ConnectHub3.Tests
                 Popup.FindByName<Entry>("PasswordEntry").Text = password;
                 await Vm.NextButtonCommand.ExecuteAsync(null);
                 await Until(() => Vm.PrevButtonEnable || Closed.IsCompleted);
+            }
+        }
+
+        /// <summary>
+        /// Plays the browser MSAL hands the service's pages to: gets the page at the authorize address,
+        /// fills in its form's fields and posts them there, and returns the redirect it is given; a page
+        /// shown again is kept and the window closed, as a user would.
+        /// </summary>
+        private sealed class Browser(Dictionary<string, string> fields) : ICustomWebUi
+        {
+            private static readonly HttpClient client = new(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+            public string Page = "";
+
+            public async Task<Uri> AcquireAuthorizationCodeAsync(Uri authorizationUri, Uri redirectUri, CancellationToken cancellationToken)
+            {
+                string form = await client.GetStringAsync(authorizationUri, cancellationToken);
+                var names = Regex.Matches(form, "<input [^>]*name=\"(\\w+)\"").Select(m => m.Groups[1].Value);
+                var answer = await client.PostAsync(authorizationUri, new FormUrlEncodedContent(names.ToDictionary(n => n, n => fields[n])), cancellationToken);
+                if (answer.Headers.Location is Uri location) return location;
+                Page = await answer.Content.ReadAsStringAsync(cancellationToken);
+                throw new MsalClientException("authentication_canceled", "The user closed the window.");
+            }
+        }
+
+        [Fact]
+        public async Task Sign_up_on_the_services_page_signs_in_as_the_new_user_with_its_company_and_a_known_mail_is_refused()
+        {
+            await AppHost.Start();
+            var manager = DIContainer.AccountManagerInstance();
+            string mail = $"new-{Guid.NewGuid():N}@company.example";
+            var fields = new Dictionary<string, string> { ["email"] = mail, ["password"] = "N3w-Passw0rd", ["company"] = "New Company" };
+            try
+            {
+                Assert.True(await manager.SignUp(new Browser(fields)));
+                var context = (await manager.CompanyContext())!;
+                Assert.Equal((true, mail, "New Company"), (context.IsSignin, context.EmailAddress, context.CompanyName));
+                await manager.SignOut();
+
+                var again = new Browser(fields);
+                Assert.False(await manager.SignUp(again));
+                Assert.Contains("already exists", again.Page);
+                Assert.False(manager.IsSignIn);
+            }
+            finally
+            {
+                await manager.SignOut();
             }
         }
 

@@ -14,6 +14,7 @@ using BrivaVo.ConnectHub3.Core.Cloud.API;
 using BrivaVo.ConnectHub3.Core.Commander;
 using BrivaVo.ConnectHub3.Core.Communications;
 using BrivaVo.ConnectHub3.Maui.Models;
+using BrivaVo.CommonUtility;
 using Microsoft.Azure.Devices;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -223,17 +224,24 @@ namespace BrivaVo.ConnectHub3.Tests
         }
 
         [Fact]
-        public async Task A_module_function_called_without_an_argument_gets_an_empty_object()
+        public async Task A_module_function_gets_the_requests_argument_and_an_empty_object_without_one()
         {
             await AppHost.Start();
             var dllManager = DIContainer.DLLManagerInstance();
+            var cloud = DIContainer.CloudUploaderInstance();
             Assert.True(await dllManager.UpdateDlls(["NotificationUtility.dll"]));
-            Assert.NotNull(await dllManager.CreateDefaultModuleControl("NotificationUtility.dll",
-                [new Func<JObject, Task<JObject>>(DIContainer.CloudUploaderInstance().D2CInvoke), DIContainer.SQLiteAccessorInstance()]));
+            var module = (CommonUtilityControl)(await dllManager.CreateDefaultModuleControl("NotificationUtility.dll",
+                [new Func<JObject, Task<JObject>>(cloud.D2CInvoke), DIContainer.SQLiteAccessorInstance()]))!;
+            Assert.True(await cloud.NotificationInvoke(new JObject { ["message"] = "first" }));
+            Assert.True(await cloud.NotificationInvoke(new JObject { ["message"] = "second" }));
+            await module.Initialize();
 
-            var reply = await dllManager.SubModuleInvoke(new JObject { ["dll"] = "NotificationUtility.dll", ["function"] = "Notifications" });
-            Assert.True((bool)reply["result"]);
-            Assert.IsType<JArray>(reply["body"]);
+            var all = await dllManager.SubModuleInvoke(new JObject { ["dll"] = "NotificationUtility.dll", ["function"] = "Notifications" });
+            Assert.True((bool)all["result"], all.ToString());
+            Assert.Equal(["first", "second"], all["body"]!.Select(n => (string)n["message"]).TakeLast(2));
+
+            var newest = await dllManager.SubModuleInvoke(new JObject { ["dll"] = "NotificationUtility.dll", ["function"] = "Notifications", ["argument"] = new JObject { ["count"] = 1 } });
+            Assert.Equal("second", (string)Assert.Single((JArray)newest["body"]!)["message"]);
         }
     }
 }

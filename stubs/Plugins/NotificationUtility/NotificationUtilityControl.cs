@@ -3,7 +3,7 @@
  * cloud D2C call and the local accessor) that shows the company's cloud notifications. Initialize
  * reads them (D2C Get "notifications"); the notification flag is up while there are any. Its icon
  * is a placeholder PNG. Notifications(argument) is callable through DLLManager.SubModuleInvoke and
- * gives them all.
+ * gives them all, or the newest {"count": n}.
  */
 using BrivaVo.Common.Interface;
 using BrivaVo.CommonUtility;
@@ -39,8 +39,12 @@ namespace BrivaVo.NotificationUtility
             Show();
         }
 
-        /// <summary>A copy of the notifications kept; DLLManager hands module functions one argument.</summary>
-        public JToken Notifications(JToken argument) => _notifications.DeepClone();
+        /// <summary>
+        /// A copy of the notifications kept: the newest "count" of them when the argument gives one,
+        /// all for an empty object (DLLManager hands module functions an object).
+        /// </summary>
+        public JToken Notifications(JToken argument) =>
+            argument["count"] is JToken count ? new JArray(_notifications.TakeLast(count.Value<int>()).Select(n => n.DeepClone())) : _notifications.DeepClone();
 
         private void Show() => _label.Text = $"{_notifications.Count} notification(s)";
 

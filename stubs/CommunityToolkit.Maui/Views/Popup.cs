@@ -1,8 +1,8 @@
 /*
  * Stands in for CommunityToolkit.Maui: the popup element. Its Content is a logical child, so the
  * content inherits the popup's BindingContext. Plain net10.0 MAUI draws nothing, so showing a
- * popup means attaching it to its page as a logical child until Close/CloseAsync detaches it and completes
- * the pending ShowPopupAsync task with the given result.
+ * popup means making it a logical child of its page until Close/CloseAsync detaches it and
+ * completes the pending ShowPopupAsync task with the given result.
  */
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Views")]
 

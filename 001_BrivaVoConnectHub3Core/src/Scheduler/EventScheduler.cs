@@ -768,7 +768,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                     // Results without a machine ID are skipped.
                     if (!string.IsNullOrEmpty(machineid))   // 机IDが取得できた時
                     {
-                        if (!(printerInfoType.InvokeMember(VERSION_COLUMN, BindingFlags.GetProperty, null, printerInfo, null) is string))
+                        if (!(printerInfoType.InvokeMember(VERSION_COLUMN, BindingFlags.GetProperty, null, printerInfo, null) is string version))
                         {
                             throw new NotImplementedException();
                         }
@@ -779,7 +779,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                         // are added here only while IsAutoRegisterEnable is on.
                         var ipAddress = printerInfoType.InvokeMember("Address", BindingFlags.GetProperty,
                                                              null, printerInfo, null) as IPAddress ?? throw new NotImplementedException();
-                        if (!(printerInfoType.InvokeMember(DLLNAME_COLUMN, BindingFlags.GetProperty, null, printerInfo, null) is string))
+                        if (!(printerInfoType.InvokeMember(DLLNAME_COLUMN, BindingFlags.GetProperty, null, printerInfo, null) is string dllName))
                         {
                             throw new NotImplementedException();
                         }
@@ -790,8 +790,6 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                             // 自動登録が有効な時は未登録の机を見つけた内容(証明書ハッシュ含む)で登録して接続する
                             if (printer == null && IsAutoRegisterEnable)
                             {
-                                var version = (string)printerInfoType.InvokeMember(VERSION_COLUMN, BindingFlags.GetProperty, null, printerInfo, null)!;
-                                var dllName = (string)printerInfoType.InvokeMember(DLLNAME_COLUMN, BindingFlags.GetProperty, null, printerInfo, null)!;
                                 var certHash = printerInfoType.InvokeMember("CertHash", BindingFlags.GetProperty, null, printerInfo, null) as string ?? string.Empty;
                                 if (await commander.RegisterPrinter(machineid, version, ipAddress, dllName, certHash))
                                 {

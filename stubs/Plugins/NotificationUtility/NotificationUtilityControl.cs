@@ -3,11 +3,21 @@
  * cloud D2C call and the local accessor) that shows the company's cloud notifications. Initialize
  * reads them (D2C Get "notifications"); the notification flag is up while there are any. Its icon
  * is a placeholder PNG. Notifications(argument) is callable through DLLManager.SubModuleInvoke and
- * gives them all, or the newest {"count": n}.
+ * gives them all, or the newest {"count": n}. Built twice from this file: against the MAUI base
+ * (NotificationUtility.csproj) and, with WPF defined, against the WPF app's base
+ * (NotificationUtility.Wpf.csproj), where the icon is a CommonUtilityIconControl and the control
+ * reads the notifications itself when it is built, since that app calls no Initialize.
  */
 using BrivaVo.Common.Interface;
 using BrivaVo.CommonUtility;
+#if WPF
+using System.IO;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using Label = System.Windows.Controls.TextBlock;
+#else
 using Microsoft.Maui.Controls;
+#endif
 using Newtonsoft.Json.Linq;
 
 namespace BrivaVo.NotificationUtility
@@ -23,8 +33,17 @@ namespace BrivaVo.NotificationUtility
         {
             Content = _label;
             Show();
+#if WPF
+            _ = Initialize();
+#endif
         }
 
+#if WPF
+        public override CommonUtilityIconControl GetIconControl() =>
+            new CommonUtilityIconControl { Content = new Image { Source = BitmapFrame.Create(new MemoryStream(Icon)) } };
+
+        public async Task Initialize()
+#else
         public override byte[] GetIconImage() => Icon;
 
         public override string GetMenuString() => "Notifications";
@@ -32,6 +51,7 @@ namespace BrivaVo.NotificationUtility
         public override bool IsExistNotification() => _notifications.Count > 0;
 
         public override async Task Initialize()
+#endif
         {
             var reply = await D2CInvoke(new JObject { ["endpoint"] = "notifications", ["method"] = "Get", ["param"] = new JObject() });
             if (reply["result"]?.Value<bool>() == true && JToken.Parse(reply["content"]?.ToString() ?? "[]") is JArray list)

@@ -5,8 +5,9 @@
  * ShowLicenseWindow opens a modal LicenseWindow and, if the user is signed in once it returns and
  * CompletedSignup has not already done so, closes both windows and reports the same way.
  * CloseLicenseWindow closes only the licence window; closing this window closes that one too.
- * A Win32 hook catches Alt+F4, closes both windows and reports true, while CompletedSignup reports
- * false.
+ * A close the user makes (the title bar's ×, or Alt+F4, which a Win32 hook catches) closes both
+ * windows and reports true, while CompletedSignup reports false. Each path clears the callback
+ * before it closes the window, so a close reports once.
  */
 using System;
 using System.ComponentModel;
@@ -50,6 +51,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
             ViewModel.CloseWindow += async () =>
             {
                 // WelcomeWindowでの終了と判断するのはサインイン後であるため、サインインの状態をここでチェックする
+                WelcomeWindowClosed = null;
                 Close();
                 var callback = welcomeWindowClosed;
                 if (callback != null)
@@ -71,6 +73,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 // already closed this window and called back, so that is not done twice.
                 if (IsVisible && await ViewModel.IsSignIn())
                 {
+                    WelcomeWindowClosed = null;
                     Close();
                     LicenseWindow.Close();
                     var callback = welcomeWindowClosed;
@@ -98,11 +101,23 @@ namespace BrivaVo.ConnectHub.WPF.Views
             LicenseWindow?.Close();
         }
 
+        /// <summary>
+        /// A close that no other path has reported is the user's (×, or Alt+F4): it reports true.
+        /// </summary>
+        private void Window_Closed(object? sender, EventArgs e)
+        {
+            var callback = WelcomeWindowClosed;
+            WelcomeWindowClosed = null;
+            callback?.Invoke(true);
+        }
+
         private void CompletedSignup()
         {
+            var callback = WelcomeWindowClosed;
+            WelcomeWindowClosed = null;
             Close();
             LicenseWindow.Close();
-            WelcomeWindowClosed?.Invoke(false);
+            callback?.Invoke(false);
         }
 
         /// <summary>
@@ -120,12 +135,10 @@ namespace BrivaVo.ConnectHub.WPF.Views
             // Alt + F4をキャンセル
             if (msg == WM_SYSKEYDOWN && wParam.ToInt32() == VK_F4)
             {
-                // Marking the message handled stops the default Alt+F4 processing, so only the
-                // closes and the callback below take effect.
+                // Marking the message handled stops the default Alt+F4 processing; Window_Closing
+                // closes the licence window and Window_Closed reports true.
                 handled = true;
                 Close();
-                LicenseWindow?.Close();
-                WelcomeWindowClosed?.Invoke(true);
             }
             return IntPtr.Zero;
         }

@@ -135,7 +135,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
             List<NicknameClass> nickList = new List<NicknameClass>();
 
             // A missing or null result counts as false, so an empty list is returned.
-            if(Convert.ToBoolean(JsonParser.ToObject<bool?>(response["result"])))
+            if(response != null && Convert.ToBoolean(JsonParser.ToObject<bool?>(response["result"])))
             {
                 var nicknames = JsonParser.FromObject<JArray?>(JsonParser.ToObject<string?>(response["content"]));
                 if (nicknames != null)

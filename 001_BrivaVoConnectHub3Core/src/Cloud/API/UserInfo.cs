@@ -25,7 +25,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
             // The result flag is not read. Missing content is replaced by "{}", and a null
             // deserialization by a new JObject, so callers always get a non-null object that may
             // be empty.
-            return JsonParser.DeserializeObject<JObject>(JsonParser.ToObject<string?>(response["content"]) ?? "{}",false) ?? new JObject();
+            return JsonParser.DeserializeObject<JObject>(JsonParser.ToObject<string?>(response?["content"]) ?? "{}",false) ?? new JObject();
         }
     }
 }

@@ -28,7 +28,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
 
             JObject response = await (d2cInvoker?.Invoke(param) ?? System.Threading.Tasks.Task.FromResult(new JObject()));
 
-            if (response.HasValues && response.ContainsKey("result"))
+            if (response != null && response.HasValues && response.ContainsKey("result"))
             {
                 var result = JsonParser.ToObject<bool?>(response["result"]);
                 if (result != null)

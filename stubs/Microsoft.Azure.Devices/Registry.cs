@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Azure.Devices
 {
-    public class RegistryManager
+    public class RegistryManager : IDisposable
     {
         public static RegistryManager CreateFromConnectionString(string connectionString) => new RegistryManager();
 
@@ -23,6 +23,9 @@ namespace Microsoft.Azure.Devices
             InMemoryHub.RemoveDevice(deviceId);
             return Task.CompletedTask;
         }
+
+        /// <summary>Nothing to release: the devices live in the process-wide InMemoryHub.</summary>
+        public void Dispose() { }
     }
 
     public class Device

@@ -52,8 +52,8 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
 
         /// <summary>
         /// Raised by the sign-in and printer-list handlers and by the hourly check. It is cleared
-        /// only after a successful update in PeriodicUpdate, so a failed update is retried on the
-        /// next one-minute tick.
+        /// before each update in PeriodicUpdate and raised again if the update fails, so a failed
+        /// update is retried on the next one-minute tick.
         /// </summary>
         private bool IsNeedUpdateDeviceTwin;
         private const string TABLE_NAME = "VWSettingTable";
@@ -231,7 +231,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
         public async Task FinalizeIoTHub()
         {
             if (_registryManager != null && !string.IsNullOrEmpty(PCDeviceID))
-                await _registryManager.RemoveDeviceAsync(PCDeviceID);
+            {
+                try
+                {
+                    await _registryManager.RemoveDeviceAsync(PCDeviceID);
+                }
+                catch (Exception ex)
+                {
+                    Log.logger.Info($"RemoveDevice failed : {ex.Message}");
+                }
+            }
 
             if (deviceClient != null)
             {
@@ -244,6 +253,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
             PCDeviceID = string.Empty;
             IsNeedUpdateDeviceTwin = false;
             Machines.Clear();
+            _registryManager?.Dispose();
             _registryManager = null;
 
             _accountManager.RemoveSignInChangedNotification(SignInChangedNotificationHandler);
@@ -378,11 +388,15 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                 
                 if (IsNeedUpdateDeviceTwin)
                 {
+                    IsNeedUpdateDeviceTwin = false;
                     var result = await UpdateDeviceTwinAsync();
                     if (result)
                     {
                         current = DateTimeOffset.Now;
-                        IsNeedUpdateDeviceTwin = false;
+                    }
+                    else
+                    {
+                        IsNeedUpdateDeviceTwin = true;
                     }
                 }
 

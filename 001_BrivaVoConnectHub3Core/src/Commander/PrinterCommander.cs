@@ -160,9 +160,10 @@ namespace BrivaVo.ConnectHub3.Core.Commander
         /// </summary>
         /// <param name="machineid"></param>
         /// <param name="BRestricted"></param>
-        /// <returns>Return false if printermodel don't have BRestriced property</returns>
+        /// <returns>Return false if machineid is not in PrinterList or printermodel don't have BRestriced property</returns>
         private bool UpdateBRestricted(string machineid, bool BRestricted)
         {
+            if (!PrinterList.ContainsKey(machineid)) return false;
             PrinterModel? p = PrinterList[machineid];
             Type t = p.GetType();
             Type? b = t;
@@ -560,9 +561,9 @@ namespace BrivaVo.ConnectHub3.Core.Commander
             var res = await UpdateRegisteredTable(registered);
             if (res)
             {
-                // Expects MyRestrictedCerts to hold an entry for this machine; First throws
-                // InvalidOperationException if none matches.
-                MachineCertInfo fItem = MyRestrictedCerts.First(cert => cert.Machineid == machineid);
+                // Removes this machine's entry from MyRestrictedCerts when there is one.
+                MachineCertInfo? fItem = MyRestrictedCerts.FirstOrDefault(cert => cert.Machineid == machineid);
+                if (fItem is null) return res;
                 List<MachineCertInfo> copyMyRestrictedCerts = new();
                 copyMyRestrictedCerts.AddRange(MyRestrictedCerts);
                 copyMyRestrictedCerts.Remove(fItem);

@@ -64,11 +64,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 tcp = new TcpClient();
                 var result = tcp.BeginConnect(ipaddr, 9500, null, null);
                 var success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
-                tcp.EndConnect(result);
                 if (!success)
                 {
                     throw new Exception("Failed to connect.");
                 }
+                tcp.EndConnect(result);
 
                 ss = new SslStream(
                             innerStream: tcp.GetStream(),
@@ -116,7 +116,13 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
                 tcp.Client.Shutdown(SocketShutdown.Send);
                 byte[] recvData = new byte[1024];
-                ss.Read(recvData, 0, recvData.Length);
+                try
+                {
+                    ss.Read(recvData, 0, recvData.Length);
+                }
+                catch (IOException)
+                {
+                }
                 ss.Close();
                 tcp.Close();
 
@@ -176,6 +182,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             }
             catch (ArgumentNullException)
             {
+                ms?.Close();
+                ss?.Close();
+                tcp?.Close();
+
                 var error = new SocketCommand()
                 {
                     protcol = "endiancheck",
@@ -204,6 +214,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             }
             catch (Exception)
             {
+                ms?.Close();
+                ss?.Close();
+                tcp?.Close();
+
                 var error = new SocketCommand()
                 {
                     protcol = "endiancheck",

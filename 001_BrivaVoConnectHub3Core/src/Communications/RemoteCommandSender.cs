@@ -117,17 +117,18 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                         arrivalTime = DateTimeOffset.Now,
                         data = JsonParser.FromObject<JObject>(error0)
                     };
+                    tcp.Close();
                     ProcessSocket(machineid, error);
                     return SendResult.COMMAND_ERROR;
                 }
 
                 var result = tcp.BeginConnect(ipaddr, 9500, null, null);
                 var success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
-                tcp.EndConnect(result);
                 if (!success)
                 {
                     throw new Exception("Failed to connect.");
                 }
+                tcp.EndConnect(result);
 
                 ns = tcp.GetStream();
                 ns.ReadTimeout = 1000;
@@ -472,6 +473,10 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             }
             catch (Exception)
             {
+                tcp?.Close();
+                ns?.Close();
+                ms?.Close();
+
                 var error0 = new RemoteCommandResponse()
                 {
                     Result = false,

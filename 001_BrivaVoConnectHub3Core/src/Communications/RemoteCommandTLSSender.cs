@@ -81,11 +81,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 /* 非同期接続。第３引数（同期 5 秒）で接続タイムアウトを変更できる。*/
                 var arr = tcp.BeginConnect(ipAddress, 9500, null, null);
                 bool wait = arr.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
-                tcp.EndConnect(arr);
                 if (!wait)
                 {
                     throw new Exception("Failed to connect.");
                 }
+                tcp.EndConnect(arr);
 
                 //SslStreamを作成
                 ss = new SslStream(
@@ -426,7 +426,13 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 ms?.Close();
                 tcp.Client.Shutdown(SocketShutdown.Send);
                 byte[] buffer = new byte[1024];
-                ss.Read(buffer, 0, buffer.Length);
+                try
+                {
+                    ss.Read(buffer, 0, buffer.Length);
+                }
+                catch (System.IO.IOException)
+                {
+                }
                 ss.Close();
                 tcp.Close();
                 SocketCommand cm = new SocketCommand { protcol = "remote", arrivalTime = DateTimeOffset.Now, data = JsonParser.FromObject<JObject>(response) };
@@ -462,6 +468,18 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             }
             catch (Exception)
             {
+                if (tcp != null)
+                {
+                    tcp.Close();
+                }
+                if (ss != null)
+                {
+                    ss.Close();
+                }
+                if (ms != null)
+                {
+                    ms.Close();
+                }
                 RemoteCommandResponse error = new RemoteCommandResponse() { Result = false, Cmd = request.Cmd, Type = request.Type };
                 SocketCommand cmd = new SocketCommand { protcol = "remote", arrivalTime = DateTimeOffset.Now, data = JsonParser.FromObject<JObject>(error) };
                 ProcessSocket(machineid, cmd);

@@ -43,16 +43,17 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 var ip = GetIPAddress(machineid);
                 if (ip.Equals(new IPAddress(new byte[4])))
                 {
+                    server.Close();
                     return Task.FromResult(SendResult.OFFLINE);
                 }
 
                 var ar = server.BeginConnect(ip, 9500, null, null); // 接続開始
                 var success = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)); // 接続できるまで待機
-                server.EndConnect(ar);
                 if (!success)
                 {
                     throw new Exception("Failed to connect.");
                 }
+                server.EndConnect(ar);
 
                 stream = server.GetStream();
                 stream.ReadTimeout = 1000;

@@ -72,11 +72,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 server = new TcpClient();
                 var ar = server.BeginConnect(ip, 9500, null, null); // 接続開始
                 var success = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)); // 接続できるまで待機
-                server.EndConnect(ar);
                 if (!success)
                 {
                     throw new Exception("Failed to connect.");
                 }
+                server.EndConnect(ar);
 
                 stream = new SslStream(server.GetStream(), false, new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate), null);
 
@@ -123,7 +123,13 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 loginCertificate.Close();
                 server.Client.Shutdown(SocketShutdown.Send);
                 var dummyData = new byte[1024];
-                stream.Read(dummyData, 0, dummyData.Length);
+                try
+                {
+                    stream.Read(dummyData, 0, dummyData.Length);
+                }
+                catch (System.IO.IOException)
+                {
+                }
                 stream.Close();
 
                 server.Close();

@@ -93,7 +93,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 var socketCommand = new SocketCommand
                 {
                     protcol = "usb_deviceid",
-                    data = Encoding.ASCII.GetString(data)
+                    data = Encoding.ASCII.GetString(data, 0, responseLen)
                 };
                 this._processSocketCommandFunction(machineid, socketCommand);
                 return Task.FromResult(SendResult.NO_ERROR);

@@ -903,8 +903,8 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
             StringBuilder title2 = new StringBuilder();
 
             int i;
-            // The WHERE text is built once and reused in every subquery and every outer UPDATE,
-            // with each @PARTICULAR_DATAi bound once for all statements.
+            // The WHERE text is built once and reused in every UPDATE, with each
+            // @PARTICULAR_DATAi bound once for all statements.
             for (i = 0; i < particular.Data.Count; i++)
             {
                 title2.Append(i == 0 ? " WHERE " : " AND ");
@@ -915,9 +915,8 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
 
             // One UPDATE per resource is appended to a single script; each replaces its Title
             // column with json_set of that column at path $.SubTitle. Example in the last branch
-            // with Title Settings, SubTitle port and key id: "UPDATE T SET Settings = (SELECT
-            // json_set(Settings, '$.port', @RESOURCE_DATA0) FROM T  WHERE id = @PARTICULAR_DATA0)
-            // WHERE id = @PARTICULAR_DATA0;".
+            // with Title Settings, SubTitle port and key id: "UPDATE T SET Settings =
+            // json_set(Settings, '$.port', @RESOURCE_DATA0)  WHERE id = @PARTICULAR_DATA0;".
             for (i = 0; i < resourceLists.Data.Count; i++)
             {
                 string updateSql = string.Empty;
@@ -927,21 +926,21 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
                 {
                     // Text that the IsJson check accepts is wrapped in json(), so it is stored as
                     // nested JSON rather than as a quoted string.
-                    updateSql = $"{resourceLists.Data[i].Title} = (SELECT json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', json(@RESOURCE_DATA{i})) FROM {title} {title2})";
+                    updateSql = $"{resourceLists.Data[i].Title} = json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', json(@RESOURCE_DATA{i}))";
                 }
                 //BOOL型データ
                 else if (resourceLists.Data[i].Data is bool)
                 {
                     // A bool prints as True or False, so it is lower-cased to give JSON true or
                     // false inside json().
-                    updateSql = $"{resourceLists.Data[i].Title} = (SELECT json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', json(\"{resourceLists.Data[i].Data?.ToString()?.ToLower()}\")) FROM {title} {title2})";
+                    updateSql = $"{resourceLists.Data[i].Title} = json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', json(\"{resourceLists.Data[i].Data?.ToString()?.ToLower()}\"))";
                 }
                 //値型データ
                 else
                 {
                     // Other values are bound as plain parameters, and json_set stores them as a
                     // JSON string or number according to their SQL type.
-                    updateSql = $"{resourceLists.Data[i].Title} = (SELECT json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', @RESOURCE_DATA{i}) FROM {title} {title2})";
+                    updateSql = $"{resourceLists.Data[i].Title} = json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', @RESOURCE_DATA{i})";
                 }
 
                 sql.Append($"UPDATE {title} SET {updateSql} {title2};");

@@ -1437,7 +1437,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
             // The root certificate is identified by this fixed thumbprint.
             var certThumbPrint = "df3c24f9bfd666761b268073fe06d1cc8d4f82a4";
             // Opens the local machine's trusted root store and does not create it if it is absent.
-            X509Store xs = new(StoreName.Root, StoreLocation.LocalMachine);
+            using X509Store xs = new(StoreName.Root, StoreLocation.LocalMachine);
             xs.Open(OpenFlags.OpenExistingOnly);
             // Keeps only certificates valid at this moment, then matches the thumbprint. An
             // expired root therefore counts as missing.

@@ -116,7 +116,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 this.Connection = model.ConnectionSettings;
                 this.ConnectionSettingImage = GetConnectionSettingImage(this.Connection);
 
-                model.PropertyChanged += this.Model_PropertyChanged;
+                PropertyChangedEventManager.AddHandler(model, this.Model_PropertyChanged, string.Empty);
             }
 
             /// <summary>
@@ -609,7 +609,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             {
                 // The OK command awaits registration before closing, so the window closes after
                 // RegisterPrinter ends, whether it succeeded, showed a warning, or had an error
-                // swallowed by ApplyPressed.
+                // reported by ApplyPressed.
                 this._okCommand ??= new DelegateCommand(async () => await OKPressed());
                 return this._okCommand;
             }
@@ -666,11 +666,12 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             }
             try {
                 this._isAppling = true;
-                // Any exception from RegisterPrinter is swallowed, and the flag is cleared in
+                // Any exception from RegisterPrinter is reported to the user, and the flag is cleared in
                 // finally so a failed attempt never blocks the next one.
                 await RegisterPrinter();
             } catch {
-                // 登録に失敗した場合は何もしない
+                // 登録に失敗した場合はメッセージを表示する
+                ShowMessageBox?.Invoke(Resources.FailedPrinterRegistrationMsg, Resources.PrinterRegistration, MessageBoxButton.OK, MessageBoxImage.Warning);
             } finally {
                 this._isAppling = false;
             }

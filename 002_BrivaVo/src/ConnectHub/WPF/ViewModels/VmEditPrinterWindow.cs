@@ -19,6 +19,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -452,8 +453,9 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 _isAppling = true;
 
                 // Walks the shared printer list. For each entry it first clears a matching
-                // address, then handles the edited printer and stops there.
-                foreach (KeyValuePair<string, PrinterModel> pair in DIContainer.PrinterCommanderInstance().PrinterList)
+                // address, then handles the edited printer; it goes on so that later printers
+                // holding the address are also cleared.
+                foreach (KeyValuePair<string, PrinterModel> pair in DIContainer.PrinterCommanderInstance().PrinterList.ToList())
                 {
                     // Compares the port's string form with the address rebuilt from the boxes. A
                     // printer holding that address gets a port of four zero bytes and, unless its
@@ -539,14 +541,17 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         // request. For example, a printer that became Registered now offers only
                         // Registered.
                         UpdateSelectItem(pair.Value.ConnectionSettings);
-                        break;
+                        continue;
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                ShowMessageBox?.Invoke(Resources.FailedPrinterRegistrationMsg, Resources.PrinterRegistration, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             finally
             {
-                // Runs on every exit, including the early return and any exception swallowed
+                // Runs on every exit, including the early return and any exception reported
                 // above, so a later apply is not blocked.
                 _isAppling = false;
             }
@@ -572,7 +577,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         private async Task OKPressed()
         {
             // The window closes only after the apply returns, whatever it did. A declined
-            // takeover, a swallowed error or an apply skipped by the guard still closes it.
+            // takeover, a reported error or an apply skipped by the guard still closes it.
             await ApplyPressed();
             CloseWindow?.Invoke();
         }
@@ -1005,7 +1010,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 ConnectionSettingImage = GetConnectionSettingImage(Connection);
 
                 // Subscribing keeps this row in step with the model after it is built.
-                model.PropertyChanged += Model_PropertyChanged;
+                PropertyChangedEventManager.AddHandler(model, Model_PropertyChanged, string.Empty);
             }
 
             /// <summary>

@@ -654,7 +654,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     // printer then receives the typed address and any setting change. The clearing
                     // runs first, so when the selected printer already holds that address, it is
                     // cleared and set again in the same iteration.
-                    foreach (var printer in DIContainer.PrinterCommanderInstance().PrinterList)
+                    foreach (var printer in DIContainer.PrinterCommanderInstance().PrinterList.ToList())
                     {
                         if (printer.Value.GetPort().ToString()?.Equals(this.SelectedPrinterAddress) == true)
                         {
@@ -731,14 +731,17 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             // combo offers only Registered.
                             UpdateSelectItem(printer.Value.ConnectionSettings);
 
-                            // The loop stops once the selected printer has been handled.
-                            break;
+                            // The loop goes on so that later printers holding the address are also cleared.
+                            continue;
                         }
                     }
                 }
             }
             catch (Exception)
             {
+                _ = this.ShowMessageBox?.Invoke(Resources.FailedPrinterRegistrationMsg, Resources.PrinterRegistration, MessageBoxButton.OK, MessageBoxImage.Warning);
+                this._closeFlg = false;
+                return;
             }
             finally
             {
@@ -746,8 +749,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 _isAppling = false;
             }
 
-            // This line runs after normal completion and after an exception that the empty catch
-            // has absorbed. It does not run after the ViewOnly refusal returns.
+            // This line runs after normal completion. It does not run after an exception or after
+            // the ViewOnly refusal returns.
             this.IsEnableApplyButton = false;
         }
         #endregion ApplyCommand
@@ -782,10 +785,10 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         private async Task OKPressed()
         {
             // A pending change, signalled by Apply being enabled, is applied first. _closeFlg is
-            // reset before that, so only a refusal during this apply keeps the window open.
+            // reset before that, so only a refusal or failure during this apply keeps the window open.
+            _closeFlg = true;
             if (this.IsEnableApplyButton)
             {
-                _closeFlg = true;
                 await this.ApplyPressed();
             }
 
@@ -812,7 +815,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             if (string.IsNullOrEmpty(this.SelectedPrinterName) == false && string.IsNullOrEmpty(this.SelectedPrinterVersion) == false && string.IsNullOrEmpty(this.SelectedPrinterAddress) == false)
             {
                 // Parse throws on text it rejects. The exception leaves this method and is
-                // absorbed by the catch in ApplyPressed.
+                // reported by the catch in ApplyPressed.
                 var ipAddress = IPAddress.Parse(this.SelectedPrinterAddress);
 
                 foreach (var printer in DIContainer.PrinterCommanderInstance().PrinterList)
@@ -1770,7 +1773,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
                 // The row subscribes to the model, so changes to Port and ConnectionSettings
                 // update this row without a rebuild.
-                model.PropertyChanged += this.Model_PropertyChanged;
+                PropertyChangedEventManager.AddHandler(model, this.Model_PropertyChanged, string.Empty);
             }
 
             /// <summary>

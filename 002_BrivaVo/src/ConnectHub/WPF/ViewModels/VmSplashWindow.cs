@@ -30,7 +30,15 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
 			DIContainer.IoTHubDevicesInstance().InitializeIoTHub();
 
-			this.ExecuteSplashProcess();
+			this.RunSplashProcess();
+		}
+
+		/// <summary>
+		/// Runs the splash process so that its exceptions reach the dispatcher.
+		/// </summary>
+		private async void RunSplashProcess()
+		{
+			await this.ExecuteSplashProcess();
 		}
 
 		/// <summary>

@@ -25,6 +25,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 			FAILED
 		}
 
+		private static readonly HttpClient _sharedHttpClient = new HttpClient();
 		private readonly HttpClient _httpClient;
 		private string _installerName = string.Empty;
 		private bool _isReboot;
@@ -58,7 +59,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 		#endregion
 		public VmUpdateWindow()
 		{
-			_httpClient = new HttpClient();
+			_httpClient = _sharedHttpClient;
 
 			this._downloader = new();
 			this._downloader.PropertyChanged += this.FileDownloader_PropertyChanged;
@@ -237,7 +238,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 						this._updateResult = UpdateResult.SUCCEED;
 					}
 				}
-				catch (TaskCanceledException)
+				catch (TaskCanceledException) when (this._cts.Token.IsCancellationRequested)
 				{
 					this.IsExecuteButtonEnabled = true;
 					this._updateResult = UpdateResult.CANCEL;

@@ -4,6 +4,7 @@
  * the application settings.
  */
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace BrivaVo.ConnectHub.WPF.ViewModels
@@ -13,6 +14,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         #region フィールド
 
         private readonly Task periodicReload;
+        private readonly CancellationTokenSource reloadCancel = new();
 
         // コマンド
         private DelegateCommand<object>? _systemCommand;
@@ -42,17 +44,29 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         #region メソッド
 
         /// <summary>
-        /// The loop has no exit condition, so it runs for the life of the process. The 3,600,000 ms
+        /// The loop runs until the window closes and calls StopReload. The 3,600,000 ms
         /// delay is 60 × 60 × 1000, one hour.
         /// </summary>
         private async Task PeriodicReload()
         {
-            while (true)
+            while (!reloadCancel.IsCancellationRequested)
             {
                 Reload?.Invoke();
-                await Task.Delay(3600000);    // 1時間ごと
+                try
+                {
+                    await Task.Delay(3600000, reloadCancel.Token);    // 1時間ごと
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
         }
+
+        /// <summary>
+        /// Ends the hourly reload loop; the window calls it when it closes.
+        /// </summary>
+        public void StopReload() => reloadCancel.Cancel();
 
         #endregion メソッド
 

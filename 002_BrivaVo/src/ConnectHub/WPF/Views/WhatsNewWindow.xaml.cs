@@ -160,6 +160,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 await Task.Delay(1000);
             }
 
+            this.ViewModel.StopReload();
             this.WhatsNewHTML.Dispose();
             this.IsClosed = true;
             this.Close();

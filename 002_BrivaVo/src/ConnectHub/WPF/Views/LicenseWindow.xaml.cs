@@ -24,11 +24,10 @@ namespace BrivaVo.ConnectHub.WPF.Views
         {
             InitializeComponent();
             string webView2envPath = Path.Combine(Path.GetTempPath(), "webview2cache");
-            // WebView2 keeps its user data in a webview2cache folder under the temp directory.
-            // .Result blocks the constructor until that environment exists, while
-            // EnsureCoreWebView2Async is not awaited and finishes after the constructor returns.
-            var env = Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, webView2envPath).Result;
-            webView.EnsureCoreWebView2Async(env);
+            // WebView2 keeps its user data in a webview2cache folder under the temp directory. The
+            // creation properties are set without blocking, before the Source binding below starts
+            // the control, which then creates its environment with them.
+            webView.CreationProperties = new Microsoft.Web.WebView2.Wpf.CoreWebView2CreationProperties { UserDataFolder = webView2envPath };
 
             ViewModel = new VmLicenseWindow(new SignupWindowService(this));
             DataContext = ViewModel;

@@ -113,7 +113,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
             // ViewModelのデリゲートにMethodを紐づける
             ViewModel.OpenMainWindow += new Action(() =>
             {
-                if (this.IsVisible)
+                if (this.Dispatcher.Invoke(() => this.IsVisible))
                 {
                     this.Dispatcher.Invoke(() =>
                     {

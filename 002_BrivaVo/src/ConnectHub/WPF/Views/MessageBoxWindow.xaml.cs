@@ -243,6 +243,8 @@ namespace BrivaVo.ConnectHub.WPF.Views
             SetupButtonImage();
             // ボタン設定
             SetupButton();
+            // The preset only chooses focus; until a button is clicked, Result reports None.
+            FResult = MessageBoxResult.None;
             // テキスト設定
             SetRichTextBox();
         }

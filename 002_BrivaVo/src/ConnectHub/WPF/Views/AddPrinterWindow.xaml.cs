@@ -241,9 +241,9 @@ namespace BrivaVo.ConnectHub.WPF.Views
         /// <param name="e"></param>
         private void CheckInputedText(object sender, TextCompositionEventArgs e)
         {
-            // Rejects any composition that contains no digit; IsMatch looks for a digit anywhere
-            // in the text, so "a" is blocked and "5" passes.
-            e.Handled = !new Regex("[0-9]").IsMatch(e.Text);
+            // Rejects any composition that contains anything other than digits, so "a" and "5a"
+            // are blocked and "5" passes.
+            e.Handled = !new Regex("^[0-9]+$").IsMatch(e.Text);
         }
 
         /// <summary>

@@ -202,9 +202,8 @@ namespace BrivaVo.ConnectHub.WPF.Views
 
         private void CheckInputedText(object sender, TextCompositionEventArgs e)
         {
-            // Cancels typed input unless it contains a digit. Ordinary keystrokes arrive one
-            // character at a time, so only 0–9 get through.
-            e.Handled = !new Regex("[0-9]").IsMatch(e.Text);
+            // Cancels typed input unless it is all digits, so only 0–9 get through.
+            e.Handled = !new Regex("^[0-9]+$").IsMatch(e.Text);
         }
 
         private void CheckExecutedCommand(object sender, ExecutedRoutedEventArgs e)

@@ -306,12 +306,12 @@ namespace BrivaVo.ConnectHub.WPF.Views
         }
 
         /// <summary>
-        /// Rejects composed text that contains no digit at all. Setting Handled keeps it out of the
-        /// box; for example "7" is accepted and "x" is dropped.
+        /// Rejects composed text that contains anything other than digits. Setting Handled keeps it
+        /// out of the box; for example "7" is accepted and "x" is dropped.
         /// </summary>
         private void CheckInputedText(object sender, TextCompositionEventArgs e)
         {
-            var regex = new Regex("[0-9]");
+            var regex = new Regex("^[0-9]+$");
             e.Handled = !regex.IsMatch(e.Text);
         }
 

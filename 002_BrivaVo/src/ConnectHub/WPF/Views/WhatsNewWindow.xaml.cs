@@ -119,6 +119,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
                     {
                         // If CoreWebView2 is unavailable or the reload throws, the window is
                         // closed instead.
+                        procFlg.IsNavigating = false;
                         this.WindowClose();
                     }
                 }));

@@ -69,7 +69,7 @@ public static class MauiProgram
     IntPtr hWnd, SubclassProc pfnSubclass, IntPtr uIdSubclass, IntPtr dwRefData);
 
     public delegate IntPtr SubclassProc(
-    IntPtr hWnd, uint uMsg, IntPtr wParam, IntPtr lParam);
+    IntPtr hWnd, uint uMsg, IntPtr wParam, IntPtr lParam, IntPtr uIdSubclass, IntPtr dwRefData);
 
     // Keeps the subclass procedure alive while the native window uses it.
     private static readonly SubclassProc windowProc = MyWindowProc;
@@ -227,7 +227,7 @@ public static class MauiProgram
 
 #if WINDOWS
     //Unset Extended mode for Task bar by mouse-hover, when mouse pointer is in the client window.
-    private static IntPtr MyWindowProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
+    private static IntPtr MyWindowProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, IntPtr uIdSubclass, IntPtr dwRefData)
     {
         const uint WM_NCHITTEST = 0x0084;
 
@@ -255,10 +255,10 @@ public static class MauiProgram
             POINT p = new POINT();
 
             // Extract the X and Y coordinates from lParam
-            p.X = (short)(lParam.ToInt32() & 0xFFFF);
+            p.X = (short)(lParam.ToInt64() & 0xFFFF);
             // Both words are cast to short so that coordinates left of or above the primary screen
             // stay negative; e.g. lParam 0x00C80064 gives X 100 and Y 200.
-            p.Y = (short)(lParam.ToInt32() >> 16 & 0xFFFF);
+            p.Y = (short)(lParam.ToInt64() >> 16 & 0xFFFF);
             ScreenToClient(hWindow, ref p);
 
            // Points whose Y minus the window's Bounds.Top is below clientHeight return 2; when no

@@ -186,14 +186,15 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
 			// Only the first call, or a forced one, reaches the cloud; later calls return the same
 			// dictionary instance.
 			if(force || defaultDllDictionary == null) {
-				defaultDllDictionary = new Dictionary<string, Version>();
+				var dic = new Dictionary<string, Version>();
 				var ret = await DllFunctions.GetDefaultDllList(
 						_container,
 					d2cInvoke
 				);
 				foreach(var p in ret) {
-					defaultDllDictionary.Add(p.FileName, Version.Parse(p.Version));
+					dic.Add(p.FileName, Version.Parse(p.Version));
 				}
+				defaultDllDictionary = dic;
 			}
 			return defaultDllDictionary;
 		}

@@ -21,7 +21,7 @@ namespace BrivaVo.ConnectHub3.Maui.Utility
 
         private long _total = 0;
 
-        private int _now = 0;
+        private long _now = 0;
 
         public async Task FileDownload(Uri dlPath, string savePath, HttpClient httpClient, CancellationToken ct)
         {
@@ -105,7 +105,7 @@ namespace BrivaVo.ConnectHub3.Maui.Utility
             }
         }
 
-        public int Now
+        public long Now
         {
             get { return this._now; }
             set

@@ -4,6 +4,7 @@
  * with no window and shuts the current instance down. KillgRPCProcess ends the search helper
  * process.
  */
+using BrivaVo.ConnectHub3.Core.Utility;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -47,14 +48,15 @@ namespace BrivaVo.ConnectHub.WPF.Utility
                 };
                 // The five-second wait gives this instance time to exit before the new one starts.
                 // Shutdown goes through the dispatcher, so Reboot can be called from any thread.
-                // Any failure is swallowed and the app keeps running.
+                // Any failure is logged and the app keeps running.
                 Process.Start(info);
 
                 //アプリケーションを終了する
                 App.Current.Dispatcher.Invoke(delegate { App.Current.Shutdown(); });
             }
-            catch
+            catch (Exception ex)
             {
+                Log.logger.Info("Failed to restart application: " + ex);
             }
         }
 

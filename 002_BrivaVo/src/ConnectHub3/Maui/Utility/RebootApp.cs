@@ -53,8 +53,9 @@ namespace BrivaVo.ConnectHub3.Maui.Utility
                 Microsoft.Maui.Controls.Application.Current?.Dispatcher.Dispatch(() => { Microsoft.Maui.Controls.Application.Current?.Quit(); });
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.logger.Info("Failed to restart application: " + ex);
             }
         }
 

@@ -365,6 +365,10 @@ namespace BrivaVo.ConnectHub3.Tests
                 {
                     Assert.False(Assert.Single(Commander.MyRestrictedCerts, c => c.Machineid == id).NeedToCheck);
                     Assert.Equal(PrinterDisplayStatusEnum.Untrusted, model.DisplayStatus);
+                    // A main page opened now lists it with the same untrusted-connection status.
+                    string status = main.Vm.PrinterListForShowing.Single(i => i.Machineid == id).PrinterStatus;
+                    await using (var reopened = await Main.Open())
+                        Assert.Equal(status, reopened.Vm.PrinterListForShowing.Single(i => i.Machineid == id).PrinterStatus);
                     // Unregistering drops it from the list.
                     await Commander.UnRegisterPrinter(id);
                     Assert.DoesNotContain(Commander.MyRestrictedCerts, c => c.Machineid == id);

@@ -151,7 +151,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
 
         /// <summary>
         /// Set true at construction for Confirmed or Exist; the ConnectionSettings handler later
-        /// sets it true only for Confirmed.
+        /// sets it the same way.
         /// </summary>
         [ObservableProperty]
         private bool _isRegistered;
@@ -245,6 +245,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
             // The raw connection status picks the first icon; Initialize at the end of the
             // constructor replaces it using the full rules in UpdateStatusIcon.
             _connectStatusIcon = Styles.IconDatas[model.ConnectionStatus];
+            Model = model;
             // In the default branch this reads Model.MachineID.
             _printerStatus = GetDisplayStatusMessages(model.DisplayStatus);
             // From here, model and parameter changes reach Model_PropertyChanged and
@@ -258,7 +259,6 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
                             model.ConnectionSettings == PrinterConnectSettingsEnum.Exist;
 
             // The callbacks are stored only after the initial status text has been computed above.
-            Model = model;
             Close = closeOverView;
             OpenOverView = openOverView;
             ShowCarouselFromList = showCarouselFromList;
@@ -510,7 +510,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
                 }
                 else
                 {
-                    IsRegistered = false;
+                    IsRegistered = Model.ConnectionSettings == PrinterConnectSettingsEnum.Exist;
                 }
                 UpdateStatusIcon(sender as PrinterModel);
                 UpdateCarouselView?.Invoke((sender as PrinterModel)?.MachineID ?? string.Empty);
@@ -531,11 +531,14 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
             }
             else if (e.PropertyName == "Nickname" && sender is PrinterModel)
             {
-                // Only DisplayName is refreshed; the length and size values computed in the
-                // constructor are left as they are.
+                // DisplayName is refreshed together with its length and size values, using the
+                // main page's width rules for the current display density.
                 DisplayName = !string.IsNullOrEmpty((sender as PrinterModel)!.Nickname)
                     ? (sender as PrinterModel)!.Nickname
                     : (sender as PrinterModel)!.MachineID;
+                DisplayNameLength = DisplayName.Length;
+                DisplayNickNameSize = (int)((DisplayName.Length < 6 ? 140
+                    : DisplayName.Length < 20 ? DisplayName.Length * 5 + 120 : 220) / DeviceDisplay.MainDisplayInfo.Density);
                 UpdateCarouselView?.Invoke((sender as PrinterModel)?.MachineID ?? string.Empty);
             }
         }

@@ -321,6 +321,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         {
             _cts?.Cancel();
             _cts?.Dispose();
+            _cts = null;
             ProgressValue = 0;
         }
     }

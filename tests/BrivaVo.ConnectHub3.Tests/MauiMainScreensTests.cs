@@ -350,7 +350,7 @@ namespace BrivaVo.ConnectHub3.Tests
                 ListChangedCertificate(id);
                 var popup = main.Popups.OfType<ConfirmCertificatePopup>().First(p => p.Machineid == id);
                 var confirm = (VmConfirmCertificatePopup)popup.BindingContext;
-                Assert.Equal(("127.0.0.1", "1.20.30", hash), (confirm.IpAddress, confirm.FirmwareVersion, confirm.Certhash));
+                Assert.Equal(("127.0.0.1", "1.20.03", hash), (confirm.IpAddress, confirm.FirmwareVersion, confirm.Certhash));
 
                 await (trust ? confirm.OKButtonCommand : confirm.CancelButtonCommand).ExecuteAsync(null);
 

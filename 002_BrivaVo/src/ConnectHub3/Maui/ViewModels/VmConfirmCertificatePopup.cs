@@ -155,18 +155,18 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             // Strings that Version.TryParse rejects are returned unchanged.
             if (!string.IsNullOrEmpty(ver) && Version.TryParse(ver, out Version? version))
             {
-                // PadRight pads on the right, so "1.2.3" becomes "1.20.30" and "2.5" becomes
-                // "2.50"; a component with two or more digits is kept as is.
-                result = version.Major.ToString() + @"." + version.Minor.ToString().PadRight(2, '0');
+                // PadLeft pads on the left, so "1.2.3" becomes "1.02.03" and "2.5" becomes
+                // "2.05"; a component with two or more digits is kept as is.
+                result = version.Major.ToString() + @"." + version.Minor.ToString().PadLeft(2, '0');
                 if (version.Build >= 0)
                 {
-                    result += @"." + version.Build.ToString().PadRight(2, '0');
+                    result += @"." + version.Build.ToString().PadLeft(2, '0');
                 }
                 // Revision is -1 for a version with only three parts, so this step is skipped for
                 // "1.2.3".
                 if (version.Revision >= 0)
                 {
-                    result += @"." + version.Revision.ToString().PadRight(2, '0');
+                    result += @"." + version.Revision.ToString().PadLeft(2, '0');
                 }
             }
 

@@ -819,7 +819,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         /// <summary>
         /// Prefers VER and falls back to FIRMWARE_VERSION when VER is empty. Text that parses as a
-        /// Version is padded to two digits per part, for example "1.2.3" becoming "1.20.30";
+        /// Version is padded to two digits per part, for example "1.2.3" becoming "1.02.03";
         /// otherwise the raw text is returned unchanged.
         /// </summary>
         private string GetVersionForDisplay()
@@ -828,9 +828,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             string fVersion = _printerModel.Parameter.GetParameter(verKey)?.ToString() ?? string.Empty;
             if (!string.IsNullOrEmpty(fVersion) && Version.TryParse(fVersion, out Version? version))
             {
-                fVersion = version.Major.ToString() + "." + version.Minor.ToString().PadRight(2, '0');
-                if (version.Build >= 0) fVersion += "." + version.Build.ToString().PadRight(2, '0');
-                if (version.Revision >= 0) fVersion += "." + version.Revision.ToString().PadRight(2, '0');
+                fVersion = version.Major.ToString() + "." + version.Minor.ToString().PadLeft(2, '0');
+                if (version.Build >= 0) fVersion += "." + version.Build.ToString().PadLeft(2, '0');
+                if (version.Revision >= 0) fVersion += "." + version.Revision.ToString().PadLeft(2, '0');
             }
             return fVersion;
         }

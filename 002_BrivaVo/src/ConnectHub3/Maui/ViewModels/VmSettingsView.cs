@@ -693,7 +693,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
         /// <summary>
         /// After the user confirms, the printer is removed, a Deleted alert is shown and the dialog
-        /// is closed, and the model's property handler is detached last. Cancelling changes
+        /// is closed, and the event handlers are detached last. Cancelling changes
         /// nothing.
         /// </summary>
         [RelayCommand]
@@ -705,8 +705,15 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 _displayAlert("Settings", BrivaVo.ConnectHub3.Maui.Properties.Resources.Deleted, "OK");
                 // Delete printer, then close dialog.
                 _close();
-                _printerModel.PropertyChanged -= PrinterModel_PropertyChanged;
+                DetachHandlers();
             }
+        }
+
+        private void DetachHandlers()
+        {
+            _printerModel.PropertyChanged -= PrinterModel_PropertyChanged;
+            _printerModel.Parameter.PropertyChanged -= Parameter_PropertyChanged;
+            DIContainer.PrinterCommanderInstance().PropertyChanged -= PrinterCommander_PropertyChanged;
         }
 
         /// <summary>

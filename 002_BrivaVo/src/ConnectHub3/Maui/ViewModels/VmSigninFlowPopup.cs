@@ -259,6 +259,10 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 // popup.
                 await UpdateUIContents(UIStage.HTTPREQUEST_ERROR);
             }
+            catch
+            {
+                await UpdateUIContents(UIStage.UNEXPECTED_ERROR);
+            }
         }
 
 

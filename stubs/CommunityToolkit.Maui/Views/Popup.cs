@@ -1,8 +1,8 @@
 /*
  * Stands in for CommunityToolkit.Maui: the popup element. Its Content is a logical child, so the
  * content inherits the popup's BindingContext. Plain net10.0 MAUI draws nothing, so showing a
- * popup means making it a logical child of its page until Close/CloseAsync detaches it and
- * completes the pending ShowPopupAsync task with the given result.
+ * popup means making it a logical child of its page until Close/CloseAsync detaches it,
+ * completes the pending ShowPopupAsync task with the given result and raises Closed.
  */
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Views")]
 
@@ -42,6 +42,8 @@ namespace CommunityToolkit.Maui.Views
 
         public LayoutOptions VerticalOptions { get; set; } = LayoutOptions.Center;
 
+        public event EventHandler? Closed;
+
         /// <summary>Attaches the popup to the page; the task completes when the popup is closed.</summary>
         internal Task<object?> Show(Page page)
         {
@@ -60,6 +62,7 @@ namespace CommunityToolkit.Maui.Views
             this.result = null;
             (Parent as Element)?.RemoveLogicalChild(this);
             pending?.TrySetResult(result);
+            Closed?.Invoke(this, EventArgs.Empty);
         }
 
         public Task CloseAsync(object? result = null)

@@ -31,6 +31,7 @@ public partial class ActivateVWJobBackupPopup : Popup
 
         // Keeps popup and content sizes in step when scaling changes while the popup is open.
         DeviceDisplay.MainDisplayInfoChanged += OnMainDisplayChanged;
+        Closed += (_, _) => DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayChanged;
     }
 
     /// <summary>

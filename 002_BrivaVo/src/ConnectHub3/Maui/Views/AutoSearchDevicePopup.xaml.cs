@@ -26,6 +26,8 @@ public partial class AutoSearchDevicePopup : Popup
         _viewModel.Initialize();
         _viewModel.UpdateContentsSize(DeviceDisplay.MainDisplayInfo.Density);
         BindingContext = _viewModel;
-        DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        EventHandler<DisplayInfoChangedEventArgs> displayChanged = (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        Closed += (_, _) => DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
     }
 }

@@ -19,6 +19,8 @@ public partial class CheckUpdateWindow : Popup
         _viewModel.Initialize();
         CanBeDismissedByTappingOutsideOfPopup = _viewModel.CanBeDismissedPopup;
         BindingContext = _viewModel;
-        DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        EventHandler<DisplayInfoChangedEventArgs> displayChanged = (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        Closed += (_, _) => DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
     }
 }

@@ -19,7 +19,9 @@ public partial class DriverDownloadWindow : Popup
         _viewModel.OpenDownloadLink = url => Dispatcher.Dispatch(async () => await Browser.Default.OpenAsync(url, BrowserLaunchMode.SystemPreferred));
         _viewModel.CloseWindow = () => Close();
         BindingContext = _viewModel;
-        DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        EventHandler<DisplayInfoChangedEventArgs> displayChanged = (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        Closed += (_, _) => DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
         _ = _viewModel.Initialize();
     }
 }

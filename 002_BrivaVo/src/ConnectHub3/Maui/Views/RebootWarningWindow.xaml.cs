@@ -17,6 +17,8 @@ public partial class RebootWarningWindow : Popup
         _viewModel = new VmRebootWarningWindow(onCanceled);
         BindingContext = _viewModel;
         _viewModel.Initialize();
-        DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        EventHandler<DisplayInfoChangedEventArgs> displayChanged = (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        Closed += (_, _) => DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
     }
 }

@@ -62,6 +62,7 @@ public partial class ConfirmCertificatePopup : Popup
         Size = new Size(Size.Width / display, Size.Height/display);
 
         Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfoChanged += OnMainDisplayChanged;
+        Closed += (s, e) => Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayChanged;
     }
 
     private void OnOkButtonPointerEnterd(object sender, Microsoft.Maui.Controls.PointerEventArgs e)

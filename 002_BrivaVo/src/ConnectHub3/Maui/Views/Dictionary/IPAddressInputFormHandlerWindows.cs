@@ -153,9 +153,9 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
             inputString = inputString[..3];
           }// if
 
-          // Focus moves on once three digits are present or the value exceeds 26, e.g. "7" stays,
+          // Focus moves on once three digits are present or the value exceeds 25, e.g. "7" stays,
           // "25" stays, "30" jumps; TrimStart makes "" fail to parse, so an empty box never jumps.
-          if ( inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 26 < ret ) )
+          if ( inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 25 < ret ) )
           {
             _ = secondSegumentTextBox.Focus(FocusState.Programmatic);
           }// if
@@ -223,7 +223,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
             inputString = inputString[..3];
           }// if
 
-          if (inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 26 < ret ) )
+          if (inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 25 < ret ) )
           {
             _ = thirdSegumentTextBox.Focus(FocusState.Programmatic);
           }// if
@@ -280,7 +280,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
             inputString = inputString[..3];
           }// if
 
-          if ( inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 26 < ret ) )
+          if ( inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 25 < ret ) )
           {
             _ = fourthSegumentTextBox.Focus(FocusState.Programmatic);
           }// if

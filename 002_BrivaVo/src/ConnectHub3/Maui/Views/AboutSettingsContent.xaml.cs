@@ -16,7 +16,14 @@ public partial class AboutSettingsContent : ContentView
         InitializeComponent();
         _context = new VmAboutSettingsContent();
         BindingContext = _context;
-        DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _context.UpdateContentsSize(e.DisplayInfo.Density);
+        EventHandler<DisplayInfoChangedEventArgs> displayChanged = (sender, e) => _context.UpdateContentsSize(e.DisplayInfo.Density);
+        DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        Loaded += (s, e) =>
+        {
+            DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
+            DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        };
+        Unloaded += (s, e) => DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
     }
 
     private void OnHelpLinkPointerEntered(object? sender, PointerEventArgs e)

@@ -35,6 +35,12 @@ namespace BrivaVo.ConnectHub3.Maui.Views
 
             // Only display changes after construction reach the view model through this handler.
             DeviceDisplay.MainDisplayInfoChanged += OnMainDisplayChanged;
+            this.Loaded += (s, e) =>
+            {
+                DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayChanged;
+                DeviceDisplay.MainDisplayInfoChanged += OnMainDisplayChanged;
+            };
+            this.Unloaded += (s, e) => DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayChanged;
         }
 
         /// <summary>

@@ -25,7 +25,14 @@ public partial class RegisterPrinterView : ContentView
             }
         });
         BindingContext = _viewModel;
-        DeviceDisplay.MainDisplayInfoChanged += (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        EventHandler<DisplayInfoChangedEventArgs> displayChanged = (sender, e) => _viewModel.UpdateContentsSize(e.DisplayInfo.Density);
+        DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        Loaded += (s, e) =>
+        {
+            DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
+            DeviceDisplay.MainDisplayInfoChanged += displayChanged;
+        };
+        Unloaded += (s, e) => DeviceDisplay.MainDisplayInfoChanged -= displayChanged;
     }
 
     private void ShowAlert(string title, string message, string cancel)

@@ -23,6 +23,7 @@ public partial class WhatsNewSettingsContent : ContentView
 
 	public async Task Finalize()
 	{
+		DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayChanged;
 		await _context.SaveSettings();
 	}
 

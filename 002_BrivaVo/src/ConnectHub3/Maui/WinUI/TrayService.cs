@@ -36,7 +36,7 @@ namespace BrivaVo.ConnectHub3.Maui.WinUI
                     // same name, overwriting any earlier copy. If the stream is null, the path
                     // stays empty.
                     byte[] bytes = new byte[fileStream.Length];
-                    fileStream.Read(bytes, 0, bytes.Length);
+                    fileStream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
 
                     tempFilePath = Path.Combine(Path.GetTempPath(), iconFileName);
 

@@ -105,6 +105,9 @@ namespace Hardcodet.Wpf.TaskbarNotification.Interop
 
             messageSink.MouseEventReceived += MessageSink_MouseEventReceived;
             messageSink.TaskbarCreated += MessageSink_TaskbarCreated;
+
+            // Deletes the shell icon whenever the process exits, whatever the exit path.
+            System.AppDomain.CurrentDomain.ProcessExit += (sender, e) => RemoveTaskbarIcon();
         }
 
         #endregion //Contructor

@@ -1,7 +1,7 @@
 /*
- * Parameterless counterpart of DelegateCommand<T>. Execute and CanExecute both ignore their
- * argument. Execute runs the stored action, and CanExecute calls the stored predicate, which
- * defaults to always true.
+ * Command that takes a typed parameter. Execute casts the bound object to T and runs the stored
+ * action. CanExecute ignores its parameter and asks the stored predicate, which defaults to always
+ * true. RaiseCanExecuteChanged lets the owner make bound controls ask CanExecute again.
  */
 using System;
 using System.Windows.Input;
@@ -9,9 +9,9 @@ using System.Windows.Input;
 namespace BrivaVo.ConnectHub.WPF.ViewModels
 {
     /// <summary>
-    /// コマンドクラス（引数を渡さない場合）
+    /// コマンドクラス（引数を渡す場合）
     /// </summary>
-    public class DelegateCommand : ICommand
+    public class DelegateCommand<T> : ICommand
     {
         /// <summary>
         /// コマンドを実行できるかどうか
@@ -21,7 +21,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// <summary>
         /// コマンドを実行する処理
         /// </summary>
-        private readonly Action _execute;
+        private readonly Action<T> _execute;
 
         /// <summary>
         /// コマンドを実行できるかどうかの条件
@@ -31,7 +31,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// <summary>
         /// コンストラクタ。
         /// </summary>
-        public DelegateCommand(Action execute)
+        public DelegateCommand(Action<T> execute)
             : this(execute, () => true)
         {
         }
@@ -39,10 +39,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// <summary>
         /// コンストラクタ。
         /// </summary>
-        public DelegateCommand(Action execute, Func<bool> canExecute)
+        public DelegateCommand(Action<T> execute, Func<bool> canExecute)
         {
-            // Both delegates are stored as given; a null one throws only when Execute or
-            // CanExecute calls it.
             _execute = execute;
             _canExecute = canExecute;
         }
@@ -52,8 +50,13 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         public void Execute(object? paramaeter)
         {
-            // Runs synchronously on the caller's thread for any argument, including null.
-            _execute();
+            // A null parameter throws before the cast, even when T is a nullable type; an object
+            // of another type throws InvalidCastException in the cast.
+            if (paramaeter == null)
+            {
+                throw new ArgumentNullException("paramaeter");
+            }
+            _execute((T)paramaeter);
         }
 
         /// <summary>

@@ -86,7 +86,6 @@ namespace BrivaVo.ConnectHub.WPF
 
             var machineName = Environment.MachineName;
             var date = DateTimeOffset.Now;
-            var memory = usedMemory;
 
             // Appends one line per event as companyid,machine,timestamp,bytes under the local
             // application data folder; File.AppendAllText creates the file if it is missing but
@@ -95,7 +94,7 @@ namespace BrivaVo.ConnectHub.WPF
                 string.Concat(companyid,",",
                 machineName,",", 
                 date,",", 
-                memory,
+                usedMemory,
                 Environment.NewLine));
         }
 

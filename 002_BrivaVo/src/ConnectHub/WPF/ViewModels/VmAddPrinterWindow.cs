@@ -97,12 +97,12 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             /// MachineID and Name both take the same string; for the message row, that means the
             /// message text fills both.
             /// </summary>
-            public AddPrinterItem(string machineid, IPAddress address, PrinterConnectSettingsEnum connectionStatus)
+            public AddPrinterItem(string machineid, IPAddress address, PrinterConnectSettingsEnum connectionSetting)
             {
                 this.MachineID = machineid;
                 this.Name = machineid;
                 this.Address = address.ToString();
-                this.Connection = connectionStatus;
+                this.Connection = connectionSetting;
                 // The image is chosen after Connection is set, so it matches the stored state
                 // rather than the field default.
                 this.ConnectionSettingImage = GetConnectionSettingImage(this.Connection);

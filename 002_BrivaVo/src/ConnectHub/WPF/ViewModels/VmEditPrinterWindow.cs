@@ -51,7 +51,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// the type is not found, and the ?. calls below then leave the driver name empty.
         /// </summary>
         private Type searcherType;
-        private Type printerInfo;
+        private Type printerInfoType;
 
         /// <summary>
         /// 닫는 시점에 작동
@@ -139,7 +139,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     // types null instead of throwing.
                     Assembly? assembly = DIContainer.DLLManagerInstance().GetDllAssembly("USBPrinterSearch.dll");
                     searcherType = assembly?.GetType("BrivaVo.USBPrinterSearch.USBPrinterSearcher");
-                    printerInfo = assembly?.GetType("BrivaVo.USBPrinterSearch.PrinterInfo");
+                    printerInfoType = assembly?.GetType("BrivaVo.USBPrinterSearch.PrinterInfo");
                     object[] args = new object[] { model.GetPort().ToString() };
                     // Calls the static SymbolicName2PrinterName through reflection with a null
                     // target. The result is used only when it is a string, so a null or any other
@@ -282,11 +282,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     _selectedPrinterAddress = value;
                     if (IPAddress.TryParse(value, out IPAddress? result))
                     {
-                        var address = result.ToString().Split(".");
-                        SelectedPrinterAddressFirstSegment = address[0];
-                        SelectedPrinterAddressSecondSegment = address[1];
-                        SelectedPrinterAddressThirdSegment = address[2];
-                        SelectedPrinterAddressLastSegment = address[3];
+                        var segments = result.ToString().Split(".");
+                        SelectedPrinterAddressFirstSegment = segments[0];
+                        SelectedPrinterAddressSecondSegment = segments[1];
+                        SelectedPrinterAddressThirdSegment = segments[2];
+                        SelectedPrinterAddressLastSegment = segments[3];
                     }
                     else
                     {
@@ -983,14 +983,14 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             /// </summary>
             /// <param name="machineid">기계에 설정된 일련번호</param>
             /// <param name="address">기계에 설정된 IP 주소</param>
-            /// <param name="connectionStatus">기계에 설정된 각 프린터의 Connection Setting</param>
-            public PrinterItem(string machineid, IPAddress address, PrinterConnectSettingsEnum connectionStatus)
+            /// <param name="connectionSetting">기계에 설정된 각 프린터의 Connection Setting</param>
+            public PrinterItem(string machineid, IPAddress address, PrinterConnectSettingsEnum connectionSetting)
             {
                 // Name is set to the machine ID as well, so both properties show the same text.
                 MachineID = machineid;
                 Name = machineid;
                 Address = address.ToString();
-                Connection = connectionStatus;
+                Connection = connectionSetting;
                 // The color and label come from SettingDatas, so the state must have an entry
                 // there.
                 ConnectionColor = SettingDatas[Connection].Color;

@@ -42,7 +42,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         private void SystemCommandExecute(object x)
         {
             // Only the exact string "close" acts. Null, other strings and other types are ignored.
-            if (x is string && (string)x == "close")
+            if (x is string command && command == "close")
             {
                 if (CloseWindow != null)
                 {

@@ -1464,8 +1464,6 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
         private void AddPressed()
         {
-            var count = DIContainer.PrinterCommanderInstance().PrinterList.Count;
-
             // Opens printer settings through the view callback.
             this.ShowPrinterSettings?.Invoke();
         }

@@ -221,7 +221,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             this.IsEnablePrinterAddressTextBox = false;
             this.IsEnablePrinterStateComboBox = false;
 
-            ((ObservableCollection<ObservableKeyValuePair<string, PrinterModel>>)DIContainer.PrinterCommanderInstance().PrinterList).CollectionChanged += this.PrinterList_CollectionChanged;
+            DIContainer.PrinterCommanderInstance().PrinterList.CollectionChanged += this.PrinterList_CollectionChanged;
 
             // Every row built here is a new PrinterItem created from a model in the commander's
             // dictionary. Later notifications only add or remove rows by MachineID on top of this
@@ -1163,11 +1163,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     // the segments keep their values while the stored field takes the new text.
                     if (IPAddress.TryParse(value, out var address))
                     {
-                        var tmp = address.ToString().Split(".");
-                        this.SelectedPrinterAddressFirstSegment = tmp[0];
-                        this.SelectedPrinterAddressSecondSegment = tmp[1];
-                        this.SelectedPrinterAddressThirdSegment = tmp[2];
-                        this.SelectedPrinterAddressLastSegment = tmp[3];
+                        var segments = address.ToString().Split(".");
+                        this.SelectedPrinterAddressFirstSegment = segments[0];
+                        this.SelectedPrinterAddressSecondSegment = segments[1];
+                        this.SelectedPrinterAddressThirdSegment = segments[2];
+                        this.SelectedPrinterAddressLastSegment = segments[3];
                     }
 
                     // Any change of address disables OK and Apply, so the new address must be
@@ -1737,15 +1737,15 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             /// </summary>
             /// <param name="machineid">プリンタの機器ID</param>
             /// <param name="address">プリンタのIPアドレス/param>
-            /// <param name="connectionStatus">プリンタの接続設定</param>
-            public PrinterItem(string machineid, IPAddress address, PrinterConnectSettingsEnum connectionStatus)
+            /// <param name="connectionSetting">プリンタの接続設定</param>
+            public PrinterItem(string machineid, IPAddress address, PrinterConnectSettingsEnum connectionSetting)
             {
                 // The machine ID also becomes the display name, and the address is stored in its
                 // text form.
                 this.MachineID = machineid;
                 this.Name = machineid;
                 this.Address = address.ToString();
-                this.Connection = connectionStatus;
+                this.Connection = connectionSetting;
                 // The color and name come from the SettingDatas entry for the setting, so the
                 // setting must be one of its keys.
                 this.ConnectionColor = SettingDatas[this.Connection].Color;

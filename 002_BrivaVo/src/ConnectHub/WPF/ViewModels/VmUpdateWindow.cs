@@ -25,8 +25,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 			FAILED
 		}
 
-		private static readonly HttpClient _sharedHttpClient = new HttpClient();
-		private readonly HttpClient _httpClient;
+		private static readonly HttpClient _httpClient = new HttpClient();
 		private string _installerName = string.Empty;
 		private bool _isReboot;
 		private FileDownloader _downloader;
@@ -59,8 +58,6 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 		#endregion
 		public VmUpdateWindow()
 		{
-			_httpClient = _sharedHttpClient;
-
 			this._downloader = new();
 			this._downloader.PropertyChanged += this.FileDownloader_PropertyChanged;
 
@@ -206,7 +203,6 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 				}
 
 				string destinationPath = Path.Combine(saveFolder, appName + ".zip");
-				new FileDownloader();
 
 
 				try

@@ -62,7 +62,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private void SystemCommandExecute(object x)
         {
-            if (x is string == true && (x as string)!.Equals("close") == true)
+            if (x is string command && command.Equals("close"))
             {
                 CloseWindow?.Invoke();
             }
@@ -92,10 +92,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 var accountManager = DIContainer.AccountManagerInstance();
                 // The plan is stored on the account manager before any window closes, so code that
                 // runs after the welcome window is gone can read it.
-                var jobj = await UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
-                accountManager.SubscriptionPlan = jobj;
+                accountManager.SubscriptionPlan = await UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
 
-                accountManager = null!;
                 CloseLicenseWindow?.Invoke();
                 CloseWindow?.Invoke();
             }

@@ -87,7 +87,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private void SystemCommandExecute(object x)
         {
-            if (x is string == true && (x as string)!.Equals("close"))
+            if (x is string command && command.Equals("close"))
             {
                 CloseWindow?.Invoke();
             }

@@ -111,7 +111,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
             if (text == default)
                 return;
 
-            var name = ((TextBox)sender).Name;
+            var name = textBoxInput.Name;
             if (!string.IsNullOrEmpty(text) && text.Length == 3)
                 switch (name)
                 {

@@ -52,14 +52,14 @@ namespace BrivaVo.ConnectHub.WPF.Views
         /// </summary>
         private void TextBox_OnTextChanged(object sender, TextChangedEventArgs e)
         {
-            if (sender is not TextBox)
+            if (sender is not TextBox textBox)
                 return;
             
-            string currentText = ((TextBox)sender).Text;
+            string currentText = textBox.Text;
             if (currentText == null)
                 return;
 
-            string currentSegment = ((TextBox)sender).Name;
+            string currentSegment = textBox.Name;
             
             if (!string.IsNullOrEmpty(currentText))
             {
@@ -106,17 +106,17 @@ namespace BrivaVo.ConnectHub.WPF.Views
         /// </summary>
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (sender is not TextBox)
+            if (sender is not TextBox textBox)
                 return;
 
-            int selectionStart = ((TextBox)sender).SelectionStart;
+            int selectionStart = textBox.SelectionStart;
             TextBox moveFocusAndSelectText = null;
 
             // Right arrow at the end of a box jumps to the start of the next box. In LastSegment
             // no case matches and the key acts normally.
-            if (e.Key == Key.Right && ((TextBox)sender).SelectionStart == ((TextBox)sender).Text.Length)
+            if (e.Key == Key.Right && textBox.SelectionStart == textBox.Text.Length)
             {
-                switch (((TextBox)sender).Name)
+                switch (textBox.Name)
                 {
                     case "FirstSegment":
                         SecondSegment.Focus();
@@ -138,13 +138,13 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 if (moveFocusAndSelectText != null)
                     moveFocusAndSelectText.Select(selectionStart, 0);
             }
-            else if (e.Key == Key.Left && ((TextBox)sender).SelectionStart == 0)
+            else if (e.Key == Key.Left && textBox.SelectionStart == 0)
             {
                 // Left arrow at position 0 jumps to the previous box with the caret aimed at index
                 // MaxLength, after its third digit. FirstSegment has no case.
-                selectionStart = ((TextBox)sender).SelectionStart;
+                selectionStart = textBox.SelectionStart;
 
-                switch (((TextBox)sender).Name)
+                switch (textBox.Name)
                 {
                     case "LastSegment":
                         ThirdSegment.Focus();
@@ -171,11 +171,11 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 // Only an already empty box jumps back. With "5" in ThirdSegment, the first
                 // Backspace deletes the 5 in place, and the second, now on an empty box, moves to
                 // the end of SecondSegment.
-                if (((TextBox)sender).Text.Length == 0)
+                if (textBox.Text.Length == 0)
                 {
-                    selectionStart = ((TextBox)sender).SelectionStart;
+                    selectionStart = textBox.SelectionStart;
 
-                    switch (((TextBox)sender).Name)
+                    switch (textBox.Name)
                     {
                         case "LastSegment":
                             ThirdSegment.Focus();

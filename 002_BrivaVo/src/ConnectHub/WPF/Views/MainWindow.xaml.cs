@@ -140,8 +140,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 };
                 msgWindow.ShowDialog();
 
-                MessageBoxResult result = msgWindow.Result;
-                if (result == MessageBoxResult.OK)
+                if (msgWindow.Result == MessageBoxResult.OK)
                 {
                     Application.Current.Shutdown();
                 }
@@ -349,7 +348,6 @@ namespace BrivaVo.ConnectHub.WPF.Views
                 });
             });
 
-            // ID:P04-02-27
             // Printerの再描画
             ViewModel.RedrawPrinterItems += new Action(()=>
             {

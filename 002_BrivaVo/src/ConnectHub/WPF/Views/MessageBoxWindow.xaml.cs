@@ -474,9 +474,9 @@ namespace BrivaVo.ConnectHub.WPF.Views
         private void SetupButtonImage()
         {
             // ボタンイメージの設定
-            StockIconId? sIconId;
-            // Starting from the information icon means the later cast to StockIconId never meets a
-            // null value, even when the switch falls to default.
+            StockIconId sIconId;
+            // Starting from the information icon gives an icon even when the switch falls to
+            // default.
             sIconId = StockIconId.SIID_INFO;
             switch (FImage)
             {
@@ -500,13 +500,13 @@ namespace BrivaVo.ConnectHub.WPF.Views
             if (ImageSource == null)
             {
                 // 指定されたアイコンを取得
-                PART_Image.Source = GetStockIconById((StockIconId)sIconId, StockIconFlags.Large);
+                PART_Image.Source = GetStockIconById(sIconId, StockIconFlags.Large);
 
             }
             else
             {
                 // イメージを表示
-                PART_Image.Source = GetImageSourceFromString(ImageSource);
+                PART_Image.Source = GetImageSourceFromStream(ImageSource);
             }
 
 
@@ -532,10 +532,10 @@ namespace BrivaVo.ConnectHub.WPF.Views
             // With vertical centering, a short rich text box lines up with the icon in the
             // horizontal top panel.
             FRichTextBox.VerticalAlignment = VerticalAlignment.Center;
-            var textRange = new TextRange( FRichTextBox.Document.ContentStart, FRichTextBox.Document.ContentEnd ).Text;
+            var text = new TextRange( FRichTextBox.Document.ContentStart, FRichTextBox.Document.ContentEnd ).Text;
             // Counts the pieces of the document's plain text between newline characters, as a
             // rough line count.
-            var textList = textRange.Split('\n').ToList();
+            var textList = text.Split('\n').ToList();
             // More than 20 pieces caps the box at 150 units with a visible scroll bar. For
             // example, 25 pieces gives a fixed 150-unit box that scrolls, while 10 pieces lets it
             // size to its content.
@@ -580,7 +580,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
         /// </summary>
         /// <param name="stream">画像データのストリーム</param>
         /// <returns>BitmapSource型</returns>
-        private BitmapSource GetImageSourceFromString(Stream stream)
+        private BitmapSource GetImageSourceFromStream(Stream stream)
         {
             // source to BitmapSource
             BitmapSource bitmapSource = null;

@@ -44,8 +44,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
             // Returns the user's choice to the view model so it can branch on the clicked button.
             this.ViewModel.ShowMessageBox += (string msg, string title, MessageBoxButton button, MessageBoxImage image) =>
             {
-                var result = MessageBox.Show(msg, title, button, image);
-                return result;
+                return MessageBox.Show(msg, title, button, image);
             };
 
             // Bound ObservableCollections must be changed on the UI thread. Dispatcher.Invoke
@@ -139,7 +138,7 @@ namespace BrivaVo.ConnectHub.WPF.Views
             var currentTextBoxValue = textBox.Text;
             if (currentTextBoxValue != null)
             {
-                var name = ((TextBox)sender).Name;
+                var name = textBox.Name;
                 if (!string.IsNullOrEmpty(currentTextBoxValue) && currentTextBoxValue.Length == 3)
                 {
                     switch (name)

@@ -65,29 +65,29 @@ namespace BrivaVo.ConnectHub.WPF.Views
                     msgBox.Button = MessageBoxButton.OK;
                     msgBox.ButtonText = new[] { Properties.Resources.FinishApplication };
 
-                    var plg = new Paragraph();
-                    (plg.Inlines).Add(new Run { Text = Properties.Resources.WarningCertificateMessage + "\n", FontSize = 15});
-                    (plg.Inlines).Add(new Run { Text = Properties.Resources.RequestLinkMessage + "\n\n", FontSize = 15 });
-                    var dwl = new Hyperlink { NavigateUri = new Uri(Properties.Resources.DownloadCertificateLinkURL) };
-                    (dwl.Inlines).Add(new Run { Text = Properties.Resources.Download, FontWeight = FontWeights.Bold, FontSize = 18 });
+                    var paragraph = new Paragraph();
+                    (paragraph.Inlines).Add(new Run { Text = Properties.Resources.WarningCertificateMessage + "\n", FontSize = 15});
+                    (paragraph.Inlines).Add(new Run { Text = Properties.Resources.RequestLinkMessage + "\n\n", FontSize = 15 });
+                    var downloadLink = new Hyperlink { NavigateUri = new Uri(Properties.Resources.DownloadCertificateLinkURL) };
+                    (downloadLink.Inlines).Add(new Run { Text = Properties.Resources.Download, FontWeight = FontWeights.Bold, FontSize = 18 });
                     // Hyperlinks inside a RichTextBox raise RequestNavigate only when
                     // IsDocumentEnabled is true. They do not navigate by themselves, so
                     // LinkClickEvent opens them.
-                    dwl.RequestNavigate += new System.Windows.Navigation.RequestNavigateEventHandler(LinkClickEvent);
-                    (plg.Inlines).Add(dwl);
-                    (plg.Inlines).Add(new Run { Text = "\n" });
+                    downloadLink.RequestNavigate += new System.Windows.Navigation.RequestNavigateEventHandler(LinkClickEvent);
+                    (paragraph.Inlines).Add(downloadLink);
+                    (paragraph.Inlines).Add(new Run { Text = "\n" });
                     var help = new Hyperlink { NavigateUri = new Uri(Properties.Resources.HelpCertificateLinkURL) };
                     (help.Inlines).Add(new Run { Text = Properties.Resources.Help, FontWeight = FontWeights.Bold, FontSize = 18 });
                     help.RequestNavigate += new System.Windows.Navigation.RequestNavigateEventHandler(LinkClickEvent);
-                    (plg.Inlines).Add(help);
+                    (paragraph.Inlines).Add(help);
 
-                    var fd = new FlowDocument();
-                    (fd.Blocks).Add(plg);
+                    var flowDocument = new FlowDocument();
+                    (flowDocument.Blocks).Add(paragraph);
 
                     msgBox.RichTextBox = new RichTextBox
                     {
                         Name = "linkrtb",
-                        Document = fd,
+                        Document = flowDocument,
                         IsDocumentEnabled = true,
                         IsReadOnly = true,
                         BorderThickness = new System.Windows.Thickness(0, 0, 0, 0),

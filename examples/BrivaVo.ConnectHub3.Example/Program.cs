@@ -46,7 +46,7 @@ try
 
     // The app's navigation runs the splash page to the main page.
     var main = await Find(() => shell.CurrentPage as MainPage, seconds: 60);
-    var list = (VmMainPage)main.BindingContext;
+    var mainVm = (VmMainPage)main.BindingContext;
 
     // The main page's add-device button, then in its view: by IP address, the address, search, tick, register.
     await Press(main, Text("RegisterDevice"));
@@ -59,7 +59,7 @@ try
     await Press(register, Text("Register"));
 
     // The main page's list view: pinned printers, then the others.
-    var printers = () => list.PrinterListForShowingPinned.Concat(list.PrinterListForShowing).ToList();
+    var printers = () => mainVm.PrinterListForShowingPinned.Concat(mainVm.PrinterListForShowing).ToList();
     await Until(() => printers().Count > 0 && printers().All(p => p.PrinterStatus == Text("StatusMessageStandby")), seconds: 60);
     Console.WriteLine("Main page's printers:");
     foreach (var printer in printers())
@@ -75,7 +75,7 @@ finally
 
 // A user's click on the button with that text, once it is shown and enabled.
 static async Task Press(Element view, string text) =>
-    ((IButtonController)await Find(() => view.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsEnabled && b.IsVisible))).SendClicked();
+    (await Find(() => view.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsEnabled && b.IsVisible))).SendClicked();
 
 // The app's text for the key, in the language the app chose.
 static string Text(string key) =>

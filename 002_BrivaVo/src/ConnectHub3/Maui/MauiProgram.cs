@@ -251,7 +251,7 @@ public static class MauiProgram
 
             // Height of the top band in physical pixels: 40 units times display density, e.g. 60
             // at a density of 1.5.
-            var clientHeight = 40 * Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfo.Density;
+            var titleBarHeight = 40 * Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfo.Density;
             POINT p = new POINT();
 
             // Extract the X and Y coordinates from lParam
@@ -261,9 +261,9 @@ public static class MauiProgram
             p.Y = (short)(lParam.ToInt64() >> 16 & 0xFFFF);
             ScreenToClient(hWindow, ref p);
 
-           // Points whose Y minus the window's Bounds.Top is below clientHeight return 2; when no
+           // Points whose Y minus the window's Bounds.Top is below titleBarHeight return 2; when no
            // window is found the test is false and 1 is returned.
-           if ((win?.Bounds.Top != null ? ((p.Y - win.Bounds.Top) < clientHeight) : false))
+           if ((win?.Bounds.Top != null ? ((p.Y - win.Bounds.Top) < titleBarHeight) : false))
             {
                 return new IntPtr(2);
             }

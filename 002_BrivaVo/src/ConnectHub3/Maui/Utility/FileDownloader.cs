@@ -23,9 +23,9 @@ namespace BrivaVo.ConnectHub3.Maui.Utility
 
         private long _now = 0;
 
-        public async Task FileDownload(Uri dlPath, string savePath, HttpClient httpClient, CancellationToken ct)
+        public async Task FileDownload(Uri downloadUri, string savePath, HttpClient httpClient, CancellationToken ct)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, dlPath);
+            using var request = new HttpRequestMessage(HttpMethod.Get, downloadUri);
 
             // ResponseHeadersRead returns as soon as the headers arrive, so the body is read as a
             // stream instead of being buffered whole; ct is not passed here, so cancellation only

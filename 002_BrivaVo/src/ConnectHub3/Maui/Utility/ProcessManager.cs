@@ -32,12 +32,12 @@ namespace BrivaVo.ConnectHub3.Maui.Utility
         }
         public static void KillProcess(string processName)
         {
-            var process = Process.GetProcessesByName(processName);
+            var processes = Process.GetProcessesByName(processName);
             // Kills only when exactly one process has the name; with none or several, all are left
             // running.
-            if (process.Length == 1)
+            if (processes.Length == 1)
             {
-                process[0].Kill();
+                processes[0].Kill();
 
             }
         }

@@ -69,8 +69,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
 
             // ダウンロードパスの取得
             // The Shell lookup is Windows-only; elsewhere, or when it finds nothing, the profile's Downloads folder
-            var objShell = OperatingSystem.IsWindows() ? Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application")) : null;
-            dynamic shellApp = objShell;
+            dynamic shellApp = OperatingSystem.IsWindows() ? Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application")) : null;
             dynamic downloadsFolder = shellApp?.Namespace("shell:Downloads");
             var pathToDownloads = downloadsFolder?.Self.Path;
             if (pathToDownloads == null)

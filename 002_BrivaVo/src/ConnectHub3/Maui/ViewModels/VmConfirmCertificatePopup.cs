@@ -96,13 +96,13 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 if (machineidString != null && !string.IsNullOrEmpty(machineidString))
                 {
                     Machineid = machineidString;
-                    string[] iden = machineidString.Split('_');
+                    string[] idParts = machineidString.Split('_');
                     // "AB_123" gives Model "AB" and Serial "123"; an id with no underscore or with
                     // two of them leaves both empty, though Machineid is still kept.
-                    if (iden.Length == 2)
+                    if (idParts.Length == 2)
                     {
-                        Model = iden[0];
-                        Serial = iden[1];
+                        Model = idParts[0];
+                        Serial = idParts[1];
                     }
                 }
             }

@@ -692,7 +692,7 @@ public partial class VmMainPage : ViewModel
     }
     /// <summary>
     /// Starts in carousel mode. Each handler is removed before it is added, so a repeated call does
-    /// not subscribe twice. isExistPushData starts true and is cleared by any reason to show the
+    /// not subscribe twice. isSilent starts true and is cleared by any reason to show the
     /// window: no printers, a printer needing a Utility submodule, news, a newer hub version or a
     /// pending backup notice. Its final value becomes IsSilentMode.
     /// </summary>
@@ -703,7 +703,7 @@ public partial class VmMainPage : ViewModel
         IsVisiblePrevMachineButton = false;
         IsVisibleNextMachineButton = true;
 
-        bool isExistPushData = true;
+        bool isSilent = true;
         DIContainer.EventSchedulerInstance().PropertyChanged -= EventScheduler_PropertyChanged;
         DIContainer.EventSchedulerInstance().PropertyChanged += EventScheduler_PropertyChanged;
         _printerCommander.PropertyChanged -= PrinterCommander_PropertyChanged;
@@ -736,19 +736,19 @@ public partial class VmMainPage : ViewModel
         SetPrinterListItem(0);
         SetMainMachineParameter(SelectedMachineItem);
         SetPrevMachineParameter(PrevMachineItem);
-        SetNextMacnineParameter(NextMachineItem);
+        SetNextMachineParameter(NextMachineItem);
         UpdateCarouselContents();
 
         // With no printers, or with a printer whose model lists a Utility submodule, the window
         // must stay visible.
         if (PrinterListItemList.Count == 0 || HasMachineNeededUtility())
         {
-            isExistPushData = false;
+            isSilent = false;
         }
 
         if (DIContainer.EventSchedulerInstance().IsExistedNews)
         {
-            isExistPushData = false;
+            isSilent = false;
             ShowWhatsNew?.Invoke(DIContainer.EventSchedulerInstance().WhatsNewUrl);
         }
 
@@ -759,7 +759,7 @@ public partial class VmMainPage : ViewModel
         if (DIContainer.EventSchedulerInstance().IsExistsLatestCunnectHubVersion)
         {
             IsVisibleUpdateNotification = true;
-            isExistPushData = false;
+            isSilent = false;
         }
         // Reconnects the printers SignOut disconnected: every DisConnect printer is set to Connect.
         // SignOut makes the same call with the arguments the other way round.
@@ -772,11 +772,11 @@ public partial class VmMainPage : ViewModel
         {
             // A pending backup notice keeps the window visible. The popup guards itself against a
             // second showing.
-            isExistPushData = false;
+            isSilent = false;
             await ShowActivateVWBackupPopup();
         }
 
-        IsSilentMode = isExistPushData;
+        IsSilentMode = isSilent;
         // The search is not awaited, so Initialize finishes while mDNS and USB discovery still
         // run.
         _ = AutoSearchDeviceTask();
@@ -861,7 +861,7 @@ public partial class VmMainPage : ViewModel
         SetPrinterListItem(showingMachineIndex);
         SetMainMachineParameter(SelectedMachineItem);
         SetPrevMachineParameter(PrevMachineItem);
-        SetNextMacnineParameter(NextMachineItem);
+        SetNextMachineParameter(NextMachineItem);
 
         UpdateCarouselContents();
     }
@@ -1071,14 +1071,14 @@ public partial class VmMainPage : ViewModel
             var result = await DIContainer.DLLManagerInstance().USBSearchPrinterByDriverName(driverName);
             if (result.result && result.machineid != null && result.version != null && result.dllname != null && result.symbolicname != null)
             {
-                string machineName = result.machineid;
+                string machineid = result.machineid;
                 string version = result.version;
                 string dllname = result.dllname;
                 string symbolicname = result.symbolicname;
 
-                if (!DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(machineName))
+                if (!DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(machineid))
                 {
-                    tempList.Add(new VmAutoSearchDevicePopup.CandidatePrinter(machineName, version, dllname, symbolicname, false, "", "", ""));
+                    tempList.Add(new VmAutoSearchDevicePopup.CandidatePrinter(machineid, version, dllname, symbolicname, false, "", "", ""));
                 }
             }
         }
@@ -1142,15 +1142,15 @@ public partial class VmMainPage : ViewModel
         }
 
         // 未登録のプリンターをリストから削除する
-        List<string> addedMachineKeys = new List<string>();
+        List<string> removedMachineKeys = new List<string>();
         foreach (var listitem in PrinterListItemList)
         {
             if (!DIContainer.PrinterCommanderInstance().PrinterList.Values.Select(x => x.MachineID).Contains(listitem.Machineid))
             {
-                addedMachineKeys.Add(listitem.Machineid);
+                removedMachineKeys.Add(listitem.Machineid);
             }
         }
-        foreach (var machineid in addedMachineKeys)
+        foreach (var machineid in removedMachineKeys)
         {
             var deleted = PrinterListItemList.Find(item => item.Machineid == machineid);
             if (deleted != null)
@@ -1300,7 +1300,7 @@ public partial class VmMainPage : ViewModel
             NextMachineItem = PrinterListForCarousel.ElementAtOrDefault(1);
             SetMainMachineParameter(SelectedMachineItem);
             SetPrevMachineParameter(PrevMachineItem);
-            SetNextMacnineParameter(NextMachineItem);
+            SetNextMachineParameter(NextMachineItem);
         }
         else
         {
@@ -1324,7 +1324,7 @@ public partial class VmMainPage : ViewModel
             SetPrinterListItem(SelectedIndex);
             SetMainMachineParameter(SelectedMachineItem);
             SetPrevMachineParameter(PrevMachineItem);
-            SetNextMacnineParameter(NextMachineItem);
+            SetNextMachineParameter(NextMachineItem);
             UpdateCarouselContents();
         }
     }
@@ -1364,7 +1364,7 @@ public partial class VmMainPage : ViewModel
         PrevMachineConnectStatusIcon = printerItem?.ConnectStatusIcon;
     }
 
-    private void SetNextMacnineParameter(PrinterListItem? printerItem)
+    private void SetNextMachineParameter(PrinterListItem? printerItem)
     {
         NextMachineImage = printerItem?.MachineImage;
         NextMachineDisplayName = printerItem?.DisplayName ?? string.Empty;
@@ -1406,7 +1406,7 @@ public partial class VmMainPage : ViewModel
         }
         SetMainMachineParameter(SelectedMachineItem);
         SetPrevMachineParameter(PrevMachineItem);
-        SetNextMacnineParameter(NextMachineItem);
+        SetNextMachineParameter(NextMachineItem);
         UpdateCarouselContents();
     }
 
@@ -1509,7 +1509,7 @@ public partial class VmMainPage : ViewModel
             SetPrinterListItem(this.SelectedIndex);
             SetMainMachineParameter(SelectedMachineItem);
             SetPrevMachineParameter(PrevMachineItem);
-            SetNextMacnineParameter(NextMachineItem);
+            SetNextMachineParameter(NextMachineItem);
             UpdateCarouselContents();
         }
     }

@@ -97,11 +97,11 @@ public partial class VmRebootWarningWindow : ViewModel
       RebootButtonStr = Properties.Resources.RebootWarningWindow_RebootButton;
       CancelButtonColor = Colors.Gray;
 
-      int timer = 60;
+      int remainingMinutes = 60;
       // The countdown loop runs off the calling thread, so Initialize returns at once.
       Task.Run(async () =>
       {
-         Description = string.Format(Properties.Resources.RebootWarningWindow_Description, timer);
+         Description = string.Format(Properties.Resources.RebootWarningWindow_Description, remainingMinutes);
          while (true)
          {
             // タイマーの表示更新をしなくする停止フラグを見て停止する
@@ -110,16 +110,16 @@ public partial class VmRebootWarningWindow : ViewModel
                break;
             }
 
-            timer--;
+            remainingMinutes--;
 
             // Each pass lowers the count and then waits a minute, so after sixty waits the count
             // goes from 0 to -1 and the restart runs.
-            if (timer < 0)
+            if (remainingMinutes < 0)
             {
                RebootApp.Execute();
             }
 
-            Description = string.Format(Properties.Resources.RebootWarningWindow_Description, timer);
+            Description = string.Format(Properties.Resources.RebootWarningWindow_Description, remainingMinutes);
             // Each step of the count lasts one minute.
             await Task.Delay(1000 * 60);
          }

@@ -445,26 +445,26 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                     return;
                 }
                 // Tokens that are not JSON objects are skipped without an alert.
-                JObject? prinjInfo = item as JObject;
-                if (prinjInfo == null)
+                JObject? printerInfo = item as JObject;
+                if (printerInfo == null)
                 {
                     continue;
                 }
 
                 // A device counts only when its result field parses as the boolean true; a missing
                 // field, non-boolean text or false drops it silently.
-                if (prinjInfo.TryGetValue("result", out var resultObj) == true && bool.TryParse(resultObj.ToString(), out var getPrinterResult) == true && getPrinterResult == true)
+                if (printerInfo.TryGetValue("result", out var resultObj) == true && bool.TryParse(resultObj.ToString(), out var getPrinterResult) == true && getPrinterResult == true)
                 {
                     // All eight fields must exist and be non-null; a device lacking any of them is
                     // dropped without an alert.
-                    if (prinjInfo.TryGetValue("machineid", out var machineid) == true && machineid != null
-                        && prinjInfo.TryGetValue("version", out var version) == true && version != null
-                        && prinjInfo.TryGetValue("dllname", out var dllname) == true && dllname != null
-                        && prinjInfo.TryGetValue("ipaddress", out var ipaddress) == true && ipaddress != null
-                        && prinjInfo.TryGetValue("istls", out var istls) == true && istls != null
-                        && prinjInfo.TryGetValue("issuer", out var issuer) == true && issuer != null
-                        && prinjInfo.TryGetValue("subject", out var subject) == true && subject != null
-                        && prinjInfo.TryGetValue("certhash", out var certhash) == true && certhash != null)
+                    if (printerInfo.TryGetValue("machineid", out var machineid) == true && machineid != null
+                        && printerInfo.TryGetValue("version", out var version) == true && version != null
+                        && printerInfo.TryGetValue("dllname", out var dllname) == true && dllname != null
+                        && printerInfo.TryGetValue("ipaddress", out var ipaddress) == true && ipaddress != null
+                        && printerInfo.TryGetValue("istls", out var istls) == true && istls != null
+                        && printerInfo.TryGetValue("issuer", out var issuer) == true && issuer != null
+                        && printerInfo.TryGetValue("subject", out var subject) == true && subject != null
+                        && printerInfo.TryGetValue("certhash", out var certhash) == true && certhash != null)
                     {
                         var mName = machineid.ToString();
                         var mVersion = version.ToString();
@@ -825,16 +825,16 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                             // changed address is written. The online request is made only when
                             // SetPort succeeds and the status is not NotConnected, and the
                             // printer stays in the candidate list.
-                            PrinterModel update = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
+                            PrinterModel registeredPrinter = DIContainer.PrinterCommanderInstance().PrinterList[checkedPrinter.Machineid];
 
                             //IPが異なる場合は機種情報を更新する
-                            if (object.Equals(update.GetPort(), IPAddress) == false)
+                            if (object.Equals(registeredPrinter.GetPort(), IPAddress) == false)
                             {
-                                if (update.SetPort(IPAddress))
+                                if (registeredPrinter.SetPort(IPAddress))
                                 {
-                                    if (update.ConnectionStatus != PrinterConnectStatusEnum.NotConnected)
+                                    if (registeredPrinter.ConnectionStatus != PrinterConnectStatusEnum.NotConnected)
                                     {
-                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(update, PrinterConnectSettingsEnum.Connect, true, false);
+                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(registeredPrinter, PrinterConnectSettingsEnum.Connect, true, false);
                                     }
                                 }
                             }
@@ -915,8 +915,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 // single alert.
                 if (0 < alertText.Count)
                 {
-                    string displayText = string.Join("\r\n", alertText);
-                    _displayAlert.Invoke(string.Empty, displayText, "OK");
+                    _displayAlert.Invoke(string.Empty, string.Join("\r\n", alertText), "OK");
                 }
             }
             catch (Exception ex)

@@ -293,13 +293,13 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             // alphanumerics followed by four digits. For example "XY1-200_AB31234" gives model
             // "XY1-200" and serial "AB31234". Text after the serial is ignored, and with no match
             // both stay empty.
-            var regex = Regex.Match(_printerModel.MachineID, @"(?<model>^[a-zA-Z0-9]+[-_]{1}[a-zA-Z0-9]+)[-_]{1}(?<serial>[a-zA-Z0-9]{3}[0-9]{4})");
+            var match = Regex.Match(_printerModel.MachineID, @"(?<model>^[a-zA-Z0-9]+[-_]{1}[a-zA-Z0-9]+)[-_]{1}(?<serial>[a-zA-Z0-9]{3}[0-9]{4})");
             var modelName = string.Empty;
             var serialNumber = string.Empty;
-            if (regex.Success)
+            if (match.Success)
             {
-                modelName = regex.Groups["model"].Value;
-                serialNumber = regex.Groups["serial"].Value;
+                modelName = match.Groups["model"].Value;
+                serialNumber = match.Groups["serial"].Value;
             }
             if(_printerModel.GetType().BaseType?.Name == "USBModel")
             {
@@ -308,12 +308,12 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 // Calls the static GetDriverList on the searcher with no arguments; a null result,
                 // including a missing assembly or type, ends construction with
                 // InvalidOperationException.
-                var temp = searcherType?.InvokeMember("GetDriverList", global::System.Reflection.BindingFlags.InvokeMethod, null, default, []);
-                if (temp == null)
+                var driverListResult = searcherType?.InvokeMember("GetDriverList", global::System.Reflection.BindingFlags.InvokeMethod, null, default, []);
+                if (driverListResult == null)
                 {
                     throw new InvalidOperationException();
                 }
-                var drivers = temp as List<string>;
+                var drivers = driverListResult as List<string>;
                 if(drivers != null)
                 {
                     foreach (var driver in drivers)
@@ -329,15 +329,15 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 {
                     searcherType = asm?.GetType("BrivaVo.USBPrinterSearch.USBPrinterSearcher");
                     object?[] parameters = [(_printerModel.GetPort()!).ToString()!];
-                    var templatestr = searcherType?.InvokeMember("SymbolicName2PrinterName", global::System.Reflection.BindingFlags.InvokeMethod, null, default, parameters);
-                    if (templatestr == null)
+                    var printerNameResult = searcherType?.InvokeMember("SymbolicName2PrinterName", global::System.Reflection.BindingFlags.InvokeMethod, null, default, parameters);
+                    if (printerNameResult == null)
                     {
                         throw new InvalidOperationException();
                     }
-                    var symbolicName = templatestr as string;
-                    if (symbolicName != null)
+                    var driverName = printerNameResult as string;
+                    if (driverName != null)
                     {
-                        PrinterDriverName = symbolicName;
+                        PrinterDriverName = driverName;
                     }
                 }
                 // Preselects the list entry whose name equals the resolved driver name; when none
@@ -361,8 +361,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 string[] arrIPAddress = (_printerModel.GetPort()?.ToString() ?? string.Empty).Split('.');
                 if (byte.TryParse(arrIPAddress[0], out byte byte1) && byte.TryParse(arrIPAddress[1], out byte byte2) && byte.TryParse(arrIPAddress[2], out byte byte3) && byte.TryParse(arrIPAddress[3], out byte byte4))
                 {
-                    byte[] byteAyyay = { byte1, byte2, byte3, byte4 };
-                    IPAddress = new IPAddress(byteAyyay);
+                    byte[] addressBytes = { byte1, byte2, byte3, byte4 };
+                    IPAddress = new IPAddress(addressBytes);
                 }
                 CheckConnectionAsync(true);
             }
@@ -394,13 +394,13 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
         {
             if (e.PropertyName == "MyRestrictedCerts")
             {
-                var targetModel = DIContainer.PrinterCommanderInstance().MyRestrictedCerts.FirstOrDefault((cert) =>
+                var restrictedCert = DIContainer.PrinterCommanderInstance().MyRestrictedCerts.FirstOrDefault((cert) =>
                 {
                     return cert.Machineid == _printerModel.MachineID;
                 });
-                Issuer = targetModel?.Issuer ?? string.Empty;
-                Subject = targetModel?.Subject ?? string.Empty;
-                certHash = targetModel?.CertHash;
+                Issuer = restrictedCert?.Issuer ?? string.Empty;
+                Subject = restrictedCert?.Subject ?? string.Empty;
+                certHash = restrictedCert?.CertHash;
                 IsShowCertConnect = isRestrictedModel();
             }
         }
@@ -419,9 +419,9 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             }
             else
             {
-                if (int.TryParse(securityStr, out var minor))
+                if (int.TryParse(securityStr, out var major))
                 {
-                    secVersion = new Version(minor, 0);
+                    secVersion = new Version(major, 0);
                 }
             }
 
@@ -465,8 +465,8 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                 string[] arrIPAddress = (_printerModel.GetPort()?.ToString() ?? string.Empty).Split('.');
                 if (byte.TryParse(arrIPAddress[0], out byte byte1) && byte.TryParse(arrIPAddress[1], out byte byte2) && byte.TryParse(arrIPAddress[2], out byte byte3) && byte.TryParse(arrIPAddress[3], out byte byte4))
                 {
-                    byte[] byteAyyay = { byte1, byte2, byte3, byte4 };
-                    IPAddress = new IPAddress(byteAyyay);
+                    byte[] addressBytes = { byte1, byte2, byte3, byte4 };
+                    IPAddress = new IPAddress(addressBytes);
                 }
 
                 UpdateStatusIcon(_printerModel);

@@ -158,8 +158,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                         PasswordVisibility = true;
                         // Reads the address back from the entry, so the read-only text shows what
                         // was typed, replacing the value ConfirmMail set.
-                        var mailaddress = await GetEntryText!("mailaddress");
-                        MailAddressText = mailaddress;
+                        MailAddressText = await GetEntryText!("mailaddress");
                         PrevButtonText = GetLocalizedString("SigninFlow_Prev");
                         NextButtonText = GetLocalizedString("SigninFlow_Complete");
                         PrevButtonEnable = true;

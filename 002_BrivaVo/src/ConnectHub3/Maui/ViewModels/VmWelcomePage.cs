@@ -133,9 +133,7 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
             {
                 // Sign-up stays disabled while the plan loads and navigation runs.
                 SignUpEnable = false;
-                var am = DIContainer.AccountManagerInstance();
-                am.SubscriptionPlan = await UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
-                am = null;
+                DIContainer.AccountManagerInstance().SubscriptionPlan = await UserInfo.CheckSubscription(DIContainer.CloudUploaderInstance().D2CInvoke);
 
                 // The "//" prefix makes this an absolute Shell route, replacing the current
                 // navigation stack.

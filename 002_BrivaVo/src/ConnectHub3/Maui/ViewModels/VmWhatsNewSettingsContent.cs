@@ -182,10 +182,10 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels
                         {
                             // If parsing yields null, an empty object is used, which leaves
                             // whatsNewUrl empty.
-                            var url = JsonParser.FromObject<JObject>(content) ?? new JObject();
+                            var contentJson = JsonParser.FromObject<JObject>(content) ?? new JObject();
 
                             // jsonがある場合はurlを取得する
-                            whatsNewUrl = (url.ContainsKey("url")) ? url["url"]?.ToString() ?? string.Empty : string.Empty;
+                            whatsNewUrl = (contentJson.ContainsKey("url")) ? contentJson["url"]?.ToString() ?? string.Empty : string.Empty;
 
                             // The browser is opened and the page fetched only when this check
                             // against the given address reports a connection; otherwise nothing

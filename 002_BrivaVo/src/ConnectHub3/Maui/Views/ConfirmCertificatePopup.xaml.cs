@@ -56,10 +56,10 @@ public partial class ConfirmCertificatePopup : Popup
         // this property.
         this.Machineid = ViewModel.Machineid;
 
-        var display = Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfo.Density;
+        var density = Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfo.Density;
         // Divides the XAML size of 550,550 by the display density, so 550 at density 1.5 becomes
         // about 366.7.
-        Size = new Size(Size.Width / display, Size.Height/display);
+        Size = new Size(Size.Width / density, Size.Height/density);
 
         Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfoChanged += OnMainDisplayChanged;
         Closed += (s, e) => Microsoft.Maui.Devices.DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayChanged;

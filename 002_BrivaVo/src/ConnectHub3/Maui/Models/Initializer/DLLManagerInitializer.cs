@@ -295,8 +295,7 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
 		{
 			var dllPath = Path.Combine(_folderPath, dllName);
 			try {
-				var asm = Assembly.LoadFrom(dllPath);
-				return asm;
+				return Assembly.LoadFrom(dllPath);
 			}
 			catch(Exception) {
 				return null;
@@ -305,8 +304,7 @@ namespace BrivaVo.ConnectHub3.Maui.Models.Initializer
 
 		static Version GetCommonDLLVersion()
 		{
-			var v = typeof(PrinterModel).Assembly.GetName().Version;
-			return v ?? new Version("0.0.0.0");
+			return typeof(PrinterModel).Assembly.GetName().Version ?? new Version("0.0.0.0");
 		}
 
 		public Type ControlBaseType()

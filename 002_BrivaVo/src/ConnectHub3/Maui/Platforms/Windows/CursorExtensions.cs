@@ -31,13 +31,13 @@ namespace BrivaVo.ConnectHub3.Maui.Platforms.Windows
             if (mauiContext == null)
                 return;
 
-            var build = visualElement.ToPlatform(mauiContext);
+            var platformView = visualElement.ToPlatform(mauiContext);
 
             // Handlers are added on every call and never removed, so calling this twice on one
             // element attaches two pairs.
-            build.PointerEntered += (sender, arg) => { build.ChangeCursor(InputCursor.CreateFromCoreCursor(new CoreCursor(GetCursor(cursor), 1))); };
+            platformView.PointerEntered += (sender, arg) => { platformView.ChangeCursor(InputCursor.CreateFromCoreCursor(new CoreCursor(GetCursor(cursor), 1))); };
             // Leaving always sets the arrow, not whatever cursor the control showed before.
-            build.PointerExited += (sender, arg) => { build.ChangeCursor(InputCursor.CreateFromCoreCursor(new CoreCursor(GetCursor(CursorIcon.Arrow), 1))); };
+            platformView.PointerExited += (sender, arg) => { platformView.ChangeCursor(InputCursor.CreateFromCoreCursor(new CoreCursor(GetCursor(CursorIcon.Arrow), 1))); };
         }
 
         /// <summary>

@@ -529,17 +529,17 @@ namespace BrivaVo.ConnectHub3.Maui.ViewModels.MainPage
                 this.IpAddress = (sender as PrinterModel)?.GetPort()?.ToString() ?? string.Empty;
                 UpdateCarouselView?.Invoke((sender as PrinterModel)?.MachineID ?? string.Empty);
             }
-            else if (e.PropertyName == "Nickname" && sender is PrinterModel)
+            else if (e.PropertyName == "Nickname" && sender is PrinterModel printer)
             {
                 // DisplayName is refreshed together with its length and size values, using the
                 // main page's width rules for the current display density.
-                DisplayName = !string.IsNullOrEmpty((sender as PrinterModel)!.Nickname)
-                    ? (sender as PrinterModel)!.Nickname
-                    : (sender as PrinterModel)!.MachineID;
+                DisplayName = !string.IsNullOrEmpty(printer.Nickname)
+                    ? printer.Nickname
+                    : printer.MachineID;
                 DisplayNameLength = DisplayName.Length;
                 DisplayNickNameSize = (int)((DisplayName.Length < 6 ? 140
                     : DisplayName.Length < 20 ? DisplayName.Length * 5 + 120 : 220) / DeviceDisplay.MainDisplayInfo.Density);
-                UpdateCarouselView?.Invoke((sender as PrinterModel)?.MachineID ?? string.Empty);
+                UpdateCarouselView?.Invoke(printer.MachineID);
             }
         }
 

@@ -4,7 +4,7 @@
  * in the odd ones. Each box's TextChanging handler keeps only digits, caps them at three, may move
  * focus to the next box, stores the text in its segment field and calls InsertIPAddressProperty,
  * which joins the four segments and writes the parsed address to VirtualView. In the other
- * direction, MapIPAddress copies the view's address bytes into the boxes. The shared Input flag
+ * direction, MapIPAddress copies the view's address bytes into the boxes. The shared IsUpdating flag
  * stops these two paths from feeding back into each other. The remaining mappers push size,
  * read-only and theme values onto the same boxes by child index.
  */
@@ -28,10 +28,10 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
   /// Latest digit text of each box, read by InsertIPAddressProperty; an empty segment is treated as
   /// 0 there, so a fresh control composes 0.0.0.0.
   /// </summary>
-  private string FirstSegument { get; set; } = string.Empty;
-  private string SecondSegument { get; set; } = string.Empty;
-  private string ThirdSegument { get; set; } = string.Empty;
-  private string FourthSegument { get; set; } = string.Empty;
+  private string FirstSegment { get; set; } = string.Empty;
+  private string SecondSegment { get; set; } = string.Empty;
+  private string ThirdSegment { get; set; } = string.Empty;
+  private string FourthSegment { get; set; } = string.Empty;
 
   #region Constructor
 
@@ -71,13 +71,13 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
     outsideGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(50) });
 
     // 1 
-    Grid firstSegumentGrid = new();
-    Grid.SetColumn(firstSegumentGrid, 0);
+    Grid firstSegmentGrid = new();
+    Grid.SetColumn(firstSegmentGrid, 0);
     // MinHeight and MinWidth of 0 let the height, width and padding mappers shrink the box below
     // the TextBox's default minimum size.
-    TextBox firstSegumentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0 };
-    firstSegumentGrid.Children.Add(firstSegumentTextBox);
-    outsideGrid.Children.Add(firstSegumentGrid);
+    TextBox firstSegmentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0 };
+    firstSegmentGrid.Children.Add(firstSegmentTextBox);
+    outsideGrid.Children.Add(firstSegmentGrid);
 
     // .
     Grid firstDotGrid = new();
@@ -89,11 +89,11 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
     outsideGrid.Children.Add(firstDotGrid);
 
     // 2
-    Grid secondSegumentGrid = new();
-    Grid.SetColumn(secondSegumentGrid, 2);
-    TextBox secondSegumentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0};
-    secondSegumentGrid.Children.Add(secondSegumentTextBox);
-    outsideGrid.Children.Add(secondSegumentGrid);
+    Grid secondSegmentGrid = new();
+    Grid.SetColumn(secondSegmentGrid, 2);
+    TextBox secondSegmentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0};
+    secondSegmentGrid.Children.Add(secondSegmentTextBox);
+    outsideGrid.Children.Add(secondSegmentGrid);
 
     // .
     Grid secondDotGrid = new();
@@ -103,11 +103,11 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
     outsideGrid.Children.Add(secondDotGrid);
 
     // 3
-    Grid thirdSegumentGrid = new();
-    Grid.SetColumn(thirdSegumentGrid, 4);
-    TextBox thirdSegumentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0 };
-    thirdSegumentGrid.Children.Add(thirdSegumentTextBox);
-    outsideGrid.Children.Add(thirdSegumentGrid);
+    Grid thirdSegmentGrid = new();
+    Grid.SetColumn(thirdSegmentGrid, 4);
+    TextBox thirdSegmentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0 };
+    thirdSegmentGrid.Children.Add(thirdSegmentTextBox);
+    outsideGrid.Children.Add(thirdSegmentGrid);
 
     // .
     Grid thirdDotGrid = new();
@@ -117,14 +117,14 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
     outsideGrid.Children.Add(thirdDotGrid);
 
     // 4
-    Grid fourthSegumentGrid = new();
-    Grid.SetColumn(fourthSegumentGrid, 6);
-    TextBox fourthSegumentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0 };
-    fourthSegumentGrid.Children.Add(fourthSegumentTextBox);
-    outsideGrid.Children.Add(fourthSegumentGrid);
+    Grid fourthSegmentGrid = new();
+    Grid.SetColumn(fourthSegmentGrid, 6);
+    TextBox fourthSegmentTextBox = new() { Text = string.Empty, HorizontalContentAlignment = HorizontalAlignment.Center, CornerRadius = new CornerRadius(1), MinHeight = 0, MinWidth = 0 };
+    fourthSegmentGrid.Children.Add(fourthSegmentTextBox);
+    outsideGrid.Children.Add(fourthSegmentGrid);
 
     // 1 
-    firstSegumentTextBox.TextChanging +=
+    firstSegmentTextBox.TextChanging +=
       (
         TextBox s,
         TextBoxTextChangingEventArgs e
@@ -134,15 +134,15 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
         // or pasted.
         string inputString = s.Text;
 
-        // When Input is already true, the text was set by this handler's own write below or by
+        // When IsUpdating is already true, the text was set by this handler's own write below or by
         // MapIPAddress, so it is only recorded, with no filtering and no write to the view.
-        if ( Input )
+        if ( IsUpdating )
         {
-          FirstSegument = inputString;
+          FirstSegment = inputString;
         }// if
         else
         {
-          Input = true;
+          IsUpdating = true;
 
           // Strips everything but ASCII digits, e.g. "1a2" becomes "12" and a pasted "192.168"
           // becomes "192168", which the next step cuts to "192".
@@ -157,23 +157,23 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
           // "25" stays, "30" jumps; TrimStart makes "" fail to parse, so an empty box never jumps.
           if ( inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 25 < ret ) )
           {
-            _ = secondSegumentTextBox.Focus(FocusState.Programmatic);
+            _ = secondSegmentTextBox.Focus(FocusState.Programmatic);
           }// if
 
-          // Setting Text raises TextChanging again; because Input is true, that nested call just
+          // Setting Text raises TextChanging again; because IsUpdating is true, that nested call just
           // stores the segment.
           s.Text = inputString;
-          FirstSegument = inputString;
+          FirstSegment = inputString;
           // Every accepted edit recomposes the whole address, so the view tracks the boxes
           // keystroke by keystroke.
           this.InsertIPAddressProperty();
 
           // Cleared only after the write to the view, so a mapper call raised by that write still
-          // sees Input as true.
-          Input = false;
+          // sees IsUpdating as true.
+          IsUpdating = false;
         }// else
       };
-    firstSegumentTextBox.GotFocus += 
+    firstSegmentTextBox.GotFocus += 
       (
         object s,
         RoutedEventArgs e
@@ -186,7 +186,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
       };
 
     // 2
-    secondSegumentTextBox.KeyDown +=
+    secondSegmentTextBox.KeyDown +=
       (
         object s,
         Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e
@@ -196,26 +196,26 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
         // handler then selects its text; the first box has no such handler.
         if ( e.Key == Windows.System.VirtualKey.Back && string.IsNullOrEmpty((s as TextBox).Text))
         {
-          _ = firstSegumentTextBox.Focus(FocusState.Programmatic);
+          _ = firstSegmentTextBox.Focus(FocusState.Programmatic);
         }// if
       };
-    secondSegumentTextBox.TextChanging +=
+    secondSegmentTextBox.TextChanging +=
       (
         TextBox s,
         TextBoxTextChangingEventArgs e
       ) =>
       {
         // Same filtering, capping and advance rule as the first box, but advancing to the third
-        // box and storing into SecondSegument.
+        // box and storing into SecondSegment.
         string inputString = s.Text;
 
-        if (Input)
+        if (IsUpdating)
         {
-          SecondSegument = inputString;
+          SecondSegment = inputString;
         }// if
         else
         {
-          Input = true;
+          IsUpdating = true;
 
           inputString = Regex.Replace(inputString, "[^0-9]", string.Empty);
           if (3 < inputString.Length )
@@ -225,17 +225,17 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
 
           if (inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 25 < ret ) )
           {
-            _ = thirdSegumentTextBox.Focus(FocusState.Programmatic);
+            _ = thirdSegmentTextBox.Focus(FocusState.Programmatic);
           }// if
 
           s.Text = inputString;
-          SecondSegument = inputString;
+          SecondSegment = inputString;
           this.InsertIPAddressProperty();
 
-          Input = false;
+          IsUpdating = false;
         }// else
       };
-    secondSegumentTextBox.GotFocus +=
+    secondSegmentTextBox.GotFocus +=
       (
         object s,
         RoutedEventArgs e
@@ -246,7 +246,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
       };
 
     // 3
-    thirdSegumentTextBox.KeyDown +=
+    thirdSegmentTextBox.KeyDown +=
       (
         object s,
         Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e
@@ -254,25 +254,25 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
       {
         if (e.Key == Windows.System.VirtualKey.Back && string.IsNullOrEmpty((s as TextBox).Text))
         {
-          secondSegumentTextBox.Focus(FocusState.Programmatic);
+          secondSegmentTextBox.Focus(FocusState.Programmatic);
         }// if
       };
-    thirdSegumentTextBox.TextChanging +=
+    thirdSegmentTextBox.TextChanging +=
       (
         TextBox s,
         TextBoxTextChangingEventArgs e
       ) =>
       {
-        // Same rule again, advancing to the fourth box and storing into ThirdSegument.
+        // Same rule again, advancing to the fourth box and storing into ThirdSegment.
         string inputString = s.Text;
 
-        if ( Input )
+        if ( IsUpdating )
         {
-          ThirdSegument = inputString;
+          ThirdSegment = inputString;
         }// if
         else
         {
-          Input = true;
+          IsUpdating = true;
 
           inputString = Regex.Replace(inputString, "[^0-9]", string.Empty);
           if (3 < inputString.Length)
@@ -282,17 +282,17 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
 
           if ( inputString.Length == 3 || ( int.TryParse(inputString.TrimStart('0'), out int ret) && 25 < ret ) )
           {
-            _ = fourthSegumentTextBox.Focus(FocusState.Programmatic);
+            _ = fourthSegmentTextBox.Focus(FocusState.Programmatic);
           }// if
 
           s.Text = inputString;
-          ThirdSegument = inputString;
+          ThirdSegment = inputString;
           this.InsertIPAddressProperty();
 
-          Input = false;
+          IsUpdating = false;
         }// else
       };
-    thirdSegumentTextBox.GotFocus +=
+    thirdSegmentTextBox.GotFocus +=
       (
         object s,
         RoutedEventArgs e
@@ -303,7 +303,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
       };
 
     // 4
-    fourthSegumentTextBox.KeyDown +=
+    fourthSegmentTextBox.KeyDown +=
       (
         object s,
         Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e
@@ -313,10 +313,10 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
         // to 3 to 2 to 1.
         if (e.Key == Windows.System.VirtualKey.Back && string.IsNullOrEmpty((s as TextBox).Text))
         {
-          _ = thirdSegumentTextBox.Focus(FocusState.Programmatic);
+          _ = thirdSegmentTextBox.Focus(FocusState.Programmatic);
         }// if
       };
-    fourthSegumentTextBox.TextChanging +=
+    fourthSegmentTextBox.TextChanging +=
       (
         TextBox s,
         TextBoxTextChangingEventArgs e
@@ -326,13 +326,13 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
         // box to advance to, so the focus step is absent.
         string inputString = s.Text;
 
-        if ( Input )
+        if ( IsUpdating )
         {
-          FourthSegument = inputString;
+          FourthSegment = inputString;
         }// if
         else
         {
-          Input = true;
+          IsUpdating = true;
 
           inputString = Regex.Replace(inputString, "[^0-9]", string.Empty);
           if ( 3 < inputString.Length )
@@ -341,13 +341,13 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
           }// if
 
           s.Text = inputString;
-          FourthSegument = inputString;
+          FourthSegment = inputString;
           this.InsertIPAddressProperty();
 
-          Input = false;
+          IsUpdating = false;
         }// else
       };
-    fourthSegumentTextBox.GotFocus +=
+    fourthSegmentTextBox.GotFocus +=
       (
         object s,
         RoutedEventArgs e
@@ -368,38 +368,38 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
   /// </summary>
   private void InsertIPAddressProperty()
   {
-    string x = FirstSegument.TrimStart('0');
+    string x = FirstSegment.TrimStart('0');
     if ( string.IsNullOrEmpty(x) )
     {
       x = "0";
     }
 
-    string y = SecondSegument.TrimStart('0');
+    string y = SecondSegment.TrimStart('0');
     if ( string.IsNullOrEmpty(y) )
     {
       y = "0";
     }
 
-    string z = ThirdSegument.TrimStart('0');
+    string z = ThirdSegment.TrimStart('0');
     if ( string.IsNullOrEmpty(z) )
     {
       z = "0";
     }
 
-    string w = FourthSegument.TrimStart('0');
+    string w = FourthSegment.TrimStart('0');
     if ( string.IsNullOrEmpty(w) )
     {
       w = "0";
     }
 
-    IPAddress mpAddress;
+    IPAddress address;
     // If parsing fails, for example when a segment such as "300" is above 255,
     // VirtualView.IPAddress is left unchanged while the boxes keep showing the typed text.
-    if ( IPAddress.TryParse($"{x}.{y}.{z}.{w}", out mpAddress) )
+    if ( IPAddress.TryParse($"{x}.{y}.{z}.{w}", out address) )
     {
-      // Runs while the calling text handler holds Input true, so if this assignment leads to
+      // Runs while the calling text handler holds IsUpdating true, so if this assignment leads to
       // MapIPAddress, that mapper returns without rewriting the boxes.
-      this.VirtualView.IPAddress = mpAddress;
+      this.VirtualView.IPAddress = address;
     }// if
   }// InsertIPAddressProperty();
 
@@ -412,7 +412,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
   /// Guard shared by the four TextChanging handlers and MapIPAddress: true while either side is
   /// writing, so neither reacts to the other's writes.
   /// </summary>
-  public bool Input { get; set; }
+  public bool IsUpdating { get; set; }
 
   #endregion //Property
 
@@ -440,14 +440,14 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
   {
     // A change that came from typing in the boxes is not copied back into them, which would
     // otherwise reset text and selection mid-edit.
-    if (handler.Input)
+    if (handler.IsUpdating)
     {
       return;
     }// if
 
-    // With Input set, the four Text writes below reach the TextChanging handlers only to update
+    // With IsUpdating set, the four Text writes below reach the TextChanging handlers only to update
     // the segment fields, not to write back to the view.
-    handler.Input = true;
+    handler.IsUpdating = true;
 
     (((handler.PlatformView.Child as Grid).Children[0] as Grid).Children[0] as TextBox).Text = view.IPAddress.GetAddressBytes()[0].ToString();
     (((handler.PlatformView.Child as Grid).Children[2] as Grid).Children[0] as TextBox).Text = view.IPAddress.GetAddressBytes()[1].ToString();
@@ -457,7 +457,7 @@ public class IPAddressInputFormHandlerWindows : ViewHandler<IIPAddressInputForm,
     // Focusing the first box also selects its text through its GotFocus handler, ready for
     // overwriting.
     _ = (((handler.PlatformView.Child as Grid).Children[0] as Grid).Children[0] as TextBox).Focus(FocusState.Programmatic);
-    handler.Input = false;
+    handler.IsUpdating = false;
   }// MapIPAddress()
 
 

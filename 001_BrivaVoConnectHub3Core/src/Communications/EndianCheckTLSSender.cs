@@ -94,9 +94,9 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                     ms = ReadPacket(ss);
                     var buffer = new byte[ms.Length];
                     Array.Copy(ms.GetBuffer(), buffer, buffer.Length);
-                    if (ParsePacket(buffer, out ushort checkcmd, out bool check, out bool cmdlock, out byte[] data))
+                    if (ParsePacket(buffer, out ushort checkcmd, out bool ack, out bool cmdlock, out byte[] data))
                     {
-                        if (check)
+                        if (ack)
                         {
                             if (cmdlock)
                             {
@@ -298,7 +298,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             return checksum == 0xFF;
         }
 
-        private static MemoryStream ReadPacket(SslStream ns)
+        private static MemoryStream ReadPacket(SslStream stream)
         {
             MemoryStream result = new MemoryStream();
             byte[] recvData = new byte[256];
@@ -307,7 +307,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             ushort calcLength = 0;
             do
             {
-                var length = ns.Read(recvData, 0, recvData.Length);
+                var length = stream.Read(recvData, 0, recvData.Length);
                 if (length == 0)
                 {
                     break;

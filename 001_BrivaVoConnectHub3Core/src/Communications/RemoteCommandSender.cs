@@ -152,11 +152,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                 ms = ReadPacket(ns);
                                 var buffer = new byte[ms.Length];
                                 Array.Copy(ms.GetBuffer(), buffer, buffer.Length);
-                                if (ParsePacket(buffer, out ushort checkcmd, out bool check, out bool ack, out byte[] data))
+                                if (ParsePacket(buffer, out ushort checkcmd, out bool ack, out bool cmdlock, out byte[] data))
                                 {
-                                    if (check)
+                                    if (ack)
                                     {
-                                        if (ack)
+                                        if (cmdlock)
                                         {
                                             response.Result = false;
                                             await Task.Delay(100);
@@ -194,11 +194,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                 ms = ReadPacket(ns);
                                 var buffer = new byte[ms.Length];
                                 Array.Copy(ms.GetBuffer(), buffer, buffer.Length);
-                                if (ParsePacket(buffer, out ushort checkcmd, out bool check, out bool ack, out byte[] data))
+                                if (ParsePacket(buffer, out ushort checkcmd, out bool ack, out bool cmdlock, out byte[] data))
                                 {
-                                    if (check)
+                                    if (ack)
                                     {
-                                        if (ack)
+                                        if (cmdlock)
                                         {
                                             await Task.Delay(100);
                                             continue;
@@ -223,11 +223,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                 ms = ReadPacket(ns);
                                 var buffer = new byte[ms.Length];
                                 Array.Copy(ms.GetBuffer(), buffer, buffer.Length);
-                                if (ParsePacket(buffer, out ushort checkcmd, out bool check, out bool ack, out byte[] data))
+                                if (ParsePacket(buffer, out ushort checkcmd, out bool ack, out bool cmdlock, out byte[] data))
                                 {
-                                    if (check)
+                                    if (ack)
                                     {
-                                        if (ack)
+                                        if (cmdlock)
                                         {
                                             response.Result = false;
                                             await Task.Delay(100);
@@ -253,11 +253,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                     ms = ReadPacket(ns);
                                     var buffer = new byte[ms.Length];
                                     Array.Copy(ms.GetBuffer(), buffer, buffer.Length);
-                                    if (ParsePacket(buffer, out ushort checkcmd, out bool check, out bool ack, out byte[] data))
+                                    if (ParsePacket(buffer, out ushort checkcmd, out bool ack, out bool cmdlock, out byte[] data))
                                     {
-                                        if (check)
+                                        if (ack)
                                         {
-                                            if (ack)
+                                            if (cmdlock)
                                             {
                                                 await Task.Delay(100);
                                                 continue;
@@ -310,7 +310,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                     {
                                         /* SEGMENTED READ */
                                         bool streaming = true;
-                                        bool fail = false;
+                                        bool reachedEnd = false;
                                         ms = new MemoryStream();
                                         do
                                         {
@@ -335,7 +335,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                                     calcLength = (ushort)((recvData[1] << 8) | recvData[2]);
                                                     if (calcLength <= 2)
                                                     {
-                                                        fail = true;
+                                                        reachedEnd = true;
                                                         streaming = false;
                                                         break;
                                                     }
@@ -370,7 +370,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                                 streaming = false;
                                             }
                                         } while (streaming);
-                                        if (fail)
+                                        if (reachedEnd)
                                         {
                                             response.Result = true;
                                             response.Argument = new byte[ms.Length];
@@ -391,11 +391,11 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                             ms = ReadPacket(ns);
                                             var buffer = new byte[ms.Length];
                                             Array.Copy(ms.GetBuffer(), buffer, buffer.Length);
-                                            if (ParsePacket(buffer, out ushort checkcmd, out bool check, out bool ack, out byte[] data))
+                                            if (ParsePacket(buffer, out ushort checkcmd, out bool ack, out bool cmdlock, out byte[] data))
                                             {
-                                                if (check)
+                                                if (ack)
                                                 {
-                                                    if (ack)
+                                                    if (cmdlock)
                                                     {
                                                         await Task.Delay(100);
                                                         continue;

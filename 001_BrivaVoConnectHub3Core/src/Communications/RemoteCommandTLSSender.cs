@@ -314,7 +314,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                     if (stream == true)
                                     {
                                         bool loop = true;
-                                        bool fail = false;
+                                        bool reachedEnd = false;
                                         ms = new System.IO.MemoryStream();
                                         do
                                         {
@@ -338,7 +338,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                                 if (length <= 2)
                                                 {
                                                     /* ヘッダーＮＧ */
-                                                    fail = true;
+                                                    reachedEnd = true;
                                                     loop = false;
                                                     break;
                                                 }
@@ -346,18 +346,18 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                                 recvms.Write(buff, 0, len);
                                             } while (recv < (length + 4));
 
-                                            byte[] tx = new byte[recvms.Length];
-                                            Array.Copy(recvms.GetBuffer(), tx, tx.Length);
-                                            if (tx.Length >= 5)
+                                            byte[] rx = new byte[recvms.Length];
+                                            Array.Copy(recvms.GetBuffer(), rx, rx.Length);
+                                            if (rx.Length >= 5)
                                             {
                                                 byte sum = 0;
-                                                foreach (byte x in tx)
+                                                foreach (byte x in rx)
                                                 {
                                                     sum = (byte)(sum + x);
                                                 }
-                                                if (tx[0] == 0x03 && sum == 0xFF)
+                                                if (rx[0] == 0x03 && sum == 0xFF)
                                                 {
-                                                    ms.Write(tx, 4, length - 1);
+                                                    ms.Write(rx, 4, length - 1);
                                                 }
                                                 else
                                                 {
@@ -370,7 +370,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                                             }
                                         } while (loop == true);
 
-                                        if (fail == true)
+                                        if (reachedEnd == true)
                                         {
                                             response.Result = true;
                                             response.Argument = new byte[ms.Length];
@@ -556,7 +556,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
         }
 
-        private static System.IO.MemoryStream ReadPacket(SslStream ns)
+        private static System.IO.MemoryStream ReadPacket(SslStream stream)
         {
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
 
@@ -566,7 +566,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
             do
             {
-                int n = ns.Read(buffer, 0, buffer.Length);
+                int n = stream.Read(buffer, 0, buffer.Length);
                 if (n == 0)
                 {
                     break;

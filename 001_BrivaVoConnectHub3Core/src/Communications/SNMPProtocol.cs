@@ -52,7 +52,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             sendingSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, sendtimeout);
             sendingSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, recvtimeout);
             IPEndPoint sendingEndPoint = new IPEndPoint(ipAddress, SNMP_PORT);
-            EndPoint senderEndPoint = (EndPoint)sendingEndPoint;
+            EndPoint senderEndPoint = sendingEndPoint;
 
             try
             {
@@ -89,18 +89,18 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             {
                 var tmp = new List<byte>();
                 uint num = mibdata[i];
-                var val = false;
+                var isContinuation = false;
                 do
                 {
                     byte working = (byte)(num % 128);
-                    if (val)
+                    if (isContinuation)
                     {
                         working |= 0x80;
                     }
 
                     tmp.Add(working);
                     num /= 128;
-                    val = true;
+                    isContinuation = true;
                 } while (num > 0);
 
                 tmp.Reverse();
@@ -143,16 +143,15 @@ namespace BrivaVo.ConnectHub3.Core.Communications
 
             packet[packetCounter++] = Convert.ToByte(20 + OID_len);
 
-            var p = Process.GetCurrentProcess();
-            var rand = (uint)p.Id;
+            var requestId = (uint)Process.GetCurrentProcess().Id;
 
             // Request Id
             packet[packetCounter++] = ASN_INTEGER;
             packet[packetCounter++] = 4;
-            packet[packetCounter++] = (byte)((rand >> 24) & 0xff);
-            packet[packetCounter++] = (byte)((rand >> 16) & 0xff);
-            packet[packetCounter++] = (byte)((rand >> 8) & 0xff);
-            packet[packetCounter++] = (byte)(rand & 0xff);
+            packet[packetCounter++] = (byte)((requestId >> 24) & 0xff);
+            packet[packetCounter++] = (byte)((requestId >> 16) & 0xff);
+            packet[packetCounter++] = (byte)((requestId >> 8) & 0xff);
+            packet[packetCounter++] = (byte)(requestId & 0xff);
 
             // Error status
             packet[packetCounter++] = ASN_INTEGER;

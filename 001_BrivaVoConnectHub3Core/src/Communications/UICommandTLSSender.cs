@@ -44,7 +44,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
         {
             TcpClient? server = null;
             SslStream? stream = null;
-            MemoryStream? loginCertificate = null;
+            MemoryStream? response = null;
 
             if (GetRestrictedMachines().Contains(machineid))
             {
@@ -104,23 +104,23 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 send_data.CopyTo(buff, 1 + ipAddress.Length);
                 stream.Write(buff, 0, buff.Length);
 
-                loginCertificate = new MemoryStream();
-                byte[] request = new byte[256];
+                response = new MemoryStream();
+                byte[] readBuffer = new byte[256];
                 int received = 0;
                 do
                 {
-                    received = stream.Read(request, 0, request.Length);
+                    received = stream.Read(readBuffer, 0, readBuffer.Length);
                     if (received == 0) break;
-                    loginCertificate.Write(request, 0, received);
-                } while (request[received - 1] != 0);
+                    response.Write(readBuffer, 0, received);
+                } while (readBuffer[received - 1] != 0);
 
-                byte[] data = new byte[loginCertificate.Length];
+                byte[] data = new byte[response.Length];
 
-                Array.Copy(loginCertificate.GetBuffer(), data, data.Length);
+                Array.Copy(response.GetBuffer(), data, data.Length);
 
                 string str = Encoding.UTF8.GetString(data, 0, data.Length);
                 str = str.TrimEnd('\0');
-                loginCertificate.Close();
+                response.Close();
                 server.Client.Shutdown(SocketShutdown.Send);
                 var dummyData = new byte[1024];
                 try
@@ -171,7 +171,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
                 // 接続失敗
                 server?.Close();
                 stream?.Close();
-                loginCertificate?.Close();
+                response?.Close();
 
                 return Task.FromResult(SendResult.OFFLINE);
             }
@@ -179,7 +179,7 @@ namespace BrivaVo.ConnectHub3.Core.Communications
             {
                 server?.Close();
                 stream?.Close();
-                loginCertificate?.Close();
+                response?.Close();
                 return Task.FromResult(SendResult.OFFLINE);
             }
         }

@@ -261,8 +261,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                 // recorded as kept.
                 foreach (var item in columnsData.Data)
                 {
-                    var tmp = beforeResource.Data.Find(x => x.Title == item.Title);
-                    string title = tmp?.Title?.ToString() ?? string.Empty;
+                    var existing = beforeResource.Data.Find(x => x.Title == item.Title);
+                    string title = existing?.Title ?? string.Empty;
                     // next titles are already registered
                     if (!string.IsNullOrEmpty(title))
                     {
@@ -278,8 +278,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                 // different argument positions to UpdateResource.
                 foreach (var item in registerData.Data)
                 {
-                    var tmp = beforeResource.Data.Find(x => x.Title == item.Title);
-                    string title = tmp?.Title?.ToString() ?? string.Empty;
+                    var existing = beforeResource.Data.Find(x => x.Title == item.Title);
+                    string title = existing?.Title ?? string.Empty;
                     // next titles are already registered
                     if (!string.IsNullOrEmpty(title))
                     {
@@ -478,18 +478,18 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                 // setting is assigned. Printer_PropertyChanged, subscribed in AddPrinterModel,
                 // then persists the value when the model raises its change event.
                 await Task.Run(async () => {
-                    var registered = -1;
+                    var machineStatus = -1;
                     // CheckMachineStatus is tried up to three times while it returns -1. retry
                     // goes 2, 1, 0, and the third failure ends the loop because 0 > 0 is false.
                     int retry = 2;
                     // Get Machine Info from Cloud
                     do
                     {
-                        registered = await MachineInfo.CheckMachineStatus(model.MachineID, d2cInvoker);
-                        if (registered != -1) break;
+                        machineStatus = await MachineInfo.CheckMachineStatus(model.MachineID, d2cInvoker);
+                        if (machineStatus != -1) break;
                     } while (retry-- > 0);
                     // Switch result of machine info
-                    switch (registered)
+                    switch (machineStatus)
                     {
                         // Machine Info exists
                         case 0:
@@ -958,8 +958,8 @@ namespace BrivaVo.ConnectHub3.Core.Commander
                     };
                     try
                     {
-                        var invoke = Activator.CreateInstance(type, args);
-                        if (invoke is not PrinterModel printer)
+                        var instance = Activator.CreateInstance(type, args);
+                        if (instance is not PrinterModel printer)
                             continue;
 
                         // The model name passed on is the machine id up to its first underscore,

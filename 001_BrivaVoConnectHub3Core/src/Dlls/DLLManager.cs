@@ -258,33 +258,33 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
                 return this._defaultModuleList[ dllName];
             }
 
-            var temp = await CreateControl( dllName, constructor);
+            var module = await CreateControl( dllName, constructor);
 
-            if (temp == null)
+            if (module == null)
             {
                 return null;
             }
 
-            this.moduleList.Add(temp);
-            this._defaultModuleList.Add( dllName, temp);
+            this.moduleList.Add(module);
+            this._defaultModuleList.Add( dllName, module);
 
             // A module takes part in device-twin reporting only by declaring a public method with
             // this exact name. That method receives a delegate to UpdateReportedPropertiesAsync on
             // the IoT hub device instance. A module without the method is still cached and
             // returned.
-            var updateMethod = temp?.GetType().GetMethod("GetUpdateDeviceTwinMethod");
+            var updateMethod = module?.GetType().GetMethod("GetUpdateDeviceTwinMethod");
             if (updateMethod != null)
             {
-                updateMethod.Invoke(temp, new object[] { new Func<Dictionary<string, object>, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().UpdateReportedPropertiesAsync) });
+                updateMethod.Invoke(module, new object[] { new Func<Dictionary<string, object>, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().UpdateReportedPropertiesAsync) });
 
             }
 
             // In the same way, a public GetDirectMethodRegisterMethod receives a delegate that
             // lets the module register its own direct-method callbacks with the hub.
-            var directMethod = temp?.GetType().GetMethod("GetDirectMethodRegisterMethod");
+            var directMethod = module?.GetType().GetMethod("GetDirectMethodRegisterMethod");
             if (directMethod != null)
             {
-                directMethod.Invoke(temp, new object[] { new Func<string, MethodCallback, object, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().RegisterDirectMethod) });
+                directMethod.Invoke(module, new object[] { new Func<string, MethodCallback, object, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().RegisterDirectMethod) });
 
             }
 
@@ -298,30 +298,30 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
         /// </summary>
         public async Task<object?> CreateSubModuleControl(string dllName, object?[]? constructor)
         {
-            var temp = await CreateControl( dllName, constructor);
+            var module = await CreateControl( dllName, constructor);
 
-            if (temp == null)
+            if (module == null)
             {
                 return null;
             }
 
-            this.moduleList.Add(temp);
+            this.moduleList.Add(module);
 
-            var updateMethod = temp?.GetType().GetMethod("GetUpdateDeviceTwinMethod");
+            var updateMethod = module?.GetType().GetMethod("GetUpdateDeviceTwinMethod");
             if (updateMethod != null)
             {
-                updateMethod.Invoke(temp, new object[] { new Func<Dictionary<string, object>, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().UpdateReportedPropertiesAsync) });
+                updateMethod.Invoke(module, new object[] { new Func<Dictionary<string, object>, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().UpdateReportedPropertiesAsync) });
 
             }
 
-            var directMethod = temp?.GetType().GetMethod("GetDirectMethodRegisterMethod");
+            var directMethod = module?.GetType().GetMethod("GetDirectMethodRegisterMethod");
             if (directMethod != null)
             {
-                directMethod.Invoke(temp, new object[] { new Func<string, MethodCallback, object, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().RegisterDirectMethod) });
+                directMethod.Invoke(module, new object[] { new Func<string, MethodCallback, object, Task<bool>>(this._initializer.GetIoTHubDevicesInstance().RegisterDirectMethod) });
 
             }
 
-            return temp;
+            return module;
         }
 
         /// <summary>
@@ -585,13 +585,13 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
                         throw new InvalidCastException();
                     }
             
-                    var temp = (printerInfoType.InvokeMember("Machineid", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException($"failed to get Machineid (object: {item})");
+                    var machineid = (printerInfoType.InvokeMember("Machineid", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException($"failed to get Machineid (object: {item})");
                     // A printer without a machine id is left out without raising an error.
-                    if (string.IsNullOrEmpty(temp) == false)
+                    if (string.IsNullOrEmpty(machineid) == false)
                     {
-                        var tempVersion = (printerInfoType.InvokeMember("Version", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException($"failed to get version (machineid: {temp})");
-                        var tempAddress = (printerInfoType.InvokeMember("Address", BindingFlags.GetProperty, null!, item, null) as IPAddress) ?? throw new NotImplementedException($"failed to get Address (machineid: {temp})");
-                        var tempDllName = (printerInfoType.InvokeMember("DllName", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException($"failed to get DllName (machineid: {temp})");
+                        var version = (printerInfoType.InvokeMember("Version", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException($"failed to get version (machineid: {machineid})");
+                        var address = (printerInfoType.InvokeMember("Address", BindingFlags.GetProperty, null!, item, null) as IPAddress) ?? throw new NotImplementedException($"failed to get Address (machineid: {machineid})");
+                        var dllName = (printerInfoType.InvokeMember("DllName", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException($"failed to get DllName (machineid: {machineid})");
                         var isTLSObject = printerInfoType?.InvokeMember("IsTLS", BindingFlags.GetProperty, null!, item, null) ?? throw new NotImplementedException("target: IsTLS");
                         bool isTLS = isTLSObject is bool ? Convert.ToBoolean(isTLSObject) : false;
                         var issuer = (printerInfoType?.InvokeMember("Issuer", BindingFlags.GetProperty, null!, item, null) as string) ?? throw new NotImplementedException("GetProperty: Issuer");
@@ -602,10 +602,10 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
                         jarrResult.Add(JsonParser.FromObject<JObject>(new EthernetSearchPrinterResult
                         {
                             Result = true,
-                            Machineid = temp,
-                            Version = tempVersion,
-                            Dllname = tempDllName,
-                            IPAddress = tempAddress.ToString(),
+                            Machineid = machineid,
+                            Version = version,
+                            Dllname = dllName,
+                            IPAddress = address.ToString(),
                             IsTLS = isTLS,
                             Issuer = issuer,
                             Subject = subject,
@@ -710,13 +710,13 @@ namespace BrivaVo.ConnectHub3.Core.Dlls
         {
             var targetSearchDll = GetDllAssembly( "USBPrinterSearch.dll");
             // An empty argument array matches a parameterless static GetDriverList.
-            var printerList = targetSearchDll?.GetType( "BrivaVo.USBPrinterSearch.USBPrinterSearcher")?.InvokeMember( "GetDriverList", BindingFlags.InvokeMethod, null!, null!, new object[] {});
-            if( printerList == null)
+            var driverList = targetSearchDll?.GetType( "BrivaVo.USBPrinterSearch.USBPrinterSearcher")?.InvokeMember( "GetDriverList", BindingFlags.InvokeMethod, null!, null!, new object[] {});
+            if( driverList == null)
             {
                 throw new NotImplementedException();
             }
 
-            var parsedList = printerList as List<string>;
+            var parsedList = driverList as List<string>;
             if( parsedList == null)
             {
                 return new List<string>();

@@ -427,8 +427,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                     // empty JObject, becomes the account's plan.
                     case SplashProcessStage.CHECK_SUBSCRIPTION:
                         // サブスクリプション
-                        var accountM = _eventSchedulerInitializer.GetAccountManagerInterface();
-                        accountM.SubscriptionPlan = await GetSubscriptionByD2C();
+                        _eventSchedulerInitializer.GetAccountManagerInterface().SubscriptionPlan = await GetSubscriptionByD2C();
                         SplashStage = SplashProcessStage.INIT_PRINTER_COMMANDER;
                         Utility.Log.logger.Info("Check subscription - Completed");
                         Utility.Log.logger.Info($"Plan : {_eventSchedulerInitializer.GetAccountManagerInterface().SubscriptionPlan}");
@@ -612,13 +611,13 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                 var now = DateTimeOffset.Now;
                 var timeSpan = now.Subtract(oldTime);
 
-                // CheckDllLeatest returns true only when both update checks return false, so
+                // CheckDllLatest returns true only when both update checks return false, so
                 // IsExistsLatestDllVersion turns true as soon as either check returns true. The
                 // clock resets only after a check has finished.
                 if (timeSpan.TotalHours > 23)
                 {
                     // 更新があるかチェックする
-                    IsExistsLatestDllVersion = !await CheckDllLeatest();
+                    IsExistsLatestDllVersion = !await CheckDllLatest();
                     oldTime = DateTimeOffset.Now;
                 }
             }
@@ -627,7 +626,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         /// <summary>
         /// Dllの最新バージョン確認
         /// </summary>
-        private async Task<bool> CheckDllLeatest()
+        private async Task<bool> CheckDllLatest()
         {
             // Offline reports true without asking, which clears IsExistsLatestDllVersion.
             if (!OnlineMode)
@@ -947,7 +946,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                         };
 
                         // The helper changes the list it is given and returns that same list.
-                        tempMyRestrictedCerts = await checkCertExecutemDNSCheckAsync(
+                        tempMyRestrictedCerts = await CompareCertHashAsync(
                                 receiveInfo,
                                 tempMyRestrictedCerts);
                     }
@@ -968,7 +967,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         /// <param name="receiveInfo"></param>
         /// <param name="certInfoList"></param>
         /// <returns></returns>
-        private async Task<List<PrinterCommander.MachineCertInfo>> checkCertExecutemDNSCheckAsync(
+        private async Task<List<PrinterCommander.MachineCertInfo>> CompareCertHashAsync(
            PrinterCommander.MachineCertInfo receiveInfo,
            List<PrinterCommander.MachineCertInfo> certInfoList)
         {
@@ -1064,7 +1063,6 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         /// </summary>
         private async Task ExecuteSubscCheck()
         {
-            int execCount = 0;
             var subsc = await GetSubscriptionByD2C();
             if (subsc == null) return;
             // The printer models get the plan first, then each loaded module, and the account's
@@ -1085,7 +1083,6 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
                     if (method != null)
                     {
                         method.Invoke(dll, new object[] { subsc });
-                        ++execCount;
                     }
                 }
             }
@@ -1202,8 +1199,8 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
             try
             {
                 // A missing table raises the notice without reading anything.
-                var isExistedUpdate = await _accessor.IsExistedTable(BACKUP_TABLE_NAME);
-                if (!isExistedUpdate)
+                var backupTableExists = await _accessor.IsExistedTable(BACKUP_TABLE_NAME);
+                if (!backupTableExists)
                 {
                     IsExistsVWBackupNotifs = true;
                     return;
@@ -1683,37 +1680,37 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
             }
 
             // TCP.UDP接続状況調査
-            bool isFailedTcp = false;
-            bool isFailedUdp = false;
+            bool anyTcpWorks = false;
+            bool anyUdpWorks = false;
 
             foreach (var printer in printerCommander.PrinterList)
             {
-                // For each printer, failedTcp is true when its status is anything but Error, and
-                // failedUdp is true when it is no longer tracked. The totals OR these values over
-                // all printers, and IsFailedUDPConnection is set once a printer has failedTcp true
-                // while still tracked.
-                var failedTcp = printer.Value.ConnectionStatus != PrinterConnectStatusEnum.Error;
-                var failedUdp = !synchronizingPrinters.ContainsKey(printer.Key);
-                if (failedTcp && !failedUdp && !IsFailedUDPConnection)
+                // For each printer, tcpWorks is true when its status is anything but Error, and
+                // udpWorks is true when it is not in the list of printers whose sync failed. The
+                // totals OR these values over all printers, and IsFailedUDPConnection is set once a
+                // printer has tcpWorks true while its sync has failed.
+                var tcpWorks = printer.Value.ConnectionStatus != PrinterConnectStatusEnum.Error;
+                var udpWorks = !synchronizingPrinters.ContainsKey(printer.Key);
+                if (tcpWorks && !udpWorks && !IsFailedUDPConnection)
                 {
                     IsFailedUDPConnection = true;
                 }
-                isFailedTcp |= failedTcp;
-                isFailedUdp |= failedUdp;
+                anyTcpWorks |= tcpWorks;
+                anyUdpWorks |= udpWorks;
             }
 
-            if (!isFailedTcp)
+            if (!anyTcpWorks)
             {
                 Utility.Log.logger.Info("TCP connection is not working.");
             }
 
-            if (!isFailedUdp)
+            if (!anyUdpWorks)
             {
                 Utility.Log.logger.Info("UDP connection is not working.");
             }
 
             // Uploads the two combined flags through the cloud call.
-            await ConnectHubInfo.UploadRegisterInfo(isFailedTcp, isFailedUdp, _d2CInvoke);
+            await ConnectHubInfo.UploadRegisterInfo(anyTcpWorks, anyUdpWorks, _d2CInvoke);
         }
 
         #endregion // Splash Process
@@ -1746,7 +1743,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
         private bool _isExistsLatestDllVersion = false;
         /// <summary>
         /// Notifies only on a change. PeriodicDllVersionCheck sets it from the negated result of
-        /// CheckDllLeatest.
+        /// CheckDllLatest.
         /// </summary>
         public bool IsExistsLatestDllVersion
         {
@@ -1857,7 +1854,7 @@ namespace BrivaVo.ConnectHub3.Core.Scheduler
             }
         }
 
-        #region PLEA-53
+        #region Printer sync and news state
 
         /// <summary>
         /// 初期化要求を送信済みのプリンタのmachineidのリスト

@@ -441,16 +441,16 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
             {
                 return null;
             }
-            GetDefaultAppDllResponse? dllVersionResponse = null;
+            GetDefaultAppDllResponse? defaultAppResponse = null;
             if (response.ContainsKey("content"))
             {
                 var content = JsonParser.ToObject<string?>(response["content"]);
                 if (content != null)
                 {
-                    dllVersionResponse = JsonParser.DeserializeObject<GetDefaultAppDllResponse?>(content);
+                    defaultAppResponse = JsonParser.DeserializeObject<GetDefaultAppDllResponse?>(content);
                 }
             }
-            return dllVersionResponse?.DefaultApps;
+            return defaultAppResponse?.DefaultApps;
         }
     }
 }

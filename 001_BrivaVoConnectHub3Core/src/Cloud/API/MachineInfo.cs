@@ -103,10 +103,10 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
             {
                 // Content arrives as a JSON string and has to be parsed a second time. For
                 // example, content "{\"status\":2}" yields 2.
-                JObject content_= JsonParser.FromObject<JObject>(JsonParser.ToObject<string?>(response["content"]));
-                if (content_?.ContainsKey("status")==true && JsonParser.ToObject<int?>(content_?["status"]) is int value)
+                JObject content= JsonParser.FromObject<JObject>(JsonParser.ToObject<string?>(response["content"]));
+                if (content?.ContainsKey("status")==true && JsonParser.ToObject<int?>(content?["status"]) is int value)
                 {
-                    return JsonParser.ToObject<int?>(content_?["status"]) ?? -1;
+                    return value;
                 }                
             }          
             return -1; //failed to check or parse the status code
@@ -122,12 +122,12 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.API
         public static async System.Threading.Tasks.Task<List<NicknameClass>> GetNickname(List<string> machineidList, Func<JObject, System.Threading.Tasks.Task<JObject>> d2cInvoker)
         {
             // Several ids travel in one request, so ["A1","B2"] is sent as "A1,B2".
-            string param1=string.Join(",",machineidList);
+            string machineids=string.Join(",",machineidList);
             JObject param = new JObject
             {
                 { "endpoint", "printers/machine/nickname"},
                 { "method", "Get" },
-                { "param", new JObject{{ "machineid",param1 }}}
+                { "param", new JObject{{ "machineid",machineids }}}
             };
 
             JObject response = await (d2cInvoker?.Invoke(param) ?? System.Threading.Tasks.Task.FromResult(new JObject()));

@@ -334,7 +334,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
 		{
 			await WaitInitialize();
 
-			CompanyContext? context = await service.AquireCompanyContextSilentry();
+			CompanyContext? context = await service.AcquireCompanyContextSilently();
 
 			// Copies the service's sign-in state, which may fire the IsSignIn listeners.
 			IsSignIn = context.IsSignin;
@@ -484,7 +484,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions
 				}
 				else
 				{
-					IsSignIn = service.ResetPasswordAsyncForMac();
+					IsSignIn = service.ResetPasswordForMac();
 				}
 
 				return IsSignIn;

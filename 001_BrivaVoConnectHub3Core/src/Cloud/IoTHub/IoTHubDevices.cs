@@ -356,12 +356,12 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                 // For example, "HostName=h;SharedAccessKeyName=k" becomes
                 // "h;SharedAccessKeyName=k", and the text before the first semicolon, "h", is used
                 // as the host.
-                var hostname = _IoTHubRegistryConnString.Replace("HostName=", "");
-                var pos = hostname.IndexOf(';');
-                var end = hostname.Substring(0, pos);
+                var rest = _IoTHubRegistryConnString.Replace("HostName=", "");
+                var pos = rest.IndexOf(';');
+                var hostName = rest.Substring(0, pos);
 
                 // for MQTT
-                deviceClient = DeviceClient.Create(end, new DeviceAuthenticationWithRegistrySymmetricKey(PCDeviceID, key), Microsoft.Azure.Devices.Client.TransportType.Mqtt);
+                deviceClient = DeviceClient.Create(hostName, new DeviceAuthenticationWithRegistrySymmetricKey(PCDeviceID, key), Microsoft.Azure.Devices.Client.TransportType.Mqtt);
                 return deviceClient;
             }
             catch(Exception ex)
@@ -373,17 +373,17 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
 
         /// <summary>
         /// Runs forever and checks once a minute, so flagged changes are reported within about a
-        /// minute. current holds the time of the last successful update, starting at loop start;
+        /// minute. lastUpdate holds the time of the last successful update, starting at loop start;
         /// after a success at 10:00, the first tick at or after 11:00 forces a refresh.
         /// </summary>
         private async Task PeriodicUpdate()
         {
-            var current = System.DateTimeOffset.Now;
+            var lastUpdate = System.DateTimeOffset.Now;
             while (true)
             {
                 const double DEVICETWIN_UPDATE_INTERVAL_HOURS = 1;
                 var now = System.DateTimeOffset.Now;
-                if (DEVICETWIN_UPDATE_INTERVAL_HOURS <= (now.Subtract(current)).TotalHours)
+                if (DEVICETWIN_UPDATE_INTERVAL_HOURS <= (now.Subtract(lastUpdate)).TotalHours)
                     IsNeedUpdateDeviceTwin = true;
                 
                 if (IsNeedUpdateDeviceTwin)
@@ -392,7 +392,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                     var result = await UpdateDeviceTwinAsync();
                     if (result)
                     {
-                        current = DateTimeOffset.Now;
+                        lastUpdate = DateTimeOffset.Now;
                     }
                     else
                     {

@@ -336,8 +336,8 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
                 Connection = db
             };
 
-            StringBuilder title1 = new StringBuilder();
-            StringBuilder title2 = new StringBuilder();
+            StringBuilder columnNames = new StringBuilder();
+            StringBuilder placeholders = new StringBuilder();
 
             // Column names and parameter names are built side by side, so the i-th column pairs
             // with @DATAi. Example: titles id and name give "INSERT INTO T (id, name) VALUES
@@ -345,17 +345,17 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
             for (int i = 0; i < resourceLists.Data.Count; i++)
             {
 
-                title1.Append(resourceLists.Data[i].Title);
-                title2.Append($"@DATA{i}");
+                columnNames.Append(resourceLists.Data[i].Title);
+                placeholders.Append($"@DATA{i}");
 
                 if (i < resourceLists.Data.Count - 1)
                 {
-                    title1.Append(", ");
-                    title2.Append(", ");
+                    columnNames.Append(", ");
+                    placeholders.Append(", ");
                 }
             }
 
-            createCommand.CommandText = $"INSERT INTO {title} ({title1}) VALUES ({title2})";
+            createCommand.CommandText = $"INSERT INTO {title} ({columnNames}) VALUES ({placeholders})";
 
             for (int i = 0; i < resourceLists.Data.Count; i++)
             {
@@ -411,25 +411,25 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
                 Connection = db
             };
 
-            StringBuilder title1 = new StringBuilder();
-            StringBuilder title2 = new StringBuilder();
+            StringBuilder setClause = new StringBuilder();
+            StringBuilder whereClause = new StringBuilder();
 
             for (int i = 0; i < resourceLists.Data.Count; i++)
             {
                 // SET and WHERE use different parameter prefixes, so the same column can appear in
                 // both without a name clash. Example: setting name where id matches gives "UPDATE
                 // T SET name = @RESOURCE0 WHERE id = @PARTICULAR0".
-                title1.Append(i == 0 ? " SET " : ", ");
-                title1.Append($"{resourceLists.Data[i].Title} = @RESOURCE{i}");
+                setClause.Append(i == 0 ? " SET " : ", ");
+                setClause.Append($"{resourceLists.Data[i].Title} = @RESOURCE{i}");
             }
 
             for (int i = 0; i < particular.Data.Count; i++)
             {
-                title2.Append(i == 0 ? " WHERE " : " AND ");
-                title2.Append($"{particular.Data[i].Title} = @PARTICULAR{i}");
+                whereClause.Append(i == 0 ? " WHERE " : " AND ");
+                whereClause.Append($"{particular.Data[i].Title} = @PARTICULAR{i}");
             }
 
-            updateCommand.CommandText = $"UPDATE {title}{title1}{title2}";
+            updateCommand.CommandText = $"UPDATE {title}{setClause}{whereClause}";
 
             for (int i = 0; i < resourceLists.Data.Count; i++)
             {
@@ -483,17 +483,17 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
                 Connection = db
             };
 
-            StringBuilder title2 = new StringBuilder();
+            StringBuilder whereClause = new StringBuilder();
 
             // An empty particular list produces no WHERE clause, so every row of the table is
             // returned.
             for (int i = 0; i < particular.Data.Count; i++)
             {
-                title2.Append(i == 0 ? " WHERE " : " AND ");
-                title2.Append($"{particular.Data[i].Title} = @PARTICULAR{i}");
+                whereClause.Append(i == 0 ? " WHERE " : " AND ");
+                whereClause.Append($"{particular.Data[i].Title} = @PARTICULAR{i}");
             }
 
-            selectCommand.CommandText = "SELECT * FROM " + title + title2.ToString();
+            selectCommand.CommandText = "SELECT * FROM " + title + whereClause.ToString();
 
             for (int i = 0; i < particular.Data.Count; i++)
             {
@@ -501,20 +501,20 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
             }
 
             // Exceptions from the query are not caught here and reach the caller.
-            SqliteDataReader query = await selectCommand.ExecuteReaderAsync();
+            SqliteDataReader reader = await selectCommand.ExecuteReaderAsync();
 
-            while (query.Read())
+            while (reader.Read())
             {
                 ResourceList resource = new ResourceList();
 
                 // Each row becomes its own ResourceList of column-name/value pairs in table column
                 // order; SQL NULL arrives as DBNull.Value, not null.
-                for (int i = 0; i < query.FieldCount; i++)
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
                     resource.Data.Add(new ResourceList.Resource()
                     {
-                        Title = query.GetName(i),
-                        Data = query.GetValue(i)
+                        Title = reader.GetName(i),
+                        Data = reader.GetValue(i)
                     });
                 }
 
@@ -548,12 +548,12 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
             // A null title is passed as an empty string; a name with no matching table yields no
             // rows, so the result is an empty list rather than an error.
             command.Parameters.AddWithValue("@TITLE", title ?? string.Empty);
-            SqliteDataReader query = await command.ExecuteReaderAsync();
+            SqliteDataReader reader = await command.ExecuteReaderAsync();
 
-            while (query.Read())
+            while (reader.Read())
             {
                 // Only Title is filled; each resource's Data is left unset.
-                resourceList.Data.Add(new ResourceList.Resource() { Title = query.GetString(0) });
+                resourceList.Data.Add(new ResourceList.Resource() { Title = reader.GetString(0) });
             }
 
             command.Dispose();
@@ -900,15 +900,15 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
                 Connection = db
             };
 
-            StringBuilder title2 = new StringBuilder();
+            StringBuilder whereClause = new StringBuilder();
 
             int i;
             // The WHERE text is built once and reused in every UPDATE, with each
             // @PARTICULAR_DATAi bound once for all statements.
             for (i = 0; i < particular.Data.Count; i++)
             {
-                title2.Append(i == 0 ? " WHERE " : " AND ");
-                title2.Append($"{particular.Data[i].Title} = @PARTICULAR_DATA{i}");
+                whereClause.Append(i == 0 ? " WHERE " : " AND ");
+                whereClause.Append($"{particular.Data[i].Title} = @PARTICULAR_DATA{i}");
             }
 
             StringBuilder sql = new StringBuilder();
@@ -943,7 +943,7 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
                     updateSql = $"{resourceLists.Data[i].Title} = json_set({resourceLists.Data[i].Title}, '$.{resourceLists.Data[i].SubTitle}', @RESOURCE_DATA{i})";
                 }
 
-                sql.Append($"UPDATE {title} SET {updateSql} {title2};");
+                sql.Append($"UPDATE {title} SET {updateSql} {whereClause};");
             }
 
             updateCommand.CommandText = sql.ToString();

@@ -54,7 +54,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 			return (await CachedTokenAsync())?.AccessToken ?? string.Empty;
 		}
 
-		public async Task<CompanyContext?> AquireCompanyContextSilentry()
+		public async Task<CompanyContext?> AcquireCompanyContextSilently()
 		{
 			return ToContext(await CachedTokenAsync());
 		}
@@ -104,7 +104,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.AzureFunctions.Service
 			return OpenPolicyPage(SignUpPolicy);
 		}
 
-		public bool ResetPasswordAsyncForMac()
+		public bool ResetPasswordForMac()
 		{
 			return OpenPolicyPage(ResetPasswordPolicy);
 		}

@@ -130,19 +130,18 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
             if (values is null)
                 return C2dResponse(JsonConvert.SerializeObject(new GetSettingsResponse { Result = (int)result, Values = values }));
 
-            // NOTE: 128KBを超えると送信できないため、120000バイトまでに収める
-            const int limitBytes = 120000;
+            // NOTE: 128KBを超えると送信できないため、LimitBytesまでに収める
             GetSettingsResponse response;
             while (true)
             {
                 response = new GetSettingsResponse { Result = (int)result, Values = values };
                 int totalBytes = Encoding.UTF8.GetByteCount(JsonConvert.SerializeObject(response));
-                if (limitBytes >= totalBytes)
+                if (LimitBytes >= totalBytes)
                     break;
 
                 string largestKey = values.OrderByDescending(item => Encoding.UTF8.GetByteCount(item.Value?.ToString() ?? string.Empty)).First().Key;
                 int largestBytes = Encoding.UTF8.GetByteCount(values[largestKey]?.ToString() ?? string.Empty);
-                if (limitBytes < totalBytes - largestBytes)
+                if (LimitBytes < totalBytes - largestBytes)
                 {
                     values.Remove(largestKey);
                 }
@@ -152,7 +151,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
                     // Cuts as many characters as there are excess bytes. Multi-byte characters or
                     // JSON escaping can leave the response still too large, and in that case the
                     // loop runs again; Math.Max keeps the length from going below zero.
-                    values[largestKey] = text?.Substring(0, Math.Max(0, text.Length - (totalBytes - limitBytes)));
+                    values[largestKey] = text?.Substring(0, Math.Max(0, text.Length - (totalBytes - LimitBytes)));
                 }
             }
 

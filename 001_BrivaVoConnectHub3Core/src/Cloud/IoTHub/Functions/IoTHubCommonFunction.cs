@@ -40,7 +40,7 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub.Functions
         private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(25);
 
         // NOTE: 128KBを超えると送信できないため、120000バイトまでに収める
-        private const int LimitBytes = 120000;
+        protected const int LimitBytes = 120000;
 
         protected IIoTHubDevicesInitializer _initializer;
 

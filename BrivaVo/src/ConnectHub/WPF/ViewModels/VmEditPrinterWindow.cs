@@ -168,9 +168,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private void ConnectSettings()
         {
-            // Only Registered and ViewOnly get their own entries here. Every other state, Detached
-            // included, shows a single Loading entry until UpdateSelectItem rebuilds the list
-            // after an apply.
+            // Only Registered, ViewOnly and Detached get their own entries here. Every other state
+            // shows a single Loading entry until UpdateSelectItem rebuilds the list after an apply.
             switch (setting)
             {
                 case PrinterConnectSettingsEnum.Connect:
@@ -185,6 +184,15 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                     SettingList = new ObservableCollection<StatusItem>()
                     {
                         new StatusItem(PrinterConnectSettingsEnum.ViewOnly, Resources.ViewOnly, new SolidColorBrush(Colors.OrangeRed)),
+                        new StatusItem(PrinterConnectSettingsEnum.Connect, Resources.Registered, new SolidColorBrush(Colors.LimeGreen))
+                    };
+                    break;
+                case PrinterConnectSettingsEnum.Detached:
+                    // Detached comes first, so index 0 keeps the current state. Picking index 1
+                    // asks ApplyPressed to register the printer again.
+                    SettingList = new ObservableCollection<StatusItem>()
+                    {
+                        new StatusItem(PrinterConnectSettingsEnum.Detached, Resources.Detached, new SolidColorBrush(Colors.Gray)),
                         new StatusItem(PrinterConnectSettingsEnum.Connect, Resources.Registered, new SolidColorBrush(Colors.LimeGreen))
                     };
                     break;
@@ -452,15 +460,32 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 // The flag is set inside the try, so the finally block clears it on every way out.
                 _isAppling = true;
 
+                // Taking over a ViewOnly printer needs a Yes in the warning box. It is asked before
+                // any address is cleared, so answering No leaves every printer unchanged. The same
+                // happens when no message box handler is set, because the null result is not equal
+                // to Yes. The finally block still clears the guard, and OKPressed closes the window
+                // anyway.
+                if (model.ConnectionSettings == PrinterConnectSettingsEnum.ViewOnly &&
+                    _settingList[SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect &&
+                    ShowMessageBox?.Invoke(string.Format(Resources.ChangeStatus, SelectedPrinterName),
+                                           Resources.ChangeStatusWarningDialog,
+                                           MessageBoxButton.YesNo,
+                                           MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                {
+                    return;
+                }
+
                 // Walks the shared printer list. For each entry it first clears a matching
                 // address, then handles the edited printer; it goes on so that later printers
                 // holding the address are also cleared.
                 foreach (KeyValuePair<string, PrinterModel> pair in DIContainer.PrinterCommanderInstance().PrinterList.ToList())
                 {
-                    // Compares the port's string form with the address rebuilt from the boxes. A
-                    // printer holding that address gets a port of four zero bytes and, unless its
-                    // status is Default, is marked Detached, so the address is taken from it.
-                    if (pair.Value.GetPort().ToString()?.Equals(SelectedPrinterAddress) ?? false)
+                    // Compares the port's string form with the address rebuilt from the boxes.
+                    // Another printer holding that address gets a port of four zero bytes and,
+                    // unless its status is Default, is marked Detached, so the address is taken
+                    // from it.
+                    if ((pair.Value.GetPort().ToString()?.Equals(SelectedPrinterAddress) ?? false) &&
+                        pair.Value.MachineID != model.MachineID)
                     {
                         pair.Value.SetPort(new IPAddress(new byte[4]));
 
@@ -470,8 +495,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         }
                     }
 
-                    // The edited printer can also match the address check above. In that case its
-                    // port is set again right here.
+                    // The edited printer is skipped by the address check above and gets its port
+                    // here.
                     if (pair.Value.MachineID == model.MachineID)
                     {
                         try
@@ -499,29 +524,14 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                                                                         PrinterConnectSettingsEnum.Connect);
                                 break;
                             case PrinterConnectSettingsEnum.ViewOnly:
-                                // Taking over a ViewOnly printer needs a Yes in the warning box.
-                                // The request is then sent with forced set.
+                                // The takeover was confirmed before the loop. The request is sent
+                                // with forced set.
                                 if (_settingList[SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect)
                                 {
-                                    if (ShowMessageBox?.Invoke(string.Format(Resources.ChangeStatus, SelectedPrinterName),
-                                                               Resources.ChangeStatusWarningDialog,
-                                                               MessageBoxButton.YesNo,
-                                                               MessageBoxImage.Warning) == MessageBoxResult.Yes)
-                                    {
-                                        await DIContainer.PrinterCommanderInstance()
-                                            .RequestChangePrinterConnectSetting(pair.Value,
-                                                                                PrinterConnectSettingsEnum.Connect,
-                                                                                force: true);
-                                    }
-                                    else
-                                    {
-                                        // Answering No leaves the printer unchanged and skips the
-                                        // list rebuild below. The same happens when no message box
-                                        // handler is set, because the null result is not equal to
-                                        // Yes. The finally block still clears the guard, and
-                                        // OKPressed closes the window anyway.
-                                        return;
-                                    }
+                                    await DIContainer.PrinterCommanderInstance()
+                                        .RequestChangePrinterConnectSetting(pair.Value,
+                                                                            PrinterConnectSettingsEnum.Connect,
+                                                                            force: true);
                                 }
                                 break;
                             case PrinterConnectSettingsEnum.Detached:

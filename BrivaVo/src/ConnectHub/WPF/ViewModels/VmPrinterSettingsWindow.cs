@@ -649,14 +649,27 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                 }
                 else
                 {
-                    // A single pass over the registered printers does two things. Any printer that
-                    // holds the typed address is cleared to an all-zero address. The selected
-                    // printer then receives the typed address and any setting change. The clearing
-                    // runs first, so when the selected printer already holds that address, it is
-                    // cleared and set again in the same iteration.
+                    // Taking over a ViewOnly printer asks for confirmation before any address is
+                    // cleared. Answering No keeps the window open when OK started this apply.
+                    // Returning from inside the try skips the last line of the method, so Apply
+                    // stays enabled and the user can try again.
+                    if (DIContainer.PrinterCommanderInstance().PrinterList.TryGetValue(this.SelectedPrinter.MachineID, out var selected) &&
+                        selected.ConnectionSettings == PrinterConnectSettingsEnum.ViewOnly &&
+                        this._settingList[this.SelectedSettingIndex].PrinterConnectSettings == PrinterConnectSettingsEnum.Connect &&
+                        this.ShowMessageBox?.Invoke(string.Format(Resources.ChangeStatus, this.SelectedPrinterName), Resources.ChangeStatusWarningDialog, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                    {
+                        this._closeFlg = false;
+
+                        return;
+                    }
+
+                    // A single pass over the registered printers does two things. Any other printer
+                    // that holds the typed address is cleared to an all-zero address. The selected
+                    // printer then receives the typed address and any setting change.
                     foreach (var printer in DIContainer.PrinterCommanderInstance().PrinterList.ToList())
                     {
-                        if (printer.Value.GetPort().ToString()?.Equals(this.SelectedPrinterAddress) == true)
+                        if (printer.Value.GetPort().ToString()?.Equals(this.SelectedPrinterAddress) == true &&
+                            printer.Value.MachineID != this.SelectedPrinter.MachineID)
                         {
                             printer.Value.SetPort(new IPAddress(new byte[] { 0, 0, 0, 0 }));
 
@@ -684,8 +697,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
 
                             // The printer's current setting selects the path, and the target comes
                             // from the combo entry at SelectedSettingIndex. Loading always
-                            // requests Registered. ViewOnly asks for confirmation before moving to
-                            // Registered. Detached moves to Registered without asking. Every other
+                            // requests Registered. ViewOnly moves to Registered once confirmed
+                            // above. Detached moves to Registered without asking. Every other
                             // setting only gets the address change.
                             switch (printer.Value.ConnectionSettings)
                             {
@@ -700,20 +713,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                                         // Only the ViewOnly path passes true as the last argument
                                         // of the change request. The other requests in this class
                                         // pass false.
-                                        if (this.ShowMessageBox?.Invoke(string.Format(Resources.ChangeStatus, this.SelectedPrinterName), Resources.ChangeStatusWarningDialog, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
-                                        {
-                                            await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Connect, true, true);
-                                        }
-                                        else
-                                        {
-                                            // Answering No keeps the window open when OK started
-                                            // this apply. Returning from inside the try skips the
-                                            // last line of the method, so Apply stays enabled and
-                                            // the user can try again.
-                                            this._closeFlg = false;
-
-                                            return;
-                                        }
+                                        await DIContainer.PrinterCommanderInstance().RequestChangePrinterConnectSetting(printer.Value, PrinterConnectSettingsEnum.Connect, true, true);
                                     }
                                     break;
                                 case PrinterConnectSettingsEnum.Detached:

@@ -77,6 +77,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         /// </summary>
         private ObservableDictionary<string, PrinterItem> _printerList = new ObservableDictionary<string, PrinterItem>();
         /// <summary>
+        /// Taken by WPF when it reads _printerList and by every change or walk of it here, since
+        /// rows are removed and filtered off the UI thread.
+        /// </summary>
+        private readonly object _printerListLock = new object();
+        /// <summary>
         /// Only set and read through the AppList property. The tool panel for the selected row is
         /// filled through RefreshAppItemList instead.
         /// </summary>
@@ -286,7 +291,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
         public async void Initialize()
         {
             // UIスレッドからのみ変更可能なPrinterListにバックスレッドから触れるようにします。
-            BindingOperations.EnableCollectionSynchronization(this.PrinterList, new object());
+            BindingOperations.EnableCollectionSynchronization(this.PrinterList, this._printerListLock);
 
             // PrinterCommanderの現状態を反映
             DIContainer.PrinterCommanderInstance().PrinterList.CollectionChanged += this.PrinterList_CollectionChanged;
@@ -434,18 +439,24 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         await additem.SetDefaultModule(printer.Value);
                         // The row is added only after its submodules and default modules exist, so
                         // it appears with its tool list already complete.
-                        this._printerList.Add(printer.Key, additem);
+                        lock (this._printerListLock)
+                        {
+                            this._printerList.Add(printer.Key, additem);
+                        }
                     });
                 }
             }
 
             // Remove pass: any row whose key the commander no longer lists is dropped (walking a
             // snapshot, since rows are removed on the way).
-            foreach (var printer in this._printerList.ToList())
+            lock (this._printerListLock)
             {
-                if (!DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(printer.Key))
+                foreach (var printer in this._printerList.ToList())
                 {
-                    this._printerList.Remove(printer.Key);
+                    if (!DIContainer.PrinterCommanderInstance().PrinterList.ContainsKey(printer.Key))
+                    {
+                        this._printerList.Remove(printer.Key);
+                    }
                 }
             }
 
@@ -1982,13 +1993,16 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
             // A filtered copy is a snapshot and only changes on the next search, for example after
             // UpdatePrinterModel or a text change.
             var filteredPrinter = new ObservableDictionary<string, PrinterItem>();
-            foreach (var printer in this.PrinterList)
+            lock (this._printerListLock)
             {
-                // Ordinal, case-sensitive substring match on the machine ID or nickname, for
-                // example "A1" matches "XA12" but not "xa12".
-                if (printer.Value.Printer.Contains(keyword, StringComparison.Ordinal) || printer.Value.Nickname.Contains(keyword, StringComparison.Ordinal))
+                foreach (var printer in this.PrinterList)
                 {
-                    filteredPrinter.Add(printer);
+                    // Ordinal, case-sensitive substring match on the machine ID or nickname, for
+                    // example "A1" matches "XA12" but not "xa12".
+                    if (printer.Value.Printer.Contains(keyword, StringComparison.Ordinal) || printer.Value.Nickname.Contains(keyword, StringComparison.Ordinal))
+                    {
+                        filteredPrinter.Add(printer);
+                    }
                 }
             }
 

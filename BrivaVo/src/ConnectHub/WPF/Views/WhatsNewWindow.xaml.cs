@@ -184,10 +184,12 @@ namespace BrivaVo.ConnectHub.WPF.Views
             WhatsNewHTML.CoreWebView2InitializationCompleted += WhatsNewHTML_CoreWebView2InitializationCompleted;
             foreach (var userDataFolder in foldersWebView2Cache)
             {
-                // Any exception here moves on to the next candidate. This covers a missing folder,
-                // unreadable access rules and a failed WebView2 creation.
+                // Any exception here moves on to the next candidate. This covers a folder that
+                // can't be created, unreadable access rules and a failed WebView2 creation.
                 try
                 {
+                    // A missing folder is created first, so the first run has one to check.
+                    Directory.CreateDirectory(userDataFolder);
                     // フォルダ内の読み込みと書き込みの権限を有しているかチェック
                     AuthorizationRuleCollection rules =
                         new DirectoryInfo(userDataFolder).GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));

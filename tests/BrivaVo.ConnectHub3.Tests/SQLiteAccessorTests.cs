@@ -1,6 +1,7 @@
 /*
  * The local storage job: SQLiteAccessor on a temporary folder creates its table, keeps rows,
- * reads them by a filter, updates and deletes them, and rebuilds the table when columns change.
+ * reads them by a filter, updates and deletes them (a failed JSON update reports false), and
+ * rebuilds the table when columns change.
  */
 using BrivaVo.Common.Interface;
 using BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor;
@@ -51,6 +52,10 @@ namespace BrivaVo.ConnectHub3.Tests
             Assert.True(await accessor.UpdateData("Printers", Row(("Machineid", "A_1")), Row(("Nickname", "renamed"))));
             rows = await accessor.ReadData("Printers", Row(("Machineid", "A_1")));
             Assert.Equal("renamed", Assert.Single(rows).Data.Find(r => r.Title == "Nickname")!.Data);
+
+            var missingColumn = new JsonResourceList();
+            missingColumn.Data.Add(new JsonResourceList.JsonResource { Title = "Settings", SubTitle = "port", Data = 1 });
+            Assert.False(await ((SQLiteAccessor)accessor).UpdateData("Printers", Row(("Machineid", "A_1")), missingColumn));
 
             Assert.True(await accessor.UpdateResource("Printers", Columns(("Setting", "INTEGER")), new ResourceList(), Columns(("Address", "TEXT"))));
             var titles = (await accessor.GetResourceTitle("Printers")).Data.Select(r => r.Title).ToList();

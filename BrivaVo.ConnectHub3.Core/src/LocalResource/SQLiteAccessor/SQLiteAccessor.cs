@@ -971,7 +971,8 @@ namespace BrivaVo.ConnectHub3.Core.LocalResource.SQLiteAccessor
             }
             catch (Exception)
             {
-                //更新出来なかった場合はスルー
+                // A failed update is reported as false.
+                return false;
             }
 
             db.Close();

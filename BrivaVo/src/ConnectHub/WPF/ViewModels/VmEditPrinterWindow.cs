@@ -503,8 +503,11 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                         {
                             // Parse throws on text the getter built from invalid boxes. The catch
                             // then gives the printer a port of four zero bytes instead of stopping
-                            // the apply.
-                            pair.Value.SetPort(IPAddress.Parse(SelectedPrinterAddress));
+                            // the apply. A USB printer has no address boxes and keeps its port.
+                            if (pair.Value.GetPort() is IPAddress)
+                            {
+                                pair.Value.SetPort(IPAddress.Parse(SelectedPrinterAddress));
+                            }
                         }
                         catch
                         {
@@ -521,7 +524,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                             case PrinterConnectSettingsEnum.Loading:
                                 await DIContainer.PrinterCommanderInstance()
                                     .RequestChangePrinterConnectSetting(pair.Value,
-                                                                        PrinterConnectSettingsEnum.Connect);
+                                                                        PrinterConnectSettingsEnum.Connect,
+                                                                        register: true);
                                 break;
                             case PrinterConnectSettingsEnum.ViewOnly:
                                 // The takeover was confirmed before the loop. The request is sent
@@ -531,6 +535,7 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                                     await DIContainer.PrinterCommanderInstance()
                                         .RequestChangePrinterConnectSetting(pair.Value,
                                                                             PrinterConnectSettingsEnum.Connect,
+                                                                            register: true,
                                                                             force: true);
                                 }
                                 break;
@@ -541,7 +546,8 @@ namespace BrivaVo.ConnectHub.WPF.ViewModels
                                 {
                                     await DIContainer.PrinterCommanderInstance()
                                         .RequestChangePrinterConnectSetting(pair.Value,
-                                                                            PrinterConnectSettingsEnum.Connect);
+                                                                            PrinterConnectSettingsEnum.Connect,
+                                                                            register: true);
                                 }
                                 break;
                             default:

@@ -157,9 +157,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
 
         /// <summary>
         /// Returns the stored address if the settings table has a row; otherwise it takes one from
-        /// the network interfaces and stores it, so the ID stays the same across runs even if
-        /// adapters change. Any exception falls back to the live interface value without storing
-        /// it.
+        /// the network interfaces and stores it unless it is empty, so the ID stays the same across
+        /// runs even if adapters change. Any exception falls back to the live interface value
+        /// without storing it.
         /// </summary>
         private async Task<string> GetMACAddress()
         {
@@ -189,6 +189,9 @@ namespace BrivaVo.ConnectHub3.Core.Cloud.IoTHub
                 }
 
                 macaddress = GetMacAddressFromNetworkInterface();
+                // No adapter is up: nothing is stored, so a later run takes the address then.
+                if (string.IsNullOrEmpty(macaddress))
+                    return macaddress;
 
                 ResourceList newVSettingData = new ResourceList();
                 newVSettingData.Data.Add(new ResourceList.Resource { Title = COLUMN_MACADDRESS, DataType = "TEXT", Data=macaddress });
